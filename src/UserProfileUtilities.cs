@@ -1,0 +1,27 @@
+using Google.Apis.Admin.Directory.directory_v1.Data;
+using System;
+
+namespace PelveTra
+{
+    public class UserProfileUtilities
+    {
+        /// <summary>
+        /// Builds a profile from a Directory API user, with its domain given by the caller.
+        /// </summary>
+        public static UserProfile GetUserProfile(User user, String domainName)
+        {
+            UserProfile up = new UserProfile()
+            {
+                UId = user.Id,
+                Account = user.PrimaryEmail,
+                Name = user.Name.FullName,
+                Domain = domainName,
+                OrgUnitPath = user.OrgUnitPath,
+                CloudStatus = (user.Suspended == true) ? UserCloudStatus.Suspended : UserCloudStatus.Active,
+                BackupStatus = UserBackupStatus.Active
+            };
+
+            return up;
+        }
+    }
+}
