@@ -315,9 +315,9 @@ namespace PelveTra
             {
                 // Only users with Normal cloud status and Active backup status start checked.
                 // Users with any other cloud status are greyed out and read-only.
-                bool isChecked = user.CloudStatus == AccountCloudStatus.Normal && user.BackupStatus == UserBackupStatus.Active;
+                bool isChecked = user.CloudStatus == UserCloudStatus.Normal && user.BackupStatus == UserBackupStatus.Active;
                 int newRowIndex = this.orgUserGridView.Rows.Add(isChecked, user.Name, user.Account, user.OrgUnitPath);
-                if (user.CloudStatus != AccountCloudStatus.Normal)
+                if (user.CloudStatus != UserCloudStatus.Normal)
                 {
                     orgUserGridView.Rows[newRowIndex].DefaultCellStyle.ForeColor = Color.LightGray;
                     orgUserGridView.Rows[newRowIndex].ReadOnly = true;
