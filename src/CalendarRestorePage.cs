@@ -22,7 +22,7 @@ namespace PelveTra
         List<DateTime> m_backupDateList = new List<DateTime>();
         DateTime m_currentSelectedDate = DateTime.Today;
         string m_selectedUserAccount;
-        ListViewColumnSorter m_lvColumnSorter;
+        UserListViewColumnSorter m_lvColumnSorter;
         RestoreMsgForm m_msgForm = null;
         int m_errorCount = 0;
 
@@ -55,7 +55,7 @@ namespace PelveTra
             this.Text = "   Calendar   ";
             backupMonthCalendar.SetDate(DateTime.Today);
 
-            m_lvColumnSorter = new ListViewColumnSorter();
+            m_lvColumnSorter = new UserListViewColumnSorter();
             eventListView.ListViewItemSorter = m_lvColumnSorter;
             // Removing a handler that was never added does nothing; AddEventsToListView attaches
             // it once items exist.

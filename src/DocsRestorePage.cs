@@ -17,7 +17,7 @@ namespace PelveTra
 	public class DocsRestorePage : TabPage
 	{
 		private int m_errorCount;
-		private DocsListViewColumnSorter m_lvColumnSorter;
+		private UserListViewColumnSorter m_lvColumnSorter;
 		private string m_currentPath;
 		private RestoreMsgForm m_msgForm;
 
@@ -38,7 +38,7 @@ namespace PelveTra
 		{
 			this.InitializeComponent();
 
-			this.m_lvColumnSorter = new DocsListViewColumnSorter();
+			this.m_lvColumnSorter = new UserListViewColumnSorter();
 			this.docsListView.ListViewItemSorter = m_lvColumnSorter;
 
 			this.ImageIndex = 0;
