@@ -24,7 +24,7 @@ namespace PelveTra
     public class ThrottlingConfig
     {
         private static string appDataPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
-        private static string throttleConfigFilePath = Path.Combine(appDataPath, @"PelveTra\throttle.json");
+        private static string throttleConfigFilePath = Path.Combine(appDataPath, "PelveTra", "throttle.json");
 
         /// <summary>
         /// 99999 Mbps stands for "no limit". ShouldThrottleNow compares against it by equality.

@@ -25,7 +25,7 @@ namespace PelveTra
         public UserDBManagement()
         {
             String folderPath = System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            m_usersDBFilePath = Path.Combine(folderPath, "PelveTra\\users.sdb");
+            m_usersDBFilePath = Path.Combine(folderPath, "PelveTra", "users.sdb");
         }
 
         /// <summary>
@@ -78,7 +78,7 @@ namespace PelveTra
             // move list from users.json to users.sdb if has
             this.CreateSQLiteDBIfNotExist();    // create db if not exist first
             String folderPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            String oldStorageFilePath = Path.Combine(folderPath, "PelveTra\\users.json");
+            String oldStorageFilePath = Path.Combine(folderPath, "PelveTra", "users.json");
             if (File.Exists(oldStorageFilePath))
             {
                 try
