@@ -32,7 +32,7 @@ namespace PelveTra
 
             var certificate = new X509Certificate2(GlobalVars.P12FilePath, "notasecret", X509KeyStorageFlags.Exportable);
 
-            var credential = new ServiceAccountCredential(new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail)
+            var credential = new ServiceAccountCredential(new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail, Properties.Settings.Default.TokenServer)
             {
                 Scopes = new[] { CalendarService.Scope.Calendar },
                 User = m_userProfile.Account
@@ -122,7 +122,7 @@ namespace PelveTra
             // wins. All untitled calendars map to "Untitled Calendar".
             string fileName = CalendarBackupUtility.GetNormalizedCalendarName(calEntry.Summary);
 
-            File.WriteAllText(this.m_calendarBackupFolder + "\\" + fileName + ".json", JsonConvert.SerializeObject(allEvents, Formatting.Indented));
+            File.WriteAllText(Path.Combine(this.m_calendarBackupFolder, fileName + ".json"), JsonConvert.SerializeObject(allEvents, Formatting.Indented));
         }
     }
 }

@@ -27,7 +27,7 @@ namespace PelveTra
             var certificate = new X509Certificate2(GlobalVars.P12FilePath, "notasecret", X509KeyStorageFlags.Exportable);
             // Impersonating the given user means the calendars listed and events inserted belong
             // to that account.
-            var credential = new ServiceAccountCredential(new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail)
+            var credential = new ServiceAccountCredential(new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail, Properties.Settings.Default.TokenServer)
             {
                 Scopes = new[] { CalendarService.Scope.Calendar },
                 User = m_userAccount

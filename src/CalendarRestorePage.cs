@@ -134,7 +134,7 @@ namespace PelveTra
         {
             var backupPath = Path.Combine(GlobalVars.BackupPath, HelperUtilities.GetNormalizedFileName(m_selectedUserAccount));
             // This name format must match the offsets parsed in InitBackupCalendar.
-            var fileDir = Path.Combine(backupPath, "calendar\\Backup_" + m_currentSelectedDate.ToString("yyyy-MM-dd"));
+            var fileDir = Path.Combine(backupPath, "calendar", "Backup_" + m_currentSelectedDate.ToString("yyyy-MM-dd"));
             if (Directory.Exists(fileDir))
             {
                 var dirInfo = new DirectoryInfo(fileDir);
