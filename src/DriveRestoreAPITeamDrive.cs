@@ -39,7 +39,7 @@ namespace PelveTra
             // The service account impersonates the chosen user, so every Drive call runs with that
             // user's permissions.
             ServiceAccountCredential credential = new ServiceAccountCredential(
-                new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail)
+                new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail, PelveTra.Properties.Settings.Default.TokenServer)
                 {
                     Scopes = new[] { Google.Apis.Drive.v3.DriveService.Scope.Drive },
                     User = downloader.Account
@@ -48,6 +48,7 @@ namespace PelveTra
             m_driveService = new Google.Apis.Drive.v3.DriveService(new Google.Apis.Services.BaseClientService.Initializer()
             {
                 HttpClientInitializer = credential,
+                BaseUri = PelveTra.Properties.Settings.Default.DriveBaseUri,
                 ApplicationName = "PelveTra"
             });
 

@@ -22,7 +22,7 @@ namespace PelveTra
             // 1. Create the drive API service
             X509Certificate2 certificate = new X509Certificate2(GlobalVars.P12FilePath, "notasecret", X509KeyStorageFlags.Exportable);
             ServiceAccountCredential credential = new ServiceAccountCredential(
-                new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail)
+                new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail, PelveTra.Properties.Settings.Default.TokenServer)
                 {
                     Scopes = new[] { Google.Apis.Drive.v3.DriveService.Scope.Drive },
                     User = m_userAccount
@@ -31,6 +31,7 @@ namespace PelveTra
             m_driveService = new Google.Apis.Drive.v3.DriveService(new Google.Apis.Services.BaseClientService.Initializer()
             {
                 HttpClientInitializer = credential,
+                BaseUri = PelveTra.Properties.Settings.Default.DriveBaseUri,
                 ApplicationName = "PelveTra"
             });
 

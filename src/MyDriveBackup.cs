@@ -224,7 +224,7 @@ namespace PelveTra
                         // The name returned by RenameFolder is fed into the next call, so every
                         // copy of this relation ends up with the same name, and that name is then
                         // stored.
-                        newLocalFolderName = DriveBackupUtility.RenameFolder(m_driveBackupFolder + "\\" + localFolderPath, newLocalFolderName);
+                        newLocalFolderName = DriveBackupUtility.RenameFolder(m_driveBackupFolder + Path.DirectorySeparatorChar + localFolderPath, newLocalFolderName);
                     }
                     m_sqliteDB.RenameRelationlLocalName(one, newLocalFolderName);
 
@@ -287,7 +287,7 @@ namespace PelveTra
                             {
                                 if (localpaths.Count > 0)
                                 {
-                                    DriveBackupUtility.CopyFolder(m_driveBackupFolder + "\\" + localpaths[0], newPath);
+                                    DriveBackupUtility.CopyFolder(m_driveBackupFolder + Path.DirectorySeparatorChar + localpaths[0], newPath);
                                 }
                             }
                         }
@@ -314,7 +314,7 @@ namespace PelveTra
                             {
                                 if (localpaths.Count > 0)
                                 {
-                                    DriveBackupUtility.CopyFolder(m_driveBackupFolder + "\\" + localpaths[0], newPath);
+                                    DriveBackupUtility.CopyFolder(m_driveBackupFolder + Path.DirectorySeparatorChar + localpaths[0], newPath);
                                 }
                             }
                         }
@@ -343,11 +343,11 @@ namespace PelveTra
             {
                 if (string.IsNullOrEmpty(parentPath))
                 {
-                    path = m_driveBackupFolder + "\\" + foldername;
+                    path = m_driveBackupFolder + Path.DirectorySeparatorChar + foldername;
                 }
                 else
                 {
-                    path = m_driveBackupFolder + "\\" + parentPath + "\\" + foldername;
+                    path = m_driveBackupFolder + Path.DirectorySeparatorChar + parentPath + Path.DirectorySeparatorChar + foldername;
                 }
 
                 if (ZlpIOHelper.DirectoryExists(path) == false && (ZlpIOHelper.FileExists(path)==false))
@@ -414,7 +414,7 @@ namespace PelveTra
                     {
                         try
                         {
-                            ZlpDirectoryInfo folder = new ZlpDirectoryInfo(m_driveBackupFolder + "\\" + oldPath);
+                            ZlpDirectoryInfo folder = new ZlpDirectoryInfo(m_driveBackupFolder + Path.DirectorySeparatorChar + oldPath);
                             folder.Delete(true);
                         }
                         catch (Exception) { }
@@ -521,11 +521,11 @@ namespace PelveTra
             {
                 foreach (var localPath in localPaths)
                 {
-                    if (ZlpIOHelper.FileExists(m_driveBackupFolder + "\\" + localPath))
+                    if (ZlpIOHelper.FileExists(m_driveBackupFolder + Path.DirectorySeparatorChar + localPath))
                     {
                         try
                         {
-                            new ZlpFileInfo(m_driveBackupFolder + "\\" + localPath).Delete();
+                            new ZlpFileInfo(m_driveBackupFolder + Path.DirectorySeparatorChar + localPath).Delete();
                         }
                         catch { }
                     }
@@ -585,10 +585,10 @@ namespace PelveTra
                 }
                 else
                 {
-                    folderPath = m_driveBackupFolder + "\\" + parentPath;
+                    folderPath = m_driveBackupFolder + Path.DirectorySeparatorChar + parentPath;
                 }
                
-                path = folderPath + "\\" + filename;
+                path = folderPath + Path.DirectorySeparatorChar + filename;
 
                 //Prevent file existing in same name
                 if (ZlpIOHelper.FileExists(path) == false && (ZlpIOHelper.DirectoryExists(path) == false))
@@ -603,7 +603,7 @@ namespace PelveTra
                     var filenameWithoutExt = HelperUtilities.GetFileNameWithoutExt(filename);
                     var fileExt = Path.GetExtension(filename);
 
-                    var path1 = folderPath + "\\" + filenameWithoutExt;
+                    var path1 = folderPath + Path.DirectorySeparatorChar + filenameWithoutExt;
                    
                     while (ZlpIOHelper.FileExists(path1 + "_" + i.ToString() + fileExt) || (ZlpIOHelper.DirectoryExists(path1 + "_" + i.ToString() + fileExt)))
                     { i++; }
@@ -634,7 +634,7 @@ namespace PelveTra
             foreach (var oldPath in localRelativePaths)
             {
                 string path;
-                path = m_driveBackupFolder + "\\" + oldPath;
+                path = m_driveBackupFolder + Path.DirectorySeparatorChar + oldPath;
                 m_driveAPI.DownloadFile(fileChangeEntry.File, path);
             }
         }

@@ -15,7 +15,7 @@ namespace PelveTra
         {
             m_teamDriveId = teamDriveId;
             // Each shared drive keeps its own database file under "_config" in its backup folder.
-            m_driveSqliteDBPath = Path.Combine(teamDriveFolder, "_config\\docs2.sdb");
+            m_driveSqliteDBPath = Path.Combine(teamDriveFolder, "_config", "docs2.sdb");
         }
 
         /// <summary>
@@ -40,7 +40,7 @@ namespace PelveTra
                 IList<string> listOnePath = QueryAllLocalPathsForOneRelation(parentRelation, conn);
                 foreach (string path in listOnePath)
                 {
-                    allPaths.Add(path + "\\" + localRelation.LocalName.TrimEnd(new char[] { '.', ' ' }));
+                    allPaths.Add(path + Path.DirectorySeparatorChar + localRelation.LocalName.TrimEnd(new char[] { '.', ' ' }));
                 }
             }
 

@@ -19,7 +19,7 @@ namespace PelveTra
 
         public SqliteDBForMyDrive(string userAccount, string myDriveRootId)
         {
-            m_driveSqliteDBPath = Path.Combine(GlobalVars.BackupPath, HelperUtilities.GetNormalizedFileName(userAccount), "_config\\docs2.sdb");
+            m_driveSqliteDBPath = Path.Combine(GlobalVars.BackupPath, HelperUtilities.GetNormalizedFileName(userAccount), "_config", "docs2.sdb");
             m_MyDriveRootId = myDriveRootId;
         }
 
@@ -71,11 +71,11 @@ namespace PelveTra
             }
             else if (localRelation.ParentResourceId == "SharedWithMe")
             {
-                pathList.Add("SharedWithMe" + "\\" + localRelation.LocalName.TrimEnd(new char[] { '.', ' ' }));
+                pathList.Add("SharedWithMe" + Path.DirectorySeparatorChar + localRelation.LocalName.TrimEnd(new char[] { '.', ' ' }));
             }
             else if (localRelation.ParentResourceId == "ORPHANED")
             {
-                pathList.Add("ORPHANED" + "\\" + localRelation.LocalName.TrimEnd(new char[] { '.', ' ' }));
+                pathList.Add("ORPHANED" + Path.DirectorySeparatorChar + localRelation.LocalName.TrimEnd(new char[] { '.', ' ' }));
             }
             else
             {
@@ -86,7 +86,7 @@ namespace PelveTra
                     var paths = QueryAllLocalPathsForOneRelation(relation, conn);
                     foreach (string path in paths)
                     {
-                        pathList.Add(path + "\\" + localRelation.LocalName.TrimEnd(new char[] { '.', ' ' }));
+                        pathList.Add(path + Path.DirectorySeparatorChar + localRelation.LocalName.TrimEnd(new char[] { '.', ' ' }));
                     }
                 }
             }

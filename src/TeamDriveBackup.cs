@@ -255,7 +255,7 @@ namespace PelveTra
                     {
                         // Each rename returns the name actually used, which may carry a suffix;
                         // that name seeds the next rename and is the one stored for the relation.
-                        finalName = DriveBackupUtility.RenameFolder(m_teamDriveFolder + "\\" + path, finalName);
+                        finalName = DriveBackupUtility.RenameFolder(m_teamDriveFolder + Path.DirectorySeparatorChar + path, finalName);
                     }
 
                     m_sqliteDB.RenameRelationlLocalName(entry, finalName);
@@ -319,11 +319,11 @@ namespace PelveTra
 
             if (string.IsNullOrEmpty(parentPath))
             {
-                folder = m_teamDriveFolder + "\\" + localDocName;
+                folder = m_teamDriveFolder + Path.DirectorySeparatorChar + localDocName;
             }
             else
             {
-                folder = m_teamDriveFolder + "\\" + parentPath + "\\" + localDocName;
+                folder = m_teamDriveFolder + Path.DirectorySeparatorChar + parentPath + Path.DirectorySeparatorChar + localDocName;
             }
 
             if (!ZlpIOHelper.DirectoryExists(folder) && !ZlpIOHelper.FileExists(folder))
@@ -372,7 +372,7 @@ namespace PelveTra
                     {                        
                         try
                         {
-                            ZlpDirectoryInfo dir = new ZlpDirectoryInfo(m_teamDriveFolder + "\\" + path);
+                            ZlpDirectoryInfo dir = new ZlpDirectoryInfo(m_teamDriveFolder + Path.DirectorySeparatorChar + path);
                             // Delete(true) removes the directory together with its content; errors
                             // are swallowed so the relation row below is removed either way.
                             dir.Delete(true);
@@ -453,10 +453,10 @@ namespace PelveTra
             {
                 foreach (string oldpath in oldPathes)
                 {
-                    if (ZlpIOHelper.FileExists(m_teamDriveFolder + "\\" + oldpath))
+                    if (ZlpIOHelper.FileExists(m_teamDriveFolder + Path.DirectorySeparatorChar + oldpath))
                     {
                         try {
-                            ZlpFileInfo fileInfo = new ZlpFileInfo(m_teamDriveFolder + "\\" + oldpath);
+                            ZlpFileInfo fileInfo = new ZlpFileInfo(m_teamDriveFolder + Path.DirectorySeparatorChar + oldpath);
                             fileInfo.Delete();
                         }
                         catch {                            
@@ -515,10 +515,10 @@ namespace PelveTra
                 }
                 else
                 {
-                    uniqueFileName = m_teamDriveFolder + "\\" + parentDir;
+                    uniqueFileName = m_teamDriveFolder + Path.DirectorySeparatorChar + parentDir;
                 }
 
-                path = uniqueFileName + "\\" + localFileName;
+                path = uniqueFileName + Path.DirectorySeparatorChar + localFileName;
 
                 // No same file/folder exists. Just download
                 if (!ZlpIOHelper.FileExists(path) && !ZlpIOHelper.DirectoryExists(path))
@@ -534,12 +534,12 @@ namespace PelveTra
                     string fileNameWithoutExt = HelperUtilities.GetFileNameWithoutExt(localFileName);
                     string ext = Path.GetExtension(localFileName);
 
-                    while (ZlpIOHelper.FileExists(uniqueFileName + "\\" + fileNameWithoutExt + "_" + index.ToString() + ext) ||
-                        ZlpIOHelper.DirectoryExists(uniqueFileName + "\\" + fileNameWithoutExt + "_" + index.ToString() + ext))
+                    while (ZlpIOHelper.FileExists(uniqueFileName + Path.DirectorySeparatorChar + fileNameWithoutExt + "_" + index.ToString() + ext) ||
+                        ZlpIOHelper.DirectoryExists(uniqueFileName + Path.DirectorySeparatorChar + fileNameWithoutExt + "_" + index.ToString() + ext))
                     {
                         index++;
                     }
-                    path = uniqueFileName + "\\" + fileNameWithoutExt + "_" + index.ToString() + ext;
+                    path = uniqueFileName + Path.DirectorySeparatorChar + fileNameWithoutExt + "_" + index.ToString() + ext;
                     localFileName = fileNameWithoutExt + "_" + index.ToString() + ext;
                     m_driveAPI.DownloadFile(fileChangeEntry.File, path);
                 }
@@ -560,7 +560,7 @@ namespace PelveTra
 
             foreach (string p in localPaths)
             {
-                string localPath = m_teamDriveFolder + "\\" + p;
+                string localPath = m_teamDriveFolder + Path.DirectorySeparatorChar + p;
                 m_driveAPI.DownloadFile(fileChangeEntry.File, localPath);
             }
         }

@@ -49,7 +49,7 @@ namespace PelveTra
         public TeamDriveDB()
         {
             string appDataPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
-            m_teamdriveDBFilePath = Path.Combine(appDataPath, @"PelveTra\teamdrives.sdb");
+            m_teamdriveDBFilePath = Path.Combine(appDataPath, "PelveTra", "teamdrives.sdb");
         }
 
         /// <summary>
@@ -58,7 +58,7 @@ namespace PelveTra
         /// </summary>
         public void CreateSqliteDBIfNotExist()
         {
-            if (File.Exists(m_teamdriveDBFilePath))
+            if (System.IO.File.Exists(m_teamdriveDBFilePath))
             {
                 return;
             }

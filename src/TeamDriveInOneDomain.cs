@@ -22,12 +22,12 @@ namespace PelveTra
         {
             m_domainName = domainName;
 
-            string adminEmailAddress = DomainsUtils.GetAdminAccountForOneDomain(domainName);
+            string adminEmailAddress = AdminDirectoryAPI.GetDomainAdministrator(domainName);
 
             // The service account impersonates the domain's admin account with the full Drive
             // scope, so every call runs with that admin's rights.
             X509Certificate2 certificate = new X509Certificate2(GlobalVars.P12FilePath, "notasecret", X509KeyStorageFlags.Exportable);
-            ServiceAccountCredential credential = new ServiceAccountCredential(new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail)
+            ServiceAccountCredential credential = new ServiceAccountCredential(new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail, PelveTra.Properties.Settings.Default.TokenServer)
             {
                 Scopes = new[] { DriveService.Scope.Drive },
                 User = adminEmailAddress
@@ -36,6 +36,7 @@ namespace PelveTra
             m_driveService = new DriveService(new Google.Apis.Services.BaseClientService.Initializer()
             {
                 HttpClientInitializer = credential,
+                BaseUri = PelveTra.Properties.Settings.Default.DriveBaseUri,
                 ApplicationName = "PelveTra",
             });
         }
