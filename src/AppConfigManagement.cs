@@ -78,6 +78,18 @@ namespace PelveTra
             Update(c => c.backupPath = GlobalVars.BackupPath);
         }
 
+        /// <summary>Adds a domain with its admin account to additionalDomains, replacing an entry of the same domain.</summary>
+        public static void SaveAdditionalDomain(string adminAccount, string domainName)
+        {
+            Update(c =>
+            {
+                if (c.additionalDomains == null)
+                    c.additionalDomains = new List<DomainInfo>();
+                c.additionalDomains.RemoveAll(d => d.domainName == domainName);
+                c.additionalDomains.Add(new DomainInfo { adminAccount = adminAccount, domainName = domainName });
+            });
+        }
+
         public static int shouldBackupNewUsers()
         {
             ConfigJsonStruct config = ReadConfig();
