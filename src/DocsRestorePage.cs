@@ -423,7 +423,7 @@ namespace PelveTra
 			// 
 			// docImageList
 			// 
-			this.docImageList.ImageStream = ((System.Windows.Forms.ImageListStreamer)(resources.GetObject("docImageList.ImageStream")));
+			this.docImageList.Images.AddRange(new System.Drawing.Image[] { new System.Drawing.Bitmap(16, 16), new System.Drawing.Bitmap(16, 16) }); // blank folder and file placeholders
 			this.docImageList.TransparentColor = System.Drawing.Color.Transparent;
 			this.docImageList.Images.SetKeyName(0, "folder.png");
 			this.docImageList.Images.SetKeyName(1, "docs-16.png");
