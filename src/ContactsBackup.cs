@@ -100,7 +100,7 @@ namespace PelveTra
 
             string groupName = GetGroupName(group);
             //remove invalid characters from path
-            string xmlfile = m_contactsBackupFolderXML + "\\" + groupName + ".xml";
+            string xmlfile = System.IO.Path.Combine(m_contactsBackupFolderXML, groupName + ".xml");
 
             ContactsQuery query = new ContactsQuery(ContactsQuery.CreateContactsUri("default"));
             if (group != null)
@@ -141,7 +141,7 @@ namespace PelveTra
         {
             string groupName = GetGroupName(group);
             //save all contact info in XML format
-            string xmlfile = m_contactsBackupFolderXML + "\\" + groupName + ".xml";
+            string xmlfile = System.IO.Path.Combine(m_contactsBackupFolderXML, groupName + ".xml");
             //if a full backup, then overwrite old file
             if (m_lastBackupTime == DateTime.MinValue || !System.IO.File.Exists(xmlfile))
             {
@@ -197,7 +197,7 @@ namespace PelveTra
         private void SaveContactGroupToVcard(Feed<Contact> contactFeed, Group group)
         {
             string groupName = GetGroupName(group);
-            string vfile = m_contactsBackupFolder + "\\" + groupName + ".vcf";
+            string vfile = System.IO.Path.Combine(m_contactsBackupFolder, groupName + ".vcf");
             
              //有时contact里用到了其他语言
             System.Text.UTF8Encoding encFile = new System.Text.UTF8Encoding(false);

@@ -8,8 +8,8 @@ namespace PelveTra
     public class ContactsMerge
     {
         /// <summary>
-        /// Merges the update file into originalXmlFilePath in place, using the XSLT embedded in the
-        /// entry assembly. The stylesheet receives the update file's path as the updateFileName
+        /// Merges the update file into originalXmlFilePath in place, using the XSLT embedded in this
+        /// assembly. The stylesheet receives the update file's path as the updateFileName
         /// parameter.
         /// </summary>
         public static void MergeXmlsWithXslt(string originalXmlFilePath, string updateXmlFilePath)
@@ -23,7 +23,7 @@ namespace PelveTra
                 return;
             }
 
-            using (Stream xsltStream = Assembly.GetEntryAssembly().GetManifestResourceStream("PelveTra.ContactsMerge.xslt"))
+            using (Stream xsltStream = typeof(ContactsMerge).Assembly.GetManifestResourceStream("PelveTra.ContactsMerge.xslt"))
             {
                 using (XmlReader xsltReader = XmlReader.Create(xsltStream))
                 {

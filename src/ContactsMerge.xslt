@@ -5,6 +5,7 @@
                 xmlns:xsl="http://www.w3.org/1999/XSL/Transform"
                 xmlns:atom="http://www.w3.org/2005/Atom">
   <xsl:output method="xml" indent="yes" encoding="utf-8"/>
+  <xsl:strip-space elements="*"/>
 
   <xsl:param name="updateFileName"/>
   <xsl:variable name="updates" select="document($updateFileName)/atom:feed/atom:entry"/>

@@ -36,7 +36,7 @@ namespace PelveTra
                 User = m_user
             }.FromCertificate(certificate));
 
-            credential.RequestAccessTokenAsync(CancellationToken.None).Wait();
+            credential.RequestAccessTokenAsync(CancellationToken.None).GetAwaiter().GetResult();
 
             AccessTokenStruct at = new AccessTokenStruct();
             at.access_token = credential.Token.AccessToken;
