@@ -32,9 +32,12 @@ namespace PelveTra.Tests
             PelveTra.Properties.Settings.Default.GoogleApiBaseUri = s_server.BaseUrl;
             PelveTra.Properties.Settings.Default.TokenServerUrl = s_server.TokenUrl;
 
-            if (Directory.Exists(AppConfigManagement.AppDataFolder))
-                Directory.Delete(AppConfigManagement.AppDataFolder, true);
+            // Emptied rather than deleted: the test run mounts a private folder there.
             Directory.CreateDirectory(AppConfigManagement.AppDataFolder);
+            foreach (string entry in Directory.GetDirectories(AppConfigManagement.AppDataFolder))
+                Directory.Delete(entry, true);
+            foreach (string entry in Directory.GetFiles(AppConfigManagement.AppDataFolder))
+                File.Delete(entry);
 
             GlobalVars.AdminAccount = "admin@" + SampleDomain.Domain;
             GlobalVars.AppsDomain = SampleDomain.Domain;
