@@ -42,7 +42,7 @@ namespace PelveTra.Tests
             GlobalVars.AdminAccount = "admin@" + SampleDomain.Domain;
             GlobalVars.AppsDomain = SampleDomain.Domain;
             GlobalVars.ServiceAccountEmail = "backup@standin.iam.gserviceaccount.com";
-            GlobalVars.P12FilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "test-key.p12");
+            GlobalVars.P12FilePath = Path.Combine(Path.GetDirectoryName(typeof(StandInTest).Assembly.Location), "test-key.p12");
             GlobalVars.BackupPath = BackupDir;
             GlobalVars.AdditionalDomains = new System.Collections.Generic.List<DomainInfo>();
         }
