@@ -52,7 +52,7 @@ namespace PelveTra
             ServiceAccountCredential credential;
             // The service account acts as the user named in User, so the token opens that user's
             // mailbox.
-            var ji = new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail)
+            var ji = new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail, Properties.Settings.Default.TokenServer)
             {
                 Scopes = new[] { "https://mail.google.com" },
                 User = m_userProfile.Account
@@ -87,7 +87,7 @@ namespace PelveTra
                     m_imapClient.Close();
                     m_imapClient.Dispose();
                     m_imapClient = new Imap();
-                    ji = new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail)
+                    ji = new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail, Properties.Settings.Default.TokenServer)
                     {
                         Scopes = new[] { "https://mail.google.com" },
                         User = m_userProfile.Account
@@ -725,7 +725,7 @@ namespace PelveTra
 
         public void CreateMailFolderIfNotExist(string mailboxPathName)
         {
-            string folderStr = m_mailBackupFolder + "\\" + mailboxPathName;
+            string folderStr = Path.Combine(m_mailBackupFolder, mailboxPathName);
 
             if (!Directory.Exists(folderStr))
             {
@@ -761,7 +761,7 @@ namespace PelveTra
                 dateStr = DateTime.MinValue.ToString("yyyyMM");
             }
 
-            string locationStr = m_mailBackupFolder + "\\" + mailboxPathName + "\\" + dateStr + "\\";
+            string locationStr = Path.Combine(m_mailBackupFolder, mailboxPathName, dateStr) + Path.DirectorySeparatorChar;
 
             // The subject is cut so that the folder path plus the subject stays at or under 230
             // characters. Example: a 200-character folder leaves 30 characters for the subject.

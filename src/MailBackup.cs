@@ -43,7 +43,7 @@ namespace PelveTra
             else
             {
                 // Check old user or new user
-                if (File.Exists(Path.Combine(Path.Combine(GlobalVars.BackupPath, HelperUtilities.GetNormalizedFileName(m_userProfile.Account)), "_config\\mail2.sdb")))
+                if (File.Exists(Path.Combine(Path.Combine(GlobalVars.BackupPath, HelperUtilities.GetNormalizedFileName(m_userProfile.Account)), Path.Combine("_config", "mail2.sdb"))))
                 {
                     m_isOldUser = true;
                 }

@@ -282,7 +282,7 @@ namespace PelveTra
             m_allMailFolder = allMailFolder;
             // Gives BackupPath\<normalized account>\_config\mail3.sdb. The _config folder is not
             // created here.
-            m_mailSqliteDBPath = Path.Combine(Path.Combine(GlobalVars.BackupPath, HelperUtilities.GetNormalizedFileName(userAccount)), "_config\\mail3.sdb");
+            m_mailSqliteDBPath = Path.Combine(Path.Combine(GlobalVars.BackupPath, HelperUtilities.GetNormalizedFileName(userAccount)), Path.Combine("_config", "mail3.sdb"));
         }
 
         /// <summary>

@@ -37,7 +37,7 @@ namespace PelveTra
             // create access token
             X509Certificate2 certificate = new X509Certificate2(GlobalVars.P12FilePath, "notasecret", X509KeyStorageFlags.Exportable);
             ServiceAccountCredential credential = new ServiceAccountCredential(
-                new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail)
+                new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail, Properties.Settings.Default.TokenServer)
                 {
                     Scopes = new[] { "https://mail.google.com" },
                     User = m_userAccount
@@ -225,7 +225,7 @@ namespace PelveTra
                 string imPathName = Directory.GetParent(Directory.GetParent(mailFilePath).FullName).FullName;
                 // The prefix is BackupPath\<normalized account>\mail\ with a trailing separator.
                 // Backslashes become "/" to match IMAP hierarchy names.
-                string accMailFolder = Path.Combine(GlobalVars.BackupPath, HelperUtilities.GetNormalizedFileName(m_userAccount)) + @"\mail\";
+                string accMailFolder = Path.Combine(GlobalVars.BackupPath, HelperUtilities.GetNormalizedFileName(m_userAccount), "mail") + Path.DirectorySeparatorChar;
                 string trimPathName = imPathName.Substring(accMailFolder.Length).Replace(@"\", "/");
                 return trimPathName;
             }

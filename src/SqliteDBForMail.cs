@@ -17,8 +17,8 @@ namespace PelveTra
         {
             // Resolves to <BackupPath>\<normalized account>\_config\mail.sdb. The _config folder
             // must already exist, because nothing here creates it.
-            m_mailSqliteDBPath = GlobalVars.BackupPath + @"\"
-                + HelperUtilities.GetNormalizedFileName(userAccount) + @"\_config\" + "mail.sdb";
+            m_mailSqliteDBPath = Path.Combine(GlobalVars.BackupPath,
+                HelperUtilities.GetNormalizedFileName(userAccount), "_config", "mail.sdb");
 
         }
 
@@ -126,7 +126,7 @@ namespace PelveTra
                     // update
                     string updateSQL = @"UPDATE mails " 
                         + " SET sender=@From, receivers=@To, subject=@Subject, date=@Date, localpath=@LocalPath"
-                        + " WHERE uid = @UID AND mailbox = @MAILBOX ";
+                        + " WHERE uid = @UID AND mailbox = @Mailbox ";
 
                     using (SQLiteCommand cmd = new SQLiteCommand(updateSQL, cnn))
                     {

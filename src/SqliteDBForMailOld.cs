@@ -20,7 +20,7 @@ namespace PelveTra
             m_userAccount = userAccount;
 
             string UserIdFolderName = HelperUtilities.GetNormalizedFileName(userAccount);
-            m_mailSqliteDBPath = Path.Combine(Path.Combine(GlobalVars.BackupPath, UserIdFolderName), "_config\\mail2.sdb");
+            m_mailSqliteDBPath = Path.Combine(Path.Combine(GlobalVars.BackupPath, UserIdFolderName), Path.Combine("_config", "mail2.sdb"));
 
         }
 
@@ -98,7 +98,7 @@ namespace PelveTra
                             catch (Exception)
                             {
                                 // swallow exception when dealing with "uid/mailbox Already Exist"
-                                cmd.CommandText = "UPDATE mails  SET sender=@From, receivers=@To, subject=@Subject, date=@Date, localpath=@LocalPath WHERE uid = @UID AND mailbox = @MAILBOX ";
+                                cmd.CommandText = "UPDATE mails  SET sender=@From, receivers=@To, subject=@Subject, date=@Date, localpath=@LocalPath WHERE uid = @UID AND mailbox = @Mailbox ";
                                 cmd.Parameters.AddWithValue("@From", mailMsg.From);
                                 cmd.Parameters.AddWithValue("@To", mailMsg.To);
                                 cmd.Parameters.AddWithValue("@Subject", mailMsg.Subject);
