@@ -30,7 +30,7 @@ namespace GoogleStandIn
             { DriveStore.Document, new[] { Docx, Pdf, "text/plain", "text/html" } },
             { DriveStore.Spreadsheet, new[] { Xlsx, Pdf, "text/csv" } },
             { DriveStore.Presentation, new[] { Pptx, Pdf, "text/plain" } },
-            { DriveStore.Drawing, new[] { "image/png", "image/svg+xml", Pdf } },
+            { DriveStore.Drawing, new[] { "image/png", "image/jpeg", "image/svg+xml", Pdf } },
         };
 
         /// <summary>The text of a Google-native file as a file of exportMimeType, or null when Drive can't export to it.</summary>
@@ -49,7 +49,8 @@ namespace GoogleStandIn
                 case "text/csv": return Encoding.UTF8.GetBytes(String.Join("\r\n", lines.Select(l => String.Join(",", l.Split('\t')))));
                 case "text/html": return Encoding.UTF8.GetBytes("<html><body>" + String.Concat(lines.Select(l => "<p>" + SecurityElement.Escape(l) + "</p>")) + "</body></html>");
                 case "image/svg+xml": return Encoding.UTF8.GetBytes("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"400\" height=\"" + (20 * lines.Length + 10) + "\">" + String.Concat(lines.Select((l, i) => "<text x=\"5\" y=\"" + (20 * i + 20) + "\">" + SecurityElement.Escape(l) + "</text>")) + "</svg>");
-                case "image/png": return MakePng();
+                case "image/png": return MakeImage(ImageFormat.Png);
+                case "image/jpeg": return MakeImage(ImageFormat.Jpeg);
                 default: return Encoding.UTF8.GetBytes(String.Join("\r\n", lines));
             }
         }
@@ -183,14 +184,14 @@ namespace GoogleStandIn
             return Encoding.ASCII.GetBytes(pdf.ToString());
         }
 
-        private static byte[] MakePng()
+        private static byte[] MakeImage(ImageFormat format)
         {
             using (var bmp = new Bitmap(200, 100))
             using (var ms = new MemoryStream())
             {
                 using (var g = Graphics.FromImage(bmp))
                     g.Clear(Color.White);
-                bmp.Save(ms, ImageFormat.Png);
+                bmp.Save(ms, format);
                 return ms.ToArray();
             }
         }
