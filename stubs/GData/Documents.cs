@@ -73,11 +73,3 @@ namespace Google.GData.Documents
         }
     }
 }
-
-namespace Google.GData.Extensions
-{
-    /// <summary>Keeps the namespace that the sign-in page imports.</summary>
-    internal static class DocumentsExtensionsNamespace
-    {
-    }
-}
