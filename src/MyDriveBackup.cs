@@ -119,7 +119,7 @@ namespace PelveTra
 
                     if (GlobalVars.ShouldBackupSharedWithMe == false)
                     {
-                        if (entry.File.OwnedByMe == false)
+                        if (entry.File?.OwnedByMe == false)
                             continue;
                     }
 

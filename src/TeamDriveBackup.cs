@@ -347,6 +347,9 @@ namespace PelveTra
                 new ZlpDirectoryInfo(folder).Create();
             }
 
+            IList<string> oldPaths = m_sqliteDB.GetLocalPathsForOneEntry(folderResource.Id);
+            if (oldPaths.Count > 0)
+                DriveBackupUtility.CopyFolder(m_teamDriveFolder + Path.DirectorySeparatorChar + oldPaths[0], folder);
             m_sqliteDB.InsertEntryToDB(folderResource.Id, parentResourceId, localDocName, DocType.Folder, DocStatus.Normal);
 
             allFolders.Add(folder);

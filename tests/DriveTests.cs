@@ -27,6 +27,11 @@ namespace PelveTra.Tests
             return DriveStore.Children(parentId).Single(f => f.name == name);
         }
 
+        private DriveState Store()
+        {
+            return StandInData.ReadJson<DriveState>(Path.Combine(DataDir, "drive", "store.json"));
+        }
+
         /// <summary>Every file under the folder, as relative path -> content.</summary>
         private static Dictionary<string, byte[]> Tree(string folder)
         {
@@ -34,9 +39,9 @@ namespace PelveTra.Tests
                 .ToDictionary(p => p.Substring(folder.Length + 1), File.ReadAllBytes);
         }
 
-        private void BackupMyDrive()
+        private void BackupMyDrive(bool sharedWithMe = true)
         {
-            GlobalVars.ShouldBackupSharedWithMe = true;
+            GlobalVars.ShouldBackupSharedWithMe = sharedWithMe;
             new MyDriveBackup(m_alice).DoBackup(CancellationToken.None);
         }
 
@@ -68,7 +73,7 @@ namespace PelveTra.Tests
             Assert.Equal("A note in no folder.", System.Text.Encoding.UTF8.GetString(tree["ORPHANED" + sep + "Loose Note.txt"]));
             Assert.True(File.Exists(Path.Combine(BackupDir, Alice, "_config", "docs2.sdb")));
             string token = File.ReadAllText(Path.Combine(BackupDir, Alice, "_config", "docs2.pagetoken"));
-            Assert.Equal((StandInData.ReadJson<DriveState>(Path.Combine(DataDir, "drive", "store.json")).changes.Last().seq + 1).ToString(), token);
+            Assert.Equal((Store().changes.Last().seq + 1).ToString(), token);
         }
 
         [Fact]
@@ -79,10 +84,12 @@ namespace PelveTra.Tests
             DriveStore.Rename(Child(projects, "Plans").id, "Roadmaps");
             DriveStore.Move(Child(projects, "Price List.pdf").id, null);
             DriveStore.CreateFile(Alice, "Agenda.txt", "text/plain", System.Text.Encoding.UTF8.GetBytes("Agenda"), projects);
+            // Deleted for good: a removed change without file, skipped (also with shared items off).
+            DriveStore.Delete(Store().files.Single(f => f.name == "Loose Note.txt").id);
             Dictionary<string, byte[]> before = Tree(Docs);
             DateTime unchangedTime = File.GetLastWriteTimeUtc(Path.Combine(Docs, "SharedWithMe", "Team Budget.xlsx"));
 
-            BackupMyDrive();
+            BackupMyDrive(false);
 
             Dictionary<string, byte[]> after = Tree(Docs);
             string sep = Path.DirectorySeparatorChar.ToString();
@@ -99,13 +106,18 @@ namespace PelveTra.Tests
         }
 
         [Fact]
-        public void TeamDriveRunWritesTheDriveFolderAndTeamDrivesDb()
+        public void TeamDriveRunsWriteTheDriveFolderAndTeamDrivesDb()
         {
             BackupTeamDrives();
 
             string folder = Path.Combine(BackupDir, "TEAMDRIVES@example.com", "Sales Team");
             Assert.True(File.Exists(Path.Combine(folder, "Sales Plan.docx")));
             Assert.True(File.Exists(Path.Combine(folder, "Contracts", "Standard Terms.pdf")));
+            string driveId = new TeamDriveDB().GetAllActiveTeamDrivesFromDB("example.com").Single().Id;
+            DriveStore.Move(Child(driveId, "Contracts").id, DriveStore.CreateFolder(Alice, "Archive", driveId));
+            BackupTeamDrives();
+            Assert.True(File.Exists(Path.Combine(folder, "Archive", "Contracts", "Standard Terms.pdf")));
+            Assert.False(Directory.Exists(Path.Combine(folder, "Contracts")));
             Assert.True(File.Exists(Path.Combine(folder, "_config", "docs2.sdb")));
             Assert.True(File.Exists(Path.Combine(AppConfigManagement.AppDataFolder, "teamdrives.sdb")));
             TeamDriveProfile saved = new TeamDriveDB().GetAllActiveTeamDrivesFromDB("example.com").Single();
