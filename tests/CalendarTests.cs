@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Google.Apis.Calendar.v3.Data;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace PelveTra.Tests
+{
+    public class CalendarTests : StandInTest
+    {
+        private const string Alice = "alice@example.com";
+
+        private string BackupFile(string calendar)
+        {
+            return Path.Combine(BackupDir, Alice, "calendar", DateTime.Now.ToString("Backup_yyyy-MM-dd"), calendar + ".json");
+        }
+
+        /// <summary>Summaries of the events in each of alice's "PelveTraRestore" calendars in the stand-in.</summary>
+        private List<string[]> RestoreCalendars()
+        {
+            var calendars = JArray.Parse(File.ReadAllText(Path.Combine(DataDir, "users", Alice, "calendar", "calendars.json")));
+            return calendars.Where(c => (string)c["summary"] == "PelveTraRestore")
+                .Select(c => c["events"].Select(e => (string)e["summary"]).OrderBy(s => s).ToArray()).ToList();
+        }
+
+        [Fact]
+        public void BackupWritesEachCalendarAsAListOfEvents()
+        {
+            new CalendarBackup(new UserProfile { Account = Alice }).DoBackup(CancellationToken.None);
+
+            var primary = JsonConvert.DeserializeObject<List<Event>>(File.ReadAllText(BackupFile(Alice)));
+            var team = JsonConvert.DeserializeObject<List<Event>>(File.ReadAllText(BackupFile("Sales Team")));
+            Assert.Equal(new[] { "Weekly sales review", "Lunch with Bob", "Company holiday" }, primary.Select(e => e.Summary));
+            Assert.Equal(new[] { "Quarter planning", "Customer visit" }, team.Select(e => e.Summary));
+            Assert.NotEmpty(primary[0].Recurrence);
+            Assert.Null(primary[2].Start.DateTime);
+            Assert.NotNull(primary[2].Start.Date);
+        }
+
+        [Fact]
+        public void ARepeatedRestoreFindsTheRestoreCalendarAndCountsTheEventAsRestored()
+        {
+            new CalendarBackup(new UserProfile { Account = Alice }).DoBackup(CancellationToken.None);
+            var holiday = JsonConvert.DeserializeObject<List<Event>>(File.ReadAllText(BackupFile(Alice)))[2];
+            var first = new CalendarRestoreAPI(Alice);
+            string id = first.CreateRestoreCalendarIfNotExist();
+            Assert.True(first.RestoreEvent(holiday, id));
+
+            var second = new CalendarRestoreAPI(Alice);
+            Assert.Equal(id, second.CreateRestoreCalendarIfNotExist());
+            // The stand-in answers 409: the event is already in the calendar.
+            Assert.True(second.RestoreEvent(holiday, id));
+            Assert.Equal(new[] { "Company holiday" }, RestoreCalendars().Single());
+        }
+
+        [Fact]
+        public void RestorePageRestoresTheTickedEvents()
+        {
+            new CalendarBackup(new UserProfile { Account = Alice }).DoBackup(CancellationToken.None);
+            Exception failure = null;
+            var thread = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                var form = new Form();
+                var page = new CalendarRestorePage();
+                var tabs = new TabControl { Dock = DockStyle.Fill };
+                tabs.TabPages.Add(page);
+                form.Controls.Add(tabs);
+                form.Shown += (s, e) =>
+                {
+                    try
+                    {
+                        TickTwoEventsAndRestore(page);
+                    }
+                    catch (Exception ex)
+                    {
+                        failure = ex;
+                        form.Close();
+                    }
+                };
+                // Done when the message form is gone and Restore is enabled again.
+                var timer = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
+                timer.Tick += (s, e) =>
+                {
+                    if (Field<Form>(page, "m_msgForm") == null && Field<Button>(page, "restoreBtn").Enabled)
+                        form.Close();
+                };
+                Application.Run(form);
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            Assert.True(thread.Join(60000));
+            Assert.Null(failure);
+            Assert.Equal(new[] { "Company holiday", "Lunch with Bob" }, RestoreCalendars().Single());
+        }
+
+        private static void TickTwoEventsAndRestore(CalendarRestorePage page)
+        {
+            page.InitializeCalendarPage(Alice);
+            Assert.Equal(new[] { DateTime.Today }, Field<MonthCalendar>(page, "backupMonthCalendar").BoldedDates);
+            // The user picks the bold backup date.
+            typeof(CalendarRestorePage).GetMethod("backupMonthCalendar_DateSelected", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(page, new object[] { null, new DateRangeEventArgs(DateTime.Today, DateTime.Today) });
+            Assert.Equal(new[] { Alice, "Sales Team" }, Field<ListView>(page, "calendarListView").Items.Cast<ListViewItem>().Select(i => i.Text));
+            Field<ListView>(page, "calendarListView").Items[0].Selected = true;
+            var events = Field<ListView>(page, "eventListView").Items.Cast<ListViewItem>().ToList();
+            Assert.Equal(3, events.Count);
+            events.Single(i => i.Text == "Lunch with Bob").Checked = true;
+            events.Single(i => i.Text == "Company holiday").Checked = true;
+            Field<Button>(page, "restoreBtn").PerformClick();
+        }
+
+        private static T Field<T>(CalendarRestorePage page, string name)
+        {
+            return (T)typeof(CalendarRestorePage).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(page);
+        }
+    }
+}
