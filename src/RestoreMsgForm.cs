@@ -50,6 +50,19 @@ namespace PelveTra
             this.logLinkLabel.Visible = true;
         }
 
+        /// <summary>
+        /// The restore pages dispose the dialog while ShowDialog still runs: it is closed first,
+        /// since Mono's modal loop does not end cleanly on Dispose alone.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && this.Modal)
+            {
+                this.Close();
+            }
+            base.Dispose(disposing);
+        }
+
         private void logLinkLabel_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
             Process.Start(Path.Combine(Program.LogFolder, "restore.log"));

@@ -16,7 +16,7 @@ namespace Wizard.UI
         public Button BackButton;
         public Button NextButton;
         public Button FinishButton;
-        public Button CancelButton2;
+        public Button CancelWizardButton;
 
         public WizardSheet()
         {
@@ -25,7 +25,7 @@ namespace Wizard.UI
             this.BackButton = new Button();
             this.NextButton = new Button();
             this.FinishButton = new Button();
-            this.CancelButton2 = new Button();
+            this.CancelWizardButton = new Button();
 
             this.m_pagePanel.Dock = DockStyle.Fill;
             this.m_buttonPanel.Dock = DockStyle.Bottom;
@@ -34,11 +34,11 @@ namespace Wizard.UI
             AddButton(this.BackButton, "< &Back", 4);
             AddButton(this.NextButton, "&Next >", 3);
             AddButton(this.FinishButton, "&Finish", 2);
-            AddButton(this.CancelButton2, "Cancel", 1);
+            AddButton(this.CancelWizardButton, "Cancel", 1);
             this.BackButton.Click += new EventHandler(BackButton_Click);
             this.NextButton.Click += new EventHandler(NextButton_Click);
             this.FinishButton.Click += new EventHandler(FinishButton_Click);
-            this.CancelButton2.Click += new EventHandler(CancelButton_Click);
+            this.CancelWizardButton.Click += new EventHandler(CancelButton_Click);
 
             this.Controls.Add(this.m_pagePanel);
             this.Controls.Add(this.m_buttonPanel);
