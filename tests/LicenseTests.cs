@@ -48,30 +48,36 @@ namespace PelveTra.Tests
         [Fact]
         public void ABlankKeyIsIgnored()
         {
-            using (LicenseForm form = new LicenseForm())
+            UiThread.Run(() =>
             {
-                form.Show();
-                Assert.Empty(PressLicense(form, "   "));
-                Assert.False(form.isLicenseSucceed);
-                Assert.True(form.Visible);
-            }
-            Assert.Null(StoredKey());
+                using (LicenseForm form = new LicenseForm())
+                {
+                    form.Show();
+                    Assert.Empty(PressLicense(form, "   "));
+                    Assert.False(form.isLicenseSucceed);
+                    Assert.True(form.Visible);
+                }
+                Assert.Null(StoredKey());
+            });
         }
 
         [Fact]
         public void AWrongKeyAndADegradedKeyAreRefused()
         {
-            using (LicenseForm form = new LicenseForm())
+            UiThread.Run(() =>
             {
-                form.Show();
-                foreach (string key in new[] { "AAAAA-BBBBB-CCCCC-DDDDD", " wdni8-vwbux-8et3t-k4ih2 " })
+                using (LicenseForm form = new LicenseForm())
                 {
-                    List<string> messages = PressLicense(form, key);
-                    Assert.Contains(messages, m => m != null && m.StartsWith("Invalid license key."));
-                    Assert.False(form.isLicenseSucceed);
+                    form.Show();
+                    foreach (string key in new[] { "AAAAA-BBBBB-CCCCC-DDDDD", " wdni8-vwbux-8et3t-k4ih2 " })
+                    {
+                        List<string> messages = PressLicense(form, key);
+                        Assert.Contains(messages, m => m != null && m.StartsWith("Invalid license key."));
+                        Assert.False(form.isLicenseSucceed);
+                    }
                 }
-            }
-            Assert.Null(StoredKey());
+                Assert.Null(StoredKey());
+            });
         }
     }
 }

@@ -60,87 +60,99 @@ namespace PelveTra.Tests
         [Fact]
         public void SigninWithAWrongSecretShowsTheErrorAndKeepsThePage()
         {
-            using (WizardSheet sheet = ShowSignin("wrong-secret"))
+            UiThread.Run(() =>
             {
-                Assert.IsType<SigninPage>(sheet.ActivePage);
-                Assert.True(WizardDriver.Field<Label>(sheet.ActivePage, "ErrMsglabel").Visible);
-                Assert.True(sheet.NextButton.Enabled);
-                Assert.False(File.Exists(AppConfigManagement.ConfigFilePath));
-            }
+                using (WizardSheet sheet = ShowSignin("wrong-secret"))
+                {
+                    Assert.IsType<SigninPage>(sheet.ActivePage);
+                    Assert.True(WizardDriver.Field<Label>(sheet.ActivePage, "ErrMsglabel").Visible);
+                    Assert.True(sheet.NextButton.Enabled);
+                    Assert.False(File.Exists(AppConfigManagement.ConfigFilePath));
+                }
+            });
         }
 
         [Fact]
         public void SigninWithTheRightSecretSavesTheAccountAndGoesOn()
         {
-            GlobalVars.AdminAccount = null;
-            using (WizardSheet sheet = ShowSignin(SampleDomain.Secret))
+            UiThread.Run(() =>
             {
-                Assert.IsType<SelectUsersPage>(sheet.ActivePage);
-                Assert.Equal("admin@example.com", GlobalVars.AdminAccount);
-                ConfigJsonStruct config = AppConfigManagement.ReadConfig();
-                Assert.Equal("admin@example.com", config.adminAccount);
-                Assert.Equal("example.com", config.domainName);
-                WizardDriver.PumpUntil(() => sheet.NextButton.Enabled);
-            }
+                GlobalVars.AdminAccount = null;
+                using (WizardSheet sheet = ShowSignin(SampleDomain.Secret))
+                {
+                    Assert.IsType<SelectUsersPage>(sheet.ActivePage);
+                    Assert.Equal("admin@example.com", GlobalVars.AdminAccount);
+                    ConfigJsonStruct config = AppConfigManagement.ReadConfig();
+                    Assert.Equal("admin@example.com", config.adminAccount);
+                    Assert.Equal("example.com", config.domainName);
+                    WizardDriver.PumpUntil(() => sheet.NextButton.Enabled);
+                }
+            });
         }
 
         [Fact]
         public void UsersPageShowsTheDirectoryAndNextSavesEachUsersStatus()
         {
-            SelectUsersPage page = new SelectUsersPage();
-            using (WizardSheet sheet = WizardDriver.Show(page))
+            UiThread.Run(() =>
             {
-                WizardDriver.PumpUntil(() => sheet.NextButton.Enabled && WizardDriver.Field<bool>(page, "m_isTreeviewInitFinished"));
+                SelectUsersPage page = new SelectUsersPage();
+                using (WizardSheet sheet = WizardDriver.Show(page))
+                {
+                    WizardDriver.PumpUntil(() => sheet.NextButton.Enabled && WizardDriver.Field<bool>(page, "m_isTreeviewInitFinished"));
 
-                TreeNode root = WizardDriver.Field<TreeView>(page, "orgTreeView").Nodes.Cast<TreeNode>().Single();
-                Assert.Equal("example.com", root.Text);
-                Assert.Equal(new[] { "Sales", "Engineering" }, root.Nodes.Cast<TreeNode>().Select(n => n.Text));
+                    TreeNode root = WizardDriver.Field<TreeView>(page, "orgTreeView").Nodes.Cast<TreeNode>().Single();
+                    Assert.Equal("example.com", root.Text);
+                    Assert.Equal(new[] { "Sales", "Engineering" }, root.Nodes.Cast<TreeNode>().Select(n => n.Text));
 
-                DataGridView grid = WizardDriver.Field<DataGridView>(page, "orgUserGridView");
-                DataGridViewRow[] rows = grid.Rows.Cast<DataGridViewRow>().ToArray();
-                Assert.Equal(5, rows.Length);
-                DataGridViewRow dave = rows.Single(r => (string)r.Cells["AccountColumn"].Value == "dave@example.com");
-                Assert.False((bool)dave.Cells["SelectColumn"].Value);
-                Assert.True(dave.ReadOnly);
-                Assert.Equal(Color.LightGray, dave.DefaultCellStyle.ForeColor);
-                Assert.True(rows.Where(r => r != dave).All(r => (bool)r.Cells["SelectColumn"].Value));
+                    DataGridView grid = WizardDriver.Field<DataGridView>(page, "orgUserGridView");
+                    DataGridViewRow[] rows = grid.Rows.Cast<DataGridViewRow>().ToArray();
+                    Assert.Equal(5, rows.Length);
+                    DataGridViewRow dave = rows.Single(r => (string)r.Cells["AccountColumn"].Value == "dave@example.com");
+                    Assert.False((bool)dave.Cells["SelectColumn"].Value);
+                    Assert.True(dave.ReadOnly);
+                    Assert.Equal(Color.LightGray, dave.DefaultCellStyle.ForeColor);
+                    Assert.True(rows.Where(r => r != dave).All(r => (bool)r.Cells["SelectColumn"].Value));
 
-                rows.Single(r => (string)r.Cells["AccountColumn"].Value == "bob@example.com").Cells["SelectColumn"].Value = false;
-                sheet.NextButton.PerformClick();
-            }
+                    rows.Single(r => (string)r.Cells["AccountColumn"].Value == "bob@example.com").Cells["SelectColumn"].Value = false;
+                    sheet.NextButton.PerformClick();
+                }
 
-            var users = new UserDBManagement().GetAllUsersForOneDomain("example.com").ToDictionary(u => u.Account.Split('@')[0], u => u.BackupStatus);
-            Assert.Equal(UserBackupStatus.Active, users["alice"]);
-            Assert.Equal(UserBackupStatus.Active, users["admin"]);
-            Assert.Equal(UserBackupStatus.Active, users["carol"]);
-            Assert.Equal(UserBackupStatus.Inactive, users["bob"]);
-            Assert.Equal(UserBackupStatus.Invalid, users["dave"]);
+                var users = new UserDBManagement().GetAllUsersForOneDomain("example.com").ToDictionary(u => u.Account.Split('@')[0], u => u.BackupStatus);
+                Assert.Equal(UserBackupStatus.Active, users["alice"]);
+                Assert.Equal(UserBackupStatus.Active, users["admin"]);
+                Assert.Equal(UserBackupStatus.Active, users["carol"]);
+                Assert.Equal(UserBackupStatus.Inactive, users["bob"]);
+                Assert.Equal(UserBackupStatus.Invalid, users["dave"]);
+            });
         }
 
         [Fact]
         public void BackupConfigurationFinishSavesTheConfigAndResetsThrottling()
         {
-            BackupConfiguration page = new BackupConfiguration();
-            using (WizardSheet sheet = WizardDriver.Show(page))
+            UiThread.Run(() =>
             {
-                Assert.False(sheet.FinishButton.Enabled);
-                WizardDriver.Field<CheckBox>(page, "docsCheckBox").Checked = false;
-                WizardDriver.Field<CheckBox>(page, "mailCheckBox").Checked = true;
-                WizardDriver.Field<CheckBox>(page, "contactCheckBox").Checked = false;
-                WizardDriver.Field<CheckBox>(page, "calendarCheckBox").Checked = true;
-                WizardDriver.Field<ComboBox>(page, "scheduleComboBox").SelectedIndex = 2;
-                WizardDriver.Field<ComboBox>(page, "scheduleHourComboBox").SelectedIndex = 7;
-                WizardDriver.Field<TextBox>(page, "backupPathTextBox").Text = BackupDir;
-                sheet.FinishButton.PerformClick();
-                Assert.Equal(DialogResult.OK, sheet.DialogResult);
-            }
+                BackupConfiguration page = new BackupConfiguration();
+                using (WizardSheet sheet = WizardDriver.Show(page))
+                {
+                    Assert.False(sheet.FinishButton.Enabled);
+                    WizardDriver.Field<CheckBox>(page, "docsCheckBox").Checked = false;
+                    WizardDriver.Field<CheckBox>(page, "mailCheckBox").Checked = true;
+                    WizardDriver.Field<CheckBox>(page, "contactCheckBox").Checked = false;
+                    WizardDriver.Field<CheckBox>(page, "calendarCheckBox").Checked = true;
+                    WizardDriver.Field<ComboBox>(page, "scheduleComboBox").SelectedIndex = 2;
+                    WizardDriver.Field<ComboBox>(page, "scheduleHourComboBox").SelectedIndex = 7;
+                    WizardDriver.Field<TextBox>(page, "backupPathTextBox").Text = BackupDir;
+                    sheet.FinishButton.PerformClick();
+                    Assert.Equal(DialogResult.OK, sheet.DialogResult);
+                }
 
-            ConfigJsonStruct config = AppConfigManagement.ReadConfig();
-            Assert.Equal(new[] { "mail", "calendar" }, config.backupItems);
-            Assert.Equal(168, config.backupInterval);
-            Assert.Equal(14, config.backupHour);
-            Assert.Equal(BackupDir, config.backupPath);
-            Assert.True(File.Exists(Path.Combine(AppConfigManagement.AppDataFolder, "throttle.json")));
+                ConfigJsonStruct config = AppConfigManagement.ReadConfig();
+                Assert.Equal(new[] { "mail", "calendar" }, config.backupItems);
+                Assert.Equal(168, config.backupInterval);
+                Assert.Equal(14, config.backupHour);
+                Assert.Equal(BackupDir, config.backupPath);
+                Assert.True(File.Exists(Path.Combine(AppConfigManagement.AppDataFolder, "throttle.json")));
+            });
         }
     }
 }
