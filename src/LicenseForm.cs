@@ -82,8 +82,8 @@ namespace PelveTra
 
 		private void cancelBtn_Click(object sender, EventArgs e)
 		{
-			this.Dispose();
 			this.Close();
+			this.Dispose();
 		}
 
 		private void purchaseLinkLabel_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
