@@ -63,41 +63,28 @@ namespace PelveTra.Tests
         public void RestorePageRestoresTheTickedEvents()
         {
             new CalendarBackup(new UserProfile { Account = Alice }).DoBackup(CancellationToken.None);
-            Exception failure = null;
-            var thread = new Thread(() =>
+            Form form = null;
+            CalendarRestorePage page = null;
+            UiThread.Run(() =>
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                var form = new Form();
-                var page = new CalendarRestorePage();
+                form = new Form();
+                page = new CalendarRestorePage();
                 var tabs = new TabControl { Dock = DockStyle.Fill };
                 tabs.TabPages.Add(page);
                 form.Controls.Add(tabs);
-                form.Shown += (s, e) =>
-                {
-                    try
-                    {
-                        TickTwoEventsAndRestore(page);
-                    }
-                    catch (Exception ex)
-                    {
-                        failure = ex;
-                        form.Close();
-                    }
-                };
-                // Done when the message form is gone and Restore is enabled again.
-                var timer = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
-                timer.Tick += (s, e) =>
-                {
-                    if (Field<Form>(page, "m_msgForm") == null && Field<Button>(page, "restoreBtn").Enabled)
-                        form.Close();
-                };
-                Application.Run(form);
+                form.Show();
+                TickTwoEventsAndRestore(page);
             });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.IsBackground = true;
-            thread.Start();
-            Assert.True(thread.Join(60000));
-            Assert.Null(failure);
+            // Done when the message form is gone and Restore is enabled again (the UI thread
+            // answers from within the message form's modal loop while it runs).
+            bool done = false;
+            for (int i = 0; i < 300 && !done; i++)
+            {
+                Thread.Sleep(100);
+                UiThread.Run(() => done = Field<Form>(page, "m_msgForm") == null && Field<Button>(page, "restoreBtn").Enabled);
+            }
+            UiThread.Run(() => form.Dispose());
+            Assert.True(done);
             Assert.Equal(new[] { "Company holiday", "Lunch with Bob" }, RestoreCalendars().Single());
         }
 
