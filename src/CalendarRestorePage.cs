@@ -342,8 +342,6 @@ namespace PelveTra
             {
                 if (m_msgForm != null)
                 {
-                    // Closed before Dispose so the modal loop gives the window back (Mono).
-                    m_msgForm.Close();
                     m_msgForm.Dispose();
                     m_msgForm = null;
                 }
