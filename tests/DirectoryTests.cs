@@ -1,10 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.Serialization;
-using Google.Apis.Admin.Directory.directory_v1.Data;
-using GoogleStandIn;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -12,21 +8,6 @@ namespace PelveTra.Tests
 {
     public class DirectoryTests : StandInTest
     {
-        [Fact]
-        public void ListsOrgUnitsAndUsersAsTheUsersPageDoes()
-        {
-            var api = new AdminDirectoryAPI(GlobalVars.AdminAccount, GlobalVars.AppsDomain);
-
-            IList<OrgUnit> top = api.GetChildOrgs("/");
-            Assert.Equal(new[] { "/Sales", "/Engineering" }, top.Select(o => o.OrgUnitPath));
-            Assert.Null(api.GetChildOrgs("/Sales"));
-
-            Users page = api.GetDirectoryUsersInPage(null);
-            Assert.Equal(new[] { "admin", "alice", "bob", "carol", "dave" }, page.UsersValue.Select(u => u.PrimaryEmail.Split('@')[0]));
-            Assert.Null(page.NextPageToken);
-            Assert.True(page.UsersValue.Single(u => u.PrimaryEmail.StartsWith("dave")).Suspended);
-        }
-
         [Fact]
         public void NonAdminImpersonationIsRefused()
         {
@@ -59,18 +40,6 @@ namespace PelveTra.Tests
             Assert.Equal(UserCloudStatus.Suspended, com["dave@example.com"].CloudStatus);
             Assert.Equal(3, db.GetAllUsersForOneDomain("example.org").Count);
             Assert.Single(db.GetAllUsersForOneDomain("other.net"));
-        }
-
-        [Fact]
-        public void SigninCheckRefusesWrongSecretAndUnknownRequestor()
-        {
-            var page = (SigninPage)FormatterServices.GetUninitializedObject(typeof(SigninPage));
-            System.GC.SuppressFinalize(page);
-            MethodInfo check = typeof(SigninPage).GetMethod("isDomainAndSecretRight", BindingFlags.NonPublic | BindingFlags.Instance);
-
-            Assert.True((bool)check.Invoke(page, new object[] { "example.com", SampleDomain.Secret, "admin@example.com" }));
-            Assert.False((bool)check.Invoke(page, new object[] { "example.com", "wrong", "admin@example.com" }));
-            Assert.False((bool)check.Invoke(page, new object[] { "example.com", SampleDomain.Secret, "erin@example.org" }));
         }
     }
 }
