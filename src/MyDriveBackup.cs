@@ -53,7 +53,7 @@ namespace PelveTra
                 }
             }
 
-            Directory.CreateDirectory(Path.Combine(GlobalVars.BackupPath, HelperUtilities.GetNormalizedFileName(m_userProfile.Account), "_config"));
+
             m_sqliteDB.CreateSQLiteDBIfNotExist();
             m_sqliteDB.ReplaceRootWithRealIdInRelation();
 

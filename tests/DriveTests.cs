@@ -42,6 +42,7 @@ namespace PelveTra.Tests
         private void BackupMyDrive(bool sharedWithMe = true)
         {
             GlobalVars.ShouldBackupSharedWithMe = sharedWithMe;
+            Directory.CreateDirectory(Path.Combine(BackupDir, Alice, "_config")); // as the backup run does
             new MyDriveBackup(m_alice).DoBackup(CancellationToken.None);
         }
 
