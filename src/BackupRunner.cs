@@ -131,11 +131,7 @@ namespace PelveTra
                     }
                     catch (Exception ex)
                     {
-                        string extraMsg = "     Error message:" + ex.Message;
-                        if (ex.InnerException != null)
-                            extraMsg += "    " + ex.InnerException.Message;
-
-                        GlobalVars.ErrorLogger.LogError(up.Account, "Failed on backup of " + item + "." + extraMsg);
+                        LogFailure(up.Account, "Failed on backup of " + item + ".", ex);
                     }
                 }
             }
@@ -194,12 +190,17 @@ namespace PelveTra
             }
             catch (Exception ex)
             {
-                string extraMsg = "     Error message:" + ex.Message;
-                if (ex.InnerException != null)
-                    extraMsg += "    " + ex.InnerException.Message;
-
-                GlobalVars.ErrorLogger.LogError(teamDrive.Name, "Failed on backup of Shared Drive." + extraMsg);
+                LogFailure(teamDrive.Name, "Failed on backup of Shared Drive.", ex);
             }
+        }
+
+        private static void LogFailure(string account, string msg, Exception ex)
+        {
+            string extraMsg = "     Error message:" + ex.Message;
+            if (ex.InnerException != null)
+                extraMsg += "    " + ex.InnerException.Message;
+
+            GlobalVars.ErrorLogger.LogError(account, msg + extraMsg);
         }
     }
 }
