@@ -175,13 +175,14 @@ namespace PelveTra
                 foreach (long uid in uids)
                 {
                     // On cancellation, the messages already downloaded in this window are inserted
-                    // before the exception is thrown.
+                    // and the UID before this one is saved as the resume point before the
+                    // exception is thrown.
                     if (ct.IsCancellationRequested)
                     {
                         mailDB.InsertMailMsgToDB(newMsgList);
                         if (uids != null && uids.Count > 0)
                         {
-                            long max_uid = uids.Max();
+                            long max_uid = uids.Take(uids.IndexOf(uid)).DefaultIfEmpty().Max();
                             if (max_uid > 0)
                             {
                                 mailDB.SaveLastUID(mailboxFolder.Name, (int)max_uid);

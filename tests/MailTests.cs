@@ -7,6 +7,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using GoogleStandIn;
+using Limilabs.Client.IMAP;
 using Xunit;
 
 namespace PelveTra.Tests
@@ -151,5 +152,37 @@ namespace PelveTra.Tests
                 Query(Alice, "mail2.sdb", "SELECT uid, subject, localpath FROM mails WHERE mailbox='Clients/Acme'"));
             Assert.Equal("2", Query(Alice, "mail2.sdb", "SELECT lastuid FROM mailbox WHERE fullname='[Gmail]/Sent Mail'").Single());
         }
+
+        [Fact]
+        public void CancelledOlderExportResumesWithTheMessagesItDidNotDownload()
+        {
+            Directory.CreateDirectory(Path.Combine(BackupDir, Alice, "_config"));
+            string body = String.Concat(Enumerable.Repeat(new string('x', 76) + "\r\n", 8000));
+            MailStore.AddMessage(Alice, SampleDomain.SampleEml(13, Bob, Alice, "Big report", "Mon, 06 May 2024 10:00:00 +0000") + body, "Reports");
+            MailStore.AddMessage(Alice, SampleDomain.SampleEml(14, Bob, Alice, "Small note", "Tue, 07 May 2024 10:00:00 +0000"), "Reports");
+            MailStore.AddMessage(Alice, SampleDomain.SampleEml(15, Bob, Alice, "Last note", "Wed, 08 May 2024 10:00:00 +0000"), "Reports");
+            var api = new MailAPI(new UserProfile { Account = Alice });
+            Assert.True(api.Authenticate());
+            FolderInfo reports = api.GetAllFolders().Single(f => f.Name == "Reports");
+
+            // The big message is throttled to about 2 s; the run is cancelled meanwhile.
+            uint limit = GlobalVars.SPEEDLIMIT_Bps_EACHTHREAD;
+            bool throttling = GlobalVars.SHOULD_THROTTLE_NOW;
+            GlobalVars.SPEEDLIMIT_Bps_EACHTHREAD = 300000;
+            GlobalVars.SHOULD_THROTTLE_NOW = true;
+            try
+            {
+                Assert.ThrowsAny<OperationCanceledException>(() => api.ExportMailsForOldUser(reports, new CancellationTokenSource(500).Token));
+            }
+            finally
+            {
+                GlobalVars.SHOULD_THROTTLE_NOW = throttling;
+                GlobalVars.SPEEDLIMIT_Bps_EACHTHREAD = limit;
+            }
+            api.ExportMailsForOldUser(reports, CancellationToken.None);
+
+            Assert.Equal(3, Query(Alice, "mail2.sdb", "SELECT uid FROM mails WHERE mailbox='Reports'").Count);
+        }
+
     }
 }
