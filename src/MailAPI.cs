@@ -229,10 +229,7 @@ namespace PelveTra
                                     if (ex.InnerException != null)
                                         exInfo1 += "    " + ex.InnerException.Message;
 
-                                    if (mailMsg != null)
-                                    {
-                                        ExtensionMethods.LogError(GlobalVars.ErrorLogger, m_userProfile.Account, "Failed on exporting mail message:   " + mailMsg.Subject + exInfo1);
-                                    }
+                                    ExtensionMethods.LogError(GlobalVars.ErrorLogger, m_userProfile.Account, "Failed on exporting mail message:   " + (mailMsg != null ? mailMsg.Subject : "UID " + uid + " in " + mailboxFolder.Name) + exInfo1);
 
                                     continue;
                                 }
@@ -244,10 +241,7 @@ namespace PelveTra
                             if(ex.InnerException != null)
                                 exInfo2 += "    " + ex.InnerException.Message;
 
-                            if (mailMsg != null)
-                            {
-                                ExtensionMethods.LogError(GlobalVars.ErrorLogger, m_userProfile.Account, "Failed on exporting mail message:    " + mailMsg.Subject + exInfo2);
-                            }
+                            ExtensionMethods.LogError(GlobalVars.ErrorLogger, m_userProfile.Account, "Failed on exporting mail message:    " + (mailMsg != null ? mailMsg.Subject : "UID " + uid + " in " + mailboxFolder.Name) + exInfo2);
 
                             continue;
                         }
@@ -552,10 +546,7 @@ namespace PelveTra
                                     if (ex2.InnerException != null)
                                         exInfo1 += "    " + ex2.InnerException.Message;
 
-                                    if (mailMsg != null)
-                                    {
-                                        ExtensionMethods.LogError(GlobalVars.ErrorLogger, m_userProfile.Account, "Error occurred on exporting mail message:" + mailMsg.Subject + exInfo1);
-                                    }
+                                    ExtensionMethods.LogError(GlobalVars.ErrorLogger, m_userProfile.Account, "Error occurred on exporting mail message:" + (mailMsg != null ? mailMsg.Subject : "UID " + uid + " in " + mailFolder.Name) + exInfo1);
                                     continue;
                                 }
                             }
@@ -566,11 +557,7 @@ namespace PelveTra
                             if (ex.InnerException != null)
                                 exInfo2 += "    " + ex.InnerException.Message;
 
-                            if (mailMsg != null)
-                            {
-                                ExtensionMethods.LogError(GlobalVars.ErrorLogger, m_userProfile.Account, "Failed on exporting mail message:" + mailMsg.Subject + exInfo2);
-
-                            }
+                            ExtensionMethods.LogError(GlobalVars.ErrorLogger, m_userProfile.Account, "Failed on exporting mail message:" + (mailMsg != null ? mailMsg.Subject : "UID " + uid + " in " + mailFolder.Name) + exInfo2);
 
                             continue;
                         }

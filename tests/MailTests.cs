@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using GoogleStandIn;
 using Limilabs.Client.IMAP;
+using log4net.Appender;
 using Xunit;
 
 namespace PelveTra.Tests
@@ -47,6 +48,21 @@ namespace PelveTra.Tests
         {
             return Directory.GetFiles(MailDir(account), "*.eml", SearchOption.AllDirectories)
                 .Select(f => f.Substring(MailDir(account).Length + 1)).OrderBy(f => f).ToArray();
+        }
+
+        private string[] ErrorsLoggedBy(Action run)
+        {
+            var memory = new MemoryAppender();
+            log4net.Config.BasicConfigurator.Configure(memory);
+            try
+            {
+                run();
+            }
+            finally
+            {
+                ((log4net.Repository.Hierarchy.Hierarchy)log4net.LogManager.GetRepository()).Root.RemoveAppender(memory);
+            }
+            return memory.GetEvents().Select(e => e.RenderedMessage).ToArray();
         }
 
         [Fact]
@@ -151,6 +167,19 @@ namespace PelveTra.Tests
             Assert.Equal(new[] { "1|Acme project plan|Clients/Acme/202402/(Carol Cooper) Acme project plan.eml" },
                 Query(Alice, "mail2.sdb", "SELECT uid, subject, localpath FROM mails WHERE mailbox='Clients/Acme'"));
             Assert.Equal("2", Query(Alice, "mail2.sdb", "SELECT lastuid FROM mailbox WHERE fullname='[Gmail]/Sent Mail'").Single());
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void AMessageThatCannotBeFetchedIsLogged(bool olderDatabase)
+        {
+            Directory.CreateDirectory(Path.Combine(BackupDir, Alice, "_config"));
+            if (olderDatabase)
+                new SqliteDBForMailOld(Alice).CreateSQLiteDBIfNotExist();
+            File.Delete(Path.Combine(StandInData.UserDir(Alice), "mail", "2.eml"));
+
+            Assert.Contains(ErrorsLoggedBy(() => Backup(Alice)), e => e.Contains("No message 2"));
         }
 
         [Fact]
