@@ -545,6 +545,7 @@ namespace PelveTra
                         while (reader.Read())
                         {
                             MailEntity entity = new MailEntity();
+                            entity.MessageId = reader["messageid"].ToString();
                             entity.Uid = Convert.ToInt32(reader["uid"]);
                             entity.From = reader["sender"].ToString();
                             entity.To = reader["receivers"].ToString();

@@ -197,6 +197,7 @@ namespace PelveTra
                         entity.To = reader["receivers"].ToString();
                         entity.Subject = reader["subject"].ToString();
                         entity.Date = reader["date"].ToString();
+                        entity.Mailbox = reader["mailbox"].ToString();
                         entity.LocalPath = reader["localpath"].ToString();
 
                         result.Add(entity);

@@ -213,5 +213,12 @@ namespace PelveTra.Tests
             Assert.Equal(3, Query(Alice, "mail2.sdb", "SELECT uid FROM mails WHERE mailbox='Reports'").Count);
         }
 
+        [Fact]
+        public void SearchGivesTheMessageIdOfAFoundMessage()
+        {
+            Backup(Alice);
+
+            Assert.Equal("sample-7@example.com", new SqliteDBForMailNew(Alice, null).SearchMails("Acme", 0, 10).Single().MessageId);
+        }
     }
 }
