@@ -59,6 +59,7 @@ namespace PelveTra
             catch (System.Exception ex)
             {
                 GlobalVars.ErrorLogger.LogError(m_userAccount, "Gmail Restore - Gmail Authentication failed. Error message: " + ex.Message);
+                m_imapClient.Dispose();
                 return false;
             }
 
@@ -217,8 +218,8 @@ namespace PelveTra
                 return string.Empty;
             }
 
-            // For mail file path like :    D:\backup\LocalData\user@example.com\mail\INBOX\181026_00003.eml
-            // Need to get INBOX
+            // For mail file path like :    D:\backup\LocalData\user@example.com\mail\inbox\201810\(Sender) Subject.eml
+            // Need to get inbox
             try
             {
                 //transfer to forward slash;
