@@ -188,13 +188,13 @@ namespace PelveTra
                                 }
                             }
                         }
-
-                        // The paging tokens are saved after every entry of this drive, including
-                        // failed ones, so progress is recorded per entry rather than only at the
-                        // end of the page.
-                        csm.SaveNextStartPageToken(changes.NextPageToken, changes.NewStartPageToken);
                     }
                 }
+
+                // The paging tokens are saved once every entry of the page has been handled,
+                // failed ones included, so an abort or cancellation partway through the page
+                // leaves the token on this page and the next run handles the page again.
+                csm.SaveNextStartPageToken(changes.NextPageToken, changes.NewStartPageToken);
 
                 // Only a non-empty next-page token advances the cursor; the last page carries no
                 // next-page token, which ends the loop.

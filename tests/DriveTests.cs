@@ -195,5 +195,46 @@ namespace PelveTra.Tests
             Assert.Equal(DriveStore.Document, Child(restored.id, "Sales Plan.docx").mimeType);
             Assert.Equal("application/pdf", Child(Child(restored.id, "Contracts").id, "Standard Terms.pdf").mimeType);
         }
+
+        /// <summary>Runs the action at each error logged by GlobalVars.ErrorLogger.</summary>
+        private class OnError : log4net.Appender.AppenderSkeleton
+        {
+            public Action Then;
+
+            protected override void Append(log4net.Core.LoggingEvent loggingEvent)
+            {
+                Then();
+            }
+        }
+
+        [Fact]
+        public void TeamDriveRunCancelledPartwayThroughAPageHandlesThePageAgain()
+        {
+            BackupTeamDrives();
+            string folder = Path.Combine(BackupDir, "TEAMDRIVES@example.com", "Sales Team");
+            Drive drive = new TeamDriveInOneDomain("example.com").GetAllTeamDrives().Single();
+            // The first change fails (its local folder was removed by hand); the run is cancelled then.
+            Directory.Delete(Path.Combine(folder, "Contracts"), true);
+            DriveStore.CreateFile(Alice, "Offer.txt", "text/plain", new byte[] { 1 }, Child(drive.Id, "Contracts").id);
+            DriveStore.CreateFile(Alice, "Price.txt", "text/plain", new byte[] { 2 }, drive.Id);
+            var cts = new CancellationTokenSource();
+            var logger = (log4net.Repository.Hierarchy.Logger)GlobalVars.ErrorLogger.Logger;
+            var onError = new OnError { Then = cts.Cancel };
+            bool configured = logger.Hierarchy.Configured;
+            logger.Hierarchy.Configured = true;
+            logger.AddAppender(onError);
+            try
+            {
+                Assert.Throws<OperationCanceledException>(() => new TeamDriveBackup(m_alice, drive).DoBackup(cts.Token));
+            }
+            finally
+            {
+                logger.RemoveAppender(onError);
+                logger.Hierarchy.Configured = configured;
+            }
+
+            BackupTeamDrives();
+            Assert.Equal(new byte[] { 2 }, File.ReadAllBytes(Path.Combine(folder, "Price.txt")));
+        }
     }
 }
