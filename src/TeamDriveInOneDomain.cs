@@ -94,11 +94,10 @@ namespace PelveTra
 
                 } while (true);
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                // Any failure returns an empty list, dropping drives gathered from earlier pages
-                // too, so callers cannot tell a failure from a domain without drives.
-                allTeamDrives = new List<Google.Apis.Drive.v3.Data.Drive>();
+                // A failure is logged and the drives gathered from earlier pages are kept.
+                GlobalVars.ErrorLogger.Error("Error happened when getting Shared Drives of " + m_domainName + ". Error Message:" + e.Message);
             }
 
             return allTeamDrives;

@@ -236,5 +236,15 @@ namespace PelveTra.Tests
             BackupTeamDrives();
             Assert.Equal(new byte[] { 2 }, File.ReadAllBytes(Path.Combine(folder, "Price.txt")));
         }
+
+        [Fact]
+        public void TeamDriveListKeepsTheEarlierPagesWhenALaterPageFailsTwice()
+        {
+            for (int i = 1; i <= 100; i++)
+                DriveStore.CreateSharedDrive("Drive " + i, Alice);
+            DriveHandler.DrivesPageErrors = 2;
+
+            Assert.Equal(100, new TeamDriveInOneDomain("example.com").GetAllTeamDrives().Count);
+        }
     }
 }
