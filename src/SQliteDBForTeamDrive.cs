@@ -167,9 +167,9 @@ namespace PelveTra
                     }
                     catch (System.Exception)
                     {
-                        // A failed query returns whatever rows were read before the failure,
-                        // usually none.
-                        return resourceIdList;
+                        // A failed query reaches the caller, as in the other lookups, instead of
+                        // looking like a file without a record.
+                        throw;
                     }
                 }
             }

@@ -441,8 +441,12 @@ namespace PelveTra
                 {
                     // Why re-query cloud resource here? because *.parents will only list IDs of parent folders
                     Google.Apis.Drive.v3.Data.File cloudParentFolderResource = m_driveAPI.GetFileResource(cloudParentResourceId);
-                    CreateLocalFolders(cloudParentFolderResource);
-                    DownloadFileAndWriteDB(fileChangeEntry, cloudParentResourceId);
+                    // As for folders: a parent moved out of the shared drive is not synced here.
+                    if (cloudParentFolderResource != null)
+                    {
+                        CreateLocalFolders(cloudParentFolderResource);
+                        DownloadFileAndWriteDB(fileChangeEntry, cloudParentResourceId);
+                    }
                 }
             }
         }
@@ -507,8 +511,11 @@ namespace PelveTra
 
             // Sometimes a file/folder could be added to multiple folders at the same time.
             IList<string> allParentsDirs = m_sqliteDB.GetLocalPathsForOneEntry(parentResourceId);
+            string cloudFileName = localFileName;
             foreach (string parentDir in allParentsDirs)
             {
+                // Each parent path starts again from the unsuffixed name.
+                localFileName = cloudFileName;
                 string path;
                 string uniqueFileName;
                 // An empty stored parent path stands for the drive folder itself.
