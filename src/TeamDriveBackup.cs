@@ -188,13 +188,13 @@ namespace PelveTra
                                 }
                             }
                         }
-
-                        // The paging tokens are saved after every entry of this drive, including
-                        // failed ones, so progress is recorded per entry rather than only at the
-                        // end of the page.
-                        csm.SaveNextStartPageToken(changes.NextPageToken, changes.NewStartPageToken);
                     }
                 }
+
+                // The paging tokens are saved once every entry of the page has been handled,
+                // failed ones included, so an abort or cancellation partway through the page
+                // leaves the token on this page and the next run handles the page again.
+                csm.SaveNextStartPageToken(changes.NextPageToken, changes.NewStartPageToken);
 
                 // Only a non-empty next-page token advances the cursor; the last page carries no
                 // next-page token, which ends the loop.
@@ -441,8 +441,12 @@ namespace PelveTra
                 {
                     // Why re-query cloud resource here? because *.parents will only list IDs of parent folders
                     Google.Apis.Drive.v3.Data.File cloudParentFolderResource = m_driveAPI.GetFileResource(cloudParentResourceId);
-                    CreateLocalFolders(cloudParentFolderResource);
-                    DownloadFileAndWriteDB(fileChangeEntry, cloudParentResourceId);
+                    // As for folders: a parent moved out of the shared drive is not synced here.
+                    if (cloudParentFolderResource != null)
+                    {
+                        CreateLocalFolders(cloudParentFolderResource);
+                        DownloadFileAndWriteDB(fileChangeEntry, cloudParentResourceId);
+                    }
                 }
             }
         }
@@ -507,8 +511,11 @@ namespace PelveTra
 
             // Sometimes a file/folder could be added to multiple folders at the same time.
             IList<string> allParentsDirs = m_sqliteDB.GetLocalPathsForOneEntry(parentResourceId);
+            string cloudFileName = localFileName;
             foreach (string parentDir in allParentsDirs)
             {
+                // Each parent path starts again from the unsuffixed name.
+                localFileName = cloudFileName;
                 string path;
                 string uniqueFileName;
                 // An empty stored parent path stands for the drive folder itself.
