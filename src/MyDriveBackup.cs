@@ -74,7 +74,7 @@ namespace PelveTra
                     // The first failure gets one retry after a random pause of 8 to 10 seconds. If
                     // that retry fails with the rate-limit message, a last try follows after 64 to
                     // 80 seconds. Any final failure is logged and ends the run, leaving the stored
-                    // position where the last processed entry put it.
+                    // position where the last finished page put it.
                     Thread.Sleep(new Random().Next(8000, 10000));
                     try
                     {
@@ -114,7 +114,7 @@ namespace PelveTra
                 {
 
                     // Cancellation throws out of DoBackup, and the position saved for the previous
-                    // entry stays.
+                    // page stays.
                     ct.ThrowIfCancellationRequested();
 
                     if (GlobalVars.ShouldBackupSharedWithMe == false)
@@ -137,7 +137,7 @@ namespace PelveTra
                                 m += "    " + e.InnerException.Message;
                             }
                             // Disk-full is recognised by the message text. The run stops before
-                            // the position is saved for this entry.
+                            // the position is saved for this page.
                             if (m.Contains("database or disk is full"))
                             {
                                 GlobalVars.ErrorLogger.LogError(m_userProfile.Account, "Disk is full. Drive backup is aborted. Error Message:" + m);
@@ -152,13 +152,11 @@ namespace PelveTra
                             }
                         }
                     }
-
-                    // This runs after every entry, including skipped and removed ones, so the
-                    // position is stored while a page is still being worked through. On the last
-                    // page NextPageToken is null and NewStartPageToken holds the position for the
-                    // next run.
-                    changeStampManager.SaveNextStartPageToken(driveChangeMetadata.NextPageToken, driveChangeMetadata.NewStartPageToken);
                 }
+                // This runs once the whole page is worked through, so a run stopped inside a page
+                // starts that page again. On the last page NextPageToken is null and
+                // NewStartPageToken holds the position for the next run.
+                changeStampManager.SaveNextStartPageToken(driveChangeMetadata.NextPageToken, driveChangeMetadata.NewStartPageToken);
                 //to get next change page
                 if (!string.IsNullOrEmpty(driveChangeMetadata.NextPageToken))
                 {
@@ -267,6 +265,9 @@ namespace PelveTra
                 changeParentIds = new List<string>();
                 changeParentIds.Add("ORPHANED");
             }
+            // The root itself has no parent to be placed under.
+            if (changeParentIds == null)
+                changeParentIds = new List<string>();
 
             
             var localParentIds = m_sqliteDB.GetLocalParentResourceIds(folderResource.Id);
@@ -500,9 +501,13 @@ namespace PelveTra
                 else
                 {
                     //这种情况发生在rename parent folder时，有关folder parent folder的entry，文件夹没有备份过。
+                    // As in CreateLocalFolders, a parent that cannot be fetched is skipped.
                     var folder = m_driveAPI.GetFileResource(parentResourceId);
-                    CreateLocalFolders(folder);
-                    DownloadFileAndWriteDB(fileChangeEntry, parentResourceId);
+                    if (folder != null)
+                    {
+                        CreateLocalFolders(folder);
+                        DownloadFileAndWriteDB(fileChangeEntry, parentResourceId);
+                    }
                 }
             }
         }

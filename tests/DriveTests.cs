@@ -39,11 +39,11 @@ namespace PelveTra.Tests
                 .ToDictionary(p => p.Substring(folder.Length + 1), File.ReadAllBytes);
         }
 
-        private void BackupMyDrive(bool sharedWithMe = true)
+        private void BackupMyDrive(bool sharedWithMe = true, CancellationToken ct = default(CancellationToken))
         {
             GlobalVars.ShouldBackupSharedWithMe = sharedWithMe;
             Directory.CreateDirectory(Path.Combine(BackupDir, Alice, "_config")); // as the backup run does
-            new MyDriveBackup(m_alice).DoBackup(CancellationToken.None);
+            new MyDriveBackup(m_alice).DoBackup(ct);
         }
 
         /// <summary>As the backup run does it for a domain's shared drives.</summary>
@@ -104,6 +104,43 @@ namespace PelveTra.Tests
             Assert.All(expected, kv => Assert.Equal(kv.Value, after[kv.Key]));
             Assert.False(Directory.Exists(Path.Combine(Docs, "Projects", "Plans")));
             Assert.Equal(unchangedTime, File.GetLastWriteTimeUtc(Path.Combine(Docs, "SharedWithMe", "Team Budget.xlsx")));
+        }
+
+        [Fact]
+        public void MyDriveRunStoppedInsideAPageStartsThatPageAgain()
+        {
+            // 100 folders, then forms (not backed up) to fill the 500 changes asked for a page.
+            for (int i = 0; i < 500; i++)
+                DriveStore.CreateGoogleFile(Alice, "F" + i, i < 100 ? DriveStore.Folder : "application/vnd.google-apps.form", "");
+            var cts = new CancellationTokenSource();
+            // Stopped once the first folder is made, inside the first page.
+            var stopper = new Thread(() =>
+            {
+                SpinWait.SpinUntil(() => Directory.Exists(Path.Combine(Docs, "F0")), 60000);
+                cts.Cancel();
+            });
+            stopper.Start();
+            try { BackupMyDrive(ct: cts.Token); } catch (OperationCanceledException) { }
+            stopper.Join();
+
+            BackupMyDrive();
+
+            Assert.Equal(100, Directory.GetDirectories(Docs, "F*").Length);
+        }
+
+        [Fact]
+        public void MyDriveFileWhoseParentIsGoneByItsTurnIsSkipped()
+        {
+            BackupMyDrive();
+            string token = File.ReadAllText(Path.Combine(BackupDir, Alice, "_config", "docs2.pagetoken"));
+            string drafts = DriveStore.CreateFolder(Alice, "Drafts");
+            string draft = DriveStore.CreateFile(Alice, "Draft.txt", "text/plain", new byte[] { 65 }, drafts);
+            Change change = new DriveAPI(m_alice).GetMyDriveChanges(token, 500).Changes.Single(c => c.FileId == draft);
+            DriveStore.Delete(drafts);
+
+            new MyDriveBackup(m_alice).BackupEntry(change);
+
+            Assert.False(Directory.Exists(Path.Combine(Docs, "Drafts")));
         }
 
         [Fact]
