@@ -145,8 +145,9 @@ namespace PelveTra
                         }
                         catch (Exception ex)
                         {
-                            // we do not want to move to the next step if the sqlite database is full. throw the exception again here. 
-                            if (ex.Message.Contains("database or disk is full"))
+                            // Only the duplicate pair is dropped; any other failure (a full disk, a
+                            // busy or locked database) is thrown again, so nothing is committed.
+                            if (!ex.Message.Contains("constraint failed"))
                             {
                                 throw ex;
                             }
@@ -447,8 +448,9 @@ namespace PelveTra
             {
                 // if the file is not located in root 
                 string[] driveRootPathSegments = parentFullPath.Substring(driveRootPath.Length + 1).Split(new char[] { '\\', '/' });
-                // The name-only lookup comes first. The folder chain is consulted only when
-                // several items share the file name.
+                // The name-only lookup comes first. A single item of that name counts only when it
+                // is recorded at this file's path; the folder chain is consulted when several
+                // items share the file name.
                 IList<string> idlist = GetAllResourceIdsOfLocalFile(fileName);
                 if (idlist.Count == 0)
                 {
@@ -456,7 +458,7 @@ namespace PelveTra
                 }
                 else if (idlist.Count == 1)
                 {
-                    return idlist[0];
+                    return GetLocalPathsForOneEntry(idlist[0]).Contains(filePath.Substring(driveRootPath.Length + 1)) ? idlist[0] : null;
                 }
 
                 IList<string> parentFolderList = new List<string>(driveRootPathSegments);

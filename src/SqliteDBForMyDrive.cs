@@ -226,8 +226,9 @@ namespace PelveTra
                     }
                     catch (Exception)
                     {
-                        // On a failed query, returns whatever ids were read before the error.
-                        return fileResourceIdList;
+                        // A failed query is thrown to the caller: a partial list would read as no
+                        // match.
+                        throw;
                     }
                 }
             }

@@ -172,10 +172,14 @@ namespace PelveTra.Tests
             byte[] pdfBytes = File.ReadAllBytes(pdf);
             File.WriteAllBytes(pdf, new byte[0]);
             File.WriteAllBytes(doc, new byte[0]);
+            // A local file that only shares its name with an item stored in another folder.
+            string stray = Path.Combine(Docs, "Projects", "Plans", "Price List.pdf");
+            File.WriteAllBytes(stray, new byte[0]);
 
             Assert.True(new MyDriveFileFixer(m_alice, Docs).Run());
 
             Assert.Equal(pdfBytes, File.ReadAllBytes(pdf));
+            Assert.Empty(File.ReadAllBytes(stray));
             Assert.Contains("quarterly plan", DriveExport.TextOf(File.ReadAllBytes(doc)));
         }
 
