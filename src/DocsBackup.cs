@@ -61,7 +61,10 @@ namespace PelveTra
                 int startChangeStamp = changeStampMgmt.GetLastChangeStamp() + 1;
                 try
                 {
-                    BackupForm.SynContext.Send(backupForm.UpdateDocsProcessUI, "Retrieving file list ...");
+                    if (backupForm != null)
+                    {
+                        BackupForm.SynContext.Send(backupForm.UpdateDocsProcessUI, "Retrieving file list ...");
+                    }
                     feed = m_docsAPI.GetChangeEntries(startChangeStamp, 100);
                 }
                 catch (Exception e)
@@ -379,9 +382,13 @@ namespace PelveTra
                 }
                 else
                 {
+                    // As in CreateLocalFolders, a parent that cannot be fetched is skipped.
                     DocumentEntry parentEntry = m_docsAPI.GetDocumentEntry(parentId);
-                    CreateLocalFolders(parentEntry);
-                    DownloadFileAndWriteDB(fileEntry, parentId);
+                    if (parentEntry != null)
+                    {
+                        CreateLocalFolders(parentEntry);
+                        DownloadFileAndWriteDB(fileEntry, parentId);
+                    }
                 }
             }
         }

@@ -185,8 +185,6 @@ namespace PelveTra
 
             string newFullPath = parentDir + "\\" + newName;
 
-            string orgNewName = newName;
-
             if (!Directory.Exists(newFullPath) && !File.Exists(newFullPath))
             {
                 Directory.Move(oldFullPath, newFullPath);
@@ -208,9 +206,9 @@ namespace PelveTra
             }
             catch
             {
-                // When the suffixed move fails, the name without suffix is returned. A failed
-                // first move throws to the caller.
-                return orgNewName;
+                // A failed suffixed move throws to the caller, as a failed first move does: the
+                // name without suffix belongs to another folder.
+                throw;
             }
 
             return newName;

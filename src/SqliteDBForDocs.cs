@@ -630,9 +630,8 @@ namespace PelveTra
 
             string localParentFolder = System.IO.Path.GetDirectoryName(filePath);
 
-            // Plain string equality, so case or a trailing separator makes a root file take the
-            // subfolder branch.
-            if (localParentFolder == backupFolder)
+            // Compared ignoring case, as Windows compares paths.
+            if (string.Equals(localParentFolder, backupFolder, StringComparison.OrdinalIgnoreCase))
             {
                 IList<string> resourceIds = GetResourceIdOfLocalFileInRoot(fileName);
 
@@ -662,10 +661,11 @@ namespace PelveTra
                     return null;
                 }
 
-                // A name that is unique anywhere is accepted without checking its folder.
+                // A name that is unique anywhere is accepted only when it is recorded at this
+                // file's path.
                 if (resourceIdsOfThisFileName.Count == 1)
                 {
-                    return resourceIdsOfThisFileName[0];
+                    return GetLocalPathsForOneEntry(resourceIdsOfThisFileName[0]).Contains(filePath.Substring(backupFolder.Length + 1)) ? resourceIdsOfThisFileName[0] : null;
                 }
 
                 //Travser all file relation in local sqlite, find those with the same entity name/relative name and parent folder
