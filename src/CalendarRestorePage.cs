@@ -113,10 +113,15 @@ namespace PelveTra
                 }
                 m_backupDateList.Sort();
                 backupMonthCalendar.BoldedDates = m_backupDateList.ToArray();
-                m_currentSelectedDate = lastDate;
-                // SetDate raises DateChanged, not DateSelected, so the calendar list fills only
-                // after the user picks a date.
-                backupMonthCalendar.SetDate(lastDate);
+                // With no dated backup folder the calendar stays on today: MinValue lies below
+                // its MinDate.
+                if (m_backupDateList.Count > 0)
+                {
+                    m_currentSelectedDate = lastDate;
+                    // SetDate raises DateChanged, not DateSelected, so the calendar list fills
+                    // only after the user picks a date.
+                    backupMonthCalendar.SetDate(lastDate);
+                }
             }
         }
 
@@ -328,7 +333,13 @@ namespace PelveTra
         private void calendarRestoreWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // After errors the form stays with a pointer to the log; after success it is disposed
-            // and recreated on the next run.
+            // and recreated on the next run. An exception that ended the worker is logged and
+            // counted as an error.
+            if (e.Error != null)
+            {
+                ExtensionMethods.LogError(GlobalVars.RestoreLogger, m_selectedUserAccount, "Calendar restore failed: " + e.Error.Message);
+                Interlocked.Increment(ref m_errorCount);
+            }
             if (m_errorCount > 0)
             {
                 if (m_msgForm != null)

@@ -63,7 +63,40 @@ namespace PelveTra.Tests
         public void RestorePageRestoresTheTickedEvents()
         {
             new CalendarBackup(new UserProfile { Account = Alice }).DoBackup(CancellationToken.None);
-            Form form = null;
+            Assert.Null(RestoreTwoEvents());
+            Assert.Equal(new[] { "Company holiday", "Lunch with Bob" }, RestoreCalendars().Single());
+        }
+
+        [Fact]
+        public void ARestoreThatThrowsKeepsTheMessageFormOpen()
+        {
+            new CalendarBackup(new UserProfile { Account = Alice }).DoBackup(CancellationToken.None);
+            GlobalVars.P12FilePath = Path.Combine(DataDir, "moved.p12");
+            Assert.NotNull(RestoreTwoEvents());
+            Assert.Empty(RestoreCalendars());
+        }
+
+        [Fact]
+        public void ACalendarFolderWithNoDatedBackupLeavesThePageOnToday()
+        {
+            Directory.CreateDirectory(Path.Combine(BackupDir, Alice, "calendar", "old"));
+            UiThread.Run(() =>
+            {
+                using (var page = new CalendarRestorePage())
+                {
+                    page.InitializeCalendarPage(Alice);
+                    Assert.Equal(DateTime.Today, Field<MonthCalendar>(page, "backupMonthCalendar").SelectionStart);
+                }
+            });
+        }
+
+        /// <summary>
+        /// Ticks two events on the page and restores them; returns the message form left at the
+        /// end of the run, null after a run without errors.
+        /// </summary>
+        private static Form RestoreTwoEvents()
+        {
+            Form form = null, msgForm = null;
             CalendarRestorePage page = null;
             UiThread.Run(() =>
             {
@@ -75,17 +108,26 @@ namespace PelveTra.Tests
                 form.Show();
                 TickTwoEventsAndRestore(page);
             });
-            // Done when the message form is gone and Restore is enabled again (the UI thread
-            // answers from within the message form's modal loop while it runs).
+            // Done when the message form is gone and Restore is enabled again, or the form shows
+            // the closing message (the UI thread answers from within the form's modal loop).
             bool done = false;
             for (int i = 0; i < 300 && !done; i++)
             {
                 Thread.Sleep(100);
-                UiThread.Run(() => done = Field<Form>(page, "m_msgForm") == null && Field<Button>(page, "restoreBtn").Enabled);
+                UiThread.Run(() =>
+                {
+                    msgForm = Field<Form>(page, "m_msgForm");
+                    done = msgForm == null ? Field<Button>(page, "restoreBtn").Enabled : msgForm.Controls[0].Text.StartsWith("Restore finished");
+                });
             }
-            UiThread.Run(() => form.Dispose());
+            UiThread.Run(() =>
+            {
+                if (msgForm != null)
+                    msgForm.Dispose();
+                form.Dispose();
+            });
             Assert.True(done);
-            Assert.Equal(new[] { "Company holiday", "Lunch with Bob" }, RestoreCalendars().Single());
+            return msgForm;
         }
 
         private static void TickTwoEventsAndRestore(CalendarRestorePage page)
