@@ -132,8 +132,16 @@ namespace PelveTra
                 sdMgt1.SaveLastBackupDate(contactsFeed.AtomFeed.Updated.Ticks);
             }
 
-            // The vCard file is appended to, never rewritten, so each run adds the contacts it
-            // fetched to what is already there.
+            // The vCard file is rewritten with the whole group: an incremental run that fetched
+            // changes asks for the group once more without the start date, and one that fetched
+            // none leaves the file as it is.
+            if (query.StartDate > DateTime.MinValue)
+            {
+                if (!contactsFeed.Entries.Any())
+                    return;
+                query.StartDate = DateTime.MinValue;
+                contactsFeed = m_contactsRequest.Get<Contact>(query);
+            }
             this.SaveContactGroupToVcard(contactsFeed, group);
         }
 
@@ -208,9 +216,8 @@ namespace PelveTra
                 sb.Append(ContactToVcard.ConvertContactToVcardFormat(entry));
             }
 
-            // UTF8Encoding(false) writes no byte-order mark, including when the file is first
-            // created.
-            File.AppendAllText(vfile, sb.ToString(), encFile);
+            // UTF8Encoding(false) writes no byte-order mark; an existing file is overwritten.
+            File.WriteAllText(vfile, sb.ToString(), encFile);
         }
 
         private void CreateContactFoldersIfNotExist()

@@ -34,6 +34,9 @@ namespace PelveTra.Tests
         public void FullRunSavesEachGroupAsAtomAndVcard()
         {
             Backup();
+            // Without a kept start date the next run is a full one again.
+            File.Delete(Path.Combine(BackupDir, Alice, "_config", "contacts_startdate.txt"));
+            Backup();
 
             Assert.Equal(new[] { "Greta Green", "Hugo Hill", "Ivy Irwin", "Jack Jones", "Kim Kent" }, XmlTitles("All Contacts"));
             Assert.Equal(XmlTitles("All Contacts"), XmlTitles("My Contacts"));
@@ -57,9 +60,9 @@ namespace PelveTra.Tests
 
             Backup();
 
-            // The vCard files get only what the second run fetched appended.
-            Assert.Equal(7, VcardCount("My Contacts"));
-            Assert.Equal(3, VcardCount("Customers"));
+            // The vCard files are rewritten with the whole group, so Hugo is in them once.
+            Assert.Equal(6, VcardCount("My Contacts"));
+            Assert.Equal(2, VcardCount("Customers"));
             string[] all = { "Greta Green", "Hugo Hillary", "Ivy Irwin", "Jack Jones", "Kim Kent", "Lea Long" };
             Assert.Equal(all, XmlTitles("My Contacts"));
             Assert.Equal(all, XmlTitles("All Contacts"));
