@@ -112,10 +112,11 @@ namespace PelveTra
             {
                 return m_calendarService.Calendars.Insert(newCalendar).Execute().Id;
             }
-            catch
+            catch (Exception e)
             {
-                // Any failure yields null, which RestoreEvent treats as having no restore
-                // calendar.
+                // Any failure is logged and yields null, which RestoreEvent treats as having no
+                // restore calendar.
+                ExtensionMethods.LogError(GlobalVars.RestoreLogger, m_userAccount, "Failed to create the restore calendar: " + e.Message);
                 return null;
             }
         }

@@ -50,9 +50,17 @@ namespace PelveTra
                         writer = XmlWriter.Create(tmpFile);
                     }
 
-                    xslt.Transform(originalXmlFilePath, args, writer);
-                    writer.Flush();
-                    writer.Close();
+                    // The writer is closed even when the transform fails, so no handle keeps
+                    // the temp file locked.
+                    try
+                    {
+                        xslt.Transform(originalXmlFilePath, args, writer);
+                        writer.Flush();
+                    }
+                    finally
+                    {
+                        writer.Close();
+                    }
 
                     System.IO.File.Copy(tmpFile, originalXmlFilePath, true);
                 }
