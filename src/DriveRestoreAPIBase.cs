@@ -1,5 +1,6 @@
 using Google.Apis.Drive.v3;
 using Google.Apis.Drive.v3.Data;
+using Google.Apis.Upload;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -175,7 +176,12 @@ namespace PelveTra
 
                 try
                 {
-                    newFileUploadRequest.Upload();
+                    // Upload reports a failed request in its result, not by throwing.
+                    IUploadProgress progress = newFileUploadRequest.Upload();
+                    if (progress.Status != UploadStatus.Completed)
+                    {
+                        throw progress.Exception;
+                    }
                 }
                 catch (System.Exception ex)
                 {
@@ -197,8 +203,8 @@ namespace PelveTra
         }
 
         /// <summary>
-        /// Plain upload with no conversion through System.IO. Every exception becomes false, and
-        /// logging is left to the caller.
+        /// Plain upload with no conversion through System.IO. Every exception and failed upload
+        /// becomes false, and logging is left to the caller.
         /// </summary>
         public bool RestoreFileToCloudWithoutConvertNoLongPathSupport(string fileLocalPath, Google.Apis.Drive.v3.Data.File destFolder)
         {
@@ -219,7 +225,10 @@ namespace PelveTra
                 {
                     FilesResource.CreateMediaUpload newFileUploadRequest = m_driveService.Files.Create(fileMetaData, fileStream, fileMetaData.MimeType);
                     newFileUploadRequest.SupportsAllDrives = true;
-                    newFileUploadRequest.Upload();
+                    if (newFileUploadRequest.Upload().Status != UploadStatus.Completed)
+                    {
+                        return false;
+                    }
                 }
             }
             catch (System.Exception)

@@ -195,5 +195,30 @@ namespace PelveTra.Tests
             Assert.Equal(DriveStore.Document, Child(restored.id, "Sales Plan.docx").mimeType);
             Assert.Equal("application/pdf", Child(Child(restored.id, "Contracts").id, "Standard Terms.pdf").mimeType);
         }
+
+        [Fact]
+        public void DocumentThatCannotBeConvertedIsUploadedAsItIs()
+        {
+            DriveStore.CreateGoogleFile(Alice, "Memo", DriveStore.Document, "Memo text");
+            BackupMyDrive();
+            string memo = Path.Combine(Docs, "Memo.docx");
+            File.WriteAllBytes(memo, File.ReadAllBytes(memo).Take(100).ToArray()); // damaged
+
+            Restore(new DriveRestoreAPIUser(Alice), new DriveRestoreItem { isFolder = false, localPath = memo });
+
+            DriveFileData restored = DriveStore.Children(DriveStore.RootId(Alice)).Single(f => f.name.StartsWith("PelveTraRestore"));
+            Assert.Equal(DriveExport.Docx, Child(restored.id, "Memo.docx").mimeType);
+        }
+
+        [Fact]
+        public void FileRestoreFailsWhenTheDestinationFolderIsGone()
+        {
+            BackupMyDrive();
+            var api = new DriveRestoreAPIUser(Alice);
+            Google.Apis.Drive.v3.Data.File restoreRoot = api.GetOrCreateRestoreRoot();
+            DriveStore.Delete(restoreRoot.Id);
+
+            Assert.False(api.RestoreFileToCloud(Path.Combine(Docs, "Projects", "Price List.pdf"), restoreRoot, new BackgroundWorker { WorkerReportsProgress = true }));
+        }
     }
 }

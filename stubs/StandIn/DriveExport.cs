@@ -55,6 +55,20 @@ namespace GoogleStandIn
             }
         }
 
+        /// <summary>Whether the bytes are a readable zip, as Office files are.</summary>
+        public static bool IsZip(byte[] data)
+        {
+            try
+            {
+                new ZipArchive(new MemoryStream(data), ZipArchiveMode.Read).Dispose();
+                return true;
+            }
+            catch (InvalidDataException)
+            {
+                return false;
+            }
+        }
+
         /// <summary>The text Drive keeps when it converts an upload to a Google-native file: paragraphs or rows of an Office file, or the bytes as text.</summary>
         public static string TextOf(byte[] data)
         {
