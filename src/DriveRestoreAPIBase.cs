@@ -74,7 +74,7 @@ namespace PelveTra
             string folderName = HelperUtilities.GetFolderNameFromPath(folderLocalPath);
             Google.Apis.Drive.v3.Data.File newCloudFolder = null;
             // CreateFolder logs its own request failures and returns null. In that case the
-            // contents below are skipped, yet this method still returns true.
+            // contents below are skipped and this method returns false.
             try
             {
                 // With no parent, Drive places the folder in the root of the impersonated user's
@@ -95,26 +95,27 @@ namespace PelveTra
             }
 
             // restore files under current folder
+            bool isSucceed = newCloudFolder != null;
             if (newCloudFolder != null)
             {
                 ZlpDirectoryInfo localFolderInfo = new ZlpDirectoryInfo(folderLocalPath);
 
-                // Files go before subfolders, all into the new cloud folder. Results are not
-                // checked, so one failed file does not stop the rest.
+                // Files go before subfolders, all into the new cloud folder. One failed file does
+                // not stop the rest, but makes this method return false.
                 foreach (ZlpFileInfo fInfo in localFolderInfo.GetFiles())
                 {
-                    RestoreFileToCloud(fInfo.FullName, newCloudFolder, bkWorker);
+                    isSucceed &= RestoreFileToCloud(fInfo.FullName, newCloudFolder, bkWorker);
                 }
 
                 // recursively copy sub folders
                 foreach (ZlpDirectoryInfo subF in localFolderInfo.GetDirectories())
                 {
                     // Recursion depth follows the depth of the local tree.
-                    RestoreFolderToCloud(subF.FullName, newCloudFolder, bkWorker);
+                    isSucceed &= RestoreFolderToCloud(subF.FullName, newCloudFolder, bkWorker);
                 }
             }
 
-            return true;
+            return isSucceed;
         }
 
         /// <summary>
