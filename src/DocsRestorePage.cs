@@ -349,7 +349,12 @@ namespace PelveTra
 		{
 			// Runs on the UI thread after DoWork has returned. With errors, the dialog stays open
 			// with a log link. Otherwise it is disposed and restoreBtn_Click creates a new one on
-			// the next click.
+			// the next click. An exception thrown by DoWork ends the run and counts as an error.
+			if(e.Error != null)
+			{
+				GlobalVars.ErrorLogger.Error("Drive Restore - " + e.Error.Message);
+				Interlocked.Increment(ref this.m_errorCount);
+			}
 			if(this.m_errorCount > 0)
 			{
                 if(this.m_msgForm != null)

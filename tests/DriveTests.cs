@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using Google.Apis.Drive.v3.Data;
 using GoogleStandIn;
 using Xunit;
@@ -219,6 +220,52 @@ namespace PelveTra.Tests
             DriveStore.Delete(restoreRoot.Id);
 
             Assert.False(api.RestoreFileToCloud(Path.Combine(Docs, "Projects", "Price List.pdf"), restoreRoot, new BackgroundWorker { WorkerReportsProgress = true }));
+        }
+
+        [Fact]
+        public void RestorePageReportsARunThatThrows()
+        {
+            BackupMyDrive();
+            Form form = null;
+            DocsRestorePage page = null;
+            UiThread.Run(() =>
+            {
+                form = new Form();
+                page = new DocsRestorePage { m_selectedUserAccount = Alice };
+                var tabs = new TabControl { Dock = DockStyle.Fill };
+                tabs.TabPages.Add(page);
+                form.Controls.Add(tabs);
+                form.Show();
+                page.LoadDocs(Docs);
+                PageField<ListView>(page, "docsListView").Items.Cast<ListViewItem>().Single(i => i.Text == "Projects").Checked = true;
+                Directory.Delete(Path.Combine(Docs, "Projects"), true); // moved away by a backup run meanwhile
+                PageField<Button>(page, "restoreBtn").PerformClick();
+            });
+            // Done when the message form is gone (success) or shows its log link (errors).
+            bool done = false;
+            Form msgForm = null;
+            for (int i = 0; i < 300 && !done; i++)
+            {
+                Thread.Sleep(100);
+                UiThread.Run(() =>
+                {
+                    msgForm = PageField<Form>(page, "m_msgForm");
+                    done = msgForm == null || msgForm.Controls.OfType<LinkLabel>().Single().Visible;
+                });
+            }
+            UiThread.Run(() =>
+            {
+                if (msgForm != null)
+                    msgForm.Dispose();
+                form.Dispose();
+            });
+            Assert.True(done);
+            Assert.NotNull(msgForm);
+        }
+
+        private static T PageField<T>(DocsRestorePage page, string name)
+        {
+            return (T)typeof(DocsRestorePage).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(page);
         }
     }
 }
