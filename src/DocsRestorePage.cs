@@ -211,6 +211,11 @@ namespace PelveTra
 			IList<DriveRestoreItem> itemList = new List<DriveRestoreItem>();
             foreach(ListViewItem item in this.docsListView.CheckedItems)
 			{
+				// ".." is for navigation only; restoring it would restore the whole parent folder.
+				if(item.Text == "..")
+				{
+					continue;
+				}
 				DriveRestoreItem restoreItem = new DriveRestoreItem();
 				// pathLabel.Text always equals m_currentPath, because LoadDocs sets both.
 				restoreItem.localPath = Path.Combine(this.pathLabel.Text, item.Text);
