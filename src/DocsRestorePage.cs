@@ -88,47 +88,54 @@ namespace PelveTra
             this.docsListView.ItemChecked -= docsListView_ItemChecked;
             this.docsListView.BeginUpdate();
 
-			this.docsListView.Items.Clear();
-
-            // ".." is offered only while the grandparent of docPath differs from BackupPath, so
-            // browsing cannot climb above two levels below it. This is an exact string comparison,
-            // so a trailing separator on either side changes the result.
-            string parentOfParentPath = ZlpPathHelper.GetParentPath(ZlpPathHelper.GetParentPath(docPath));
-            if(parentOfParentPath != GlobalVars.BackupPath)
-			{
-				ListViewItem item = new ListViewItem("..", 0);
-				item.SubItems.Add(string.Empty);
-                this.docsListView.Items.Add(item);
-			}
-
-            ZlpDirectoryInfo parentInfo = new ZlpDirectoryInfo(docPath);
-            foreach (ZlpDirectoryInfo dirInfo in parentInfo.GetDirectories())
+            // The finally part runs also when listing the folder throws (e.g. it was removed), so
+            // the list is never left frozen or without its handler and sorter.
+            try
             {
-                // "_config" folders are never listed.
-                if (dirInfo.Name != "_config")
+				this.docsListView.Items.Clear();
+
+                // ".." is offered only while the grandparent of docPath differs from BackupPath, so
+                // browsing cannot climb above two levels below it. This is an exact string comparison,
+                // so a trailing separator on either side changes the result.
+                string parentOfParentPath = ZlpPathHelper.GetParentPath(ZlpPathHelper.GetParentPath(docPath));
+                if(parentOfParentPath != GlobalVars.BackupPath)
+				{
+					ListViewItem item = new ListViewItem("..", 0);
+					item.SubItems.Add(string.Empty);
+                    this.docsListView.Items.Add(item);
+				}
+
+                ZlpDirectoryInfo parentInfo = new ZlpDirectoryInfo(docPath);
+                foreach (ZlpDirectoryInfo dirInfo in parentInfo.GetDirectories())
                 {
-                    // Image index 0 marks folders, including "..". Double-click navigation and
-                    // isFolder in StartRestoreThread both test it.
-                    ListViewItem item = new ListViewItem(dirInfo.Name, 0);
-                    item.SubItems.Add(string.Empty);
+                    // "_config" folders are never listed.
+                    if (dirInfo.Name != "_config")
+                    {
+                        // Image index 0 marks folders, including "..". Double-click navigation and
+                        // isFolder in StartRestoreThread both test it.
+                        ListViewItem item = new ListViewItem(dirInfo.Name, 0);
+                        item.SubItems.Add(string.Empty);
+                        this.docsListView.Items.Add(item);
+                    }
+                }
+
+                foreach (ZlpFileInfo file in parentInfo.GetFiles())
+                {
+                    ListViewItem item = new ListViewItem(file.Name, 1);
+                    string sizeStr = HelperUtilities.GetFileKBSize(file.Length);
+                    item.SubItems.Add(sizeStr);
                     this.docsListView.Items.Add(item);
                 }
             }
-
-            foreach (ZlpFileInfo file in parentInfo.GetFiles())
+            finally
             {
-                ListViewItem item = new ListViewItem(file.Name, 1);
-                string sizeStr = HelperUtilities.GetFileKBSize(file.Length);
-                item.SubItems.Add(sizeStr);
-                this.docsListView.Items.Add(item);
+                this.docsListView.EndUpdate();
+                this.docsListView.ItemChecked -= docsListView_ItemChecked;
+                // Removing before adding keeps exactly one subscription, however many times LoadDocs
+                // runs.
+                this.docsListView.ItemChecked += docsListView_ItemChecked;
+                this.docsListView.ListViewItemSorter = this.m_lvColumnSorter;
             }
-
-            this.docsListView.EndUpdate();
-            this.docsListView.ItemChecked -= docsListView_ItemChecked;
-            // Removing before adding keeps exactly one subscription, however many times LoadDocs
-            // runs.
-            this.docsListView.ItemChecked += docsListView_ItemChecked;
-            this.docsListView.ListViewItemSorter = this.m_lvColumnSorter;
         }
 
         /// <summary>
@@ -305,18 +312,18 @@ namespace PelveTra
                         Interlocked.Increment(ref this.m_errorCount);
                     }
 
-    				string logInfo = "Folder:  " + item.localPath ;
-    				if(isSucceed)
-    					logInfo += "   was successfully restored. " +Environment.NewLine;
-    				else
-    					logInfo += "   restore finished with errors." +Environment.NewLine;
+					string logInfo = "Folder:  " + item.localPath ;
+					if(isSucceed)
+						logInfo += "   was successfully restored. " +Environment.NewLine;
+					else
+						logInfo += "   restore finished with errors." +Environment.NewLine;
 
-    				string restoreAccount = string.Empty;
-    				if(this.m_selectedUserAccount != null)
+					string restoreAccount = string.Empty;
+					if(this.m_selectedUserAccount != null)
                     {
                         restoreAccount = this.m_selectedUserAccount;
                     }
-    				else if(this.m_selectedTeamDrive != null)
+					else if(this.m_selectedTeamDrive != null)
                     {
                         restoreAccount = "Team Drive: " + this.m_selectedTeamDrive.Name;
                     }
@@ -332,16 +339,16 @@ namespace PelveTra
 
                     string logInfo = "File:  " + item.localPath;
                     if(isSucceed)
-    				    logInfo += "   was successfully restored. " +Environment.NewLine;
+					    logInfo += "   was successfully restored. " +Environment.NewLine;
                     else
-    					logInfo += "   restore failed." +Environment.NewLine;
+						logInfo += "   restore failed." +Environment.NewLine;
 
 				    string restoreAccount = string.Empty;
 				    if(this.m_selectedUserAccount != null)
 				    {
 				    	restoreAccount = this.m_selectedUserAccount;
 				    }
-    				else if(this.m_selectedTeamDrive != null)
+					else if(this.m_selectedTeamDrive != null)
                     {
                         restoreAccount = "Team Drive: " + this.m_selectedTeamDrive.Name;
                     }
