@@ -88,47 +88,54 @@ namespace PelveTra
             this.docsListView.ItemChecked -= docsListView_ItemChecked;
             this.docsListView.BeginUpdate();
 
-			this.docsListView.Items.Clear();
-
-            // ".." is offered only while the grandparent of docPath differs from BackupPath, so
-            // browsing cannot climb above two levels below it. This is an exact string comparison,
-            // so a trailing separator on either side changes the result.
-            string parentOfParentPath = ZlpPathHelper.GetParentPath(ZlpPathHelper.GetParentPath(docPath));
-            if(parentOfParentPath != GlobalVars.BackupPath)
-			{
-				ListViewItem item = new ListViewItem("..", 0);
-				item.SubItems.Add(string.Empty);
-                this.docsListView.Items.Add(item);
-			}
-
-            ZlpDirectoryInfo parentInfo = new ZlpDirectoryInfo(docPath);
-            foreach (ZlpDirectoryInfo dirInfo in parentInfo.GetDirectories())
+            // The finally part runs also when listing the folder throws (e.g. it was removed), so
+            // the list is never left frozen or without its handler and sorter.
+            try
             {
-                // "_config" folders are never listed.
-                if (dirInfo.Name != "_config")
+				this.docsListView.Items.Clear();
+
+                // ".." is offered only while the grandparent of docPath differs from BackupPath, so
+                // browsing cannot climb above two levels below it. This is an exact string comparison,
+                // so a trailing separator on either side changes the result.
+                string parentOfParentPath = ZlpPathHelper.GetParentPath(ZlpPathHelper.GetParentPath(docPath));
+                if(parentOfParentPath != GlobalVars.BackupPath)
+				{
+					ListViewItem item = new ListViewItem("..", 0);
+					item.SubItems.Add(string.Empty);
+                    this.docsListView.Items.Add(item);
+				}
+
+                ZlpDirectoryInfo parentInfo = new ZlpDirectoryInfo(docPath);
+                foreach (ZlpDirectoryInfo dirInfo in parentInfo.GetDirectories())
                 {
-                    // Image index 0 marks folders, including "..". Double-click navigation and
-                    // isFolder in StartRestoreThread both test it.
-                    ListViewItem item = new ListViewItem(dirInfo.Name, 0);
-                    item.SubItems.Add(string.Empty);
+                    // "_config" folders are never listed.
+                    if (dirInfo.Name != "_config")
+                    {
+                        // Image index 0 marks folders, including "..". Double-click navigation and
+                        // isFolder in StartRestoreThread both test it.
+                        ListViewItem item = new ListViewItem(dirInfo.Name, 0);
+                        item.SubItems.Add(string.Empty);
+                        this.docsListView.Items.Add(item);
+                    }
+                }
+
+                foreach (ZlpFileInfo file in parentInfo.GetFiles())
+                {
+                    ListViewItem item = new ListViewItem(file.Name, 1);
+                    string sizeStr = HelperUtilities.GetFileKBSize(file.Length);
+                    item.SubItems.Add(sizeStr);
                     this.docsListView.Items.Add(item);
                 }
             }
-
-            foreach (ZlpFileInfo file in parentInfo.GetFiles())
+            finally
             {
-                ListViewItem item = new ListViewItem(file.Name, 1);
-                string sizeStr = HelperUtilities.GetFileKBSize(file.Length);
-                item.SubItems.Add(sizeStr);
-                this.docsListView.Items.Add(item);
+                this.docsListView.EndUpdate();
+                this.docsListView.ItemChecked -= docsListView_ItemChecked;
+                // Removing before adding keeps exactly one subscription, however many times LoadDocs
+                // runs.
+                this.docsListView.ItemChecked += docsListView_ItemChecked;
+                this.docsListView.ListViewItemSorter = this.m_lvColumnSorter;
             }
-
-            this.docsListView.EndUpdate();
-            this.docsListView.ItemChecked -= docsListView_ItemChecked;
-            // Removing before adding keeps exactly one subscription, however many times LoadDocs
-            // runs.
-            this.docsListView.ItemChecked += docsListView_ItemChecked;
-            this.docsListView.ListViewItemSorter = this.m_lvColumnSorter;
         }
 
         /// <summary>
@@ -211,6 +218,11 @@ namespace PelveTra
 			IList<DriveRestoreItem> itemList = new List<DriveRestoreItem>();
             foreach(ListViewItem item in this.docsListView.CheckedItems)
 			{
+				// ".." is for navigation only; restoring it would restore the whole parent folder.
+				if(item.Text == "..")
+				{
+					continue;
+				}
 				DriveRestoreItem restoreItem = new DriveRestoreItem();
 				// pathLabel.Text always equals m_currentPath, because LoadDocs sets both.
 				restoreItem.localPath = Path.Combine(this.pathLabel.Text, item.Text);
@@ -349,7 +361,12 @@ namespace PelveTra
 		{
 			// Runs on the UI thread after DoWork has returned. With errors, the dialog stays open
 			// with a log link. Otherwise it is disposed and restoreBtn_Click creates a new one on
-			// the next click.
+			// the next click. An exception thrown by DoWork ends the run and counts as an error.
+			if(e.Error != null)
+			{
+				GlobalVars.ErrorLogger.Error("Drive Restore - " + e.Error.Message);
+				Interlocked.Increment(ref this.m_errorCount);
+			}
 			if(this.m_errorCount > 0)
 			{
                 if(this.m_msgForm != null)

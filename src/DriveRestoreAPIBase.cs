@@ -1,5 +1,6 @@
 using Google.Apis.Drive.v3;
 using Google.Apis.Drive.v3.Data;
+using Google.Apis.Upload;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -73,7 +74,7 @@ namespace PelveTra
             string folderName = HelperUtilities.GetFolderNameFromPath(folderLocalPath);
             Google.Apis.Drive.v3.Data.File newCloudFolder = null;
             // CreateFolder logs its own request failures and returns null. In that case the
-            // contents below are skipped, yet this method still returns true.
+            // contents below are skipped and this method returns false.
             try
             {
                 // With no parent, Drive places the folder in the root of the impersonated user's
@@ -94,26 +95,27 @@ namespace PelveTra
             }
 
             // restore files under current folder
+            bool isSucceed = newCloudFolder != null;
             if (newCloudFolder != null)
             {
                 ZlpDirectoryInfo localFolderInfo = new ZlpDirectoryInfo(folderLocalPath);
 
-                // Files go before subfolders, all into the new cloud folder. Results are not
-                // checked, so one failed file does not stop the rest.
+                // Files go before subfolders, all into the new cloud folder. One failed file does
+                // not stop the rest, but makes this method return false.
                 foreach (ZlpFileInfo fInfo in localFolderInfo.GetFiles())
                 {
-                    RestoreFileToCloud(fInfo.FullName, newCloudFolder, bkWorker);
+                    isSucceed &= RestoreFileToCloud(fInfo.FullName, newCloudFolder, bkWorker);
                 }
 
                 // recursively copy sub folders
                 foreach (ZlpDirectoryInfo subF in localFolderInfo.GetDirectories())
                 {
                     // Recursion depth follows the depth of the local tree.
-                    RestoreFolderToCloud(subF.FullName, newCloudFolder, bkWorker);
+                    isSucceed &= RestoreFolderToCloud(subF.FullName, newCloudFolder, bkWorker);
                 }
             }
 
-            return true;
+            return isSucceed;
         }
 
         /// <summary>
@@ -175,7 +177,12 @@ namespace PelveTra
 
                 try
                 {
-                    newFileUploadRequest.Upload();
+                    // Upload reports a failed request in its result, not by throwing.
+                    IUploadProgress progress = newFileUploadRequest.Upload();
+                    if (progress.Status != UploadStatus.Completed)
+                    {
+                        throw progress.Exception;
+                    }
                 }
                 catch (System.Exception ex)
                 {
@@ -197,8 +204,8 @@ namespace PelveTra
         }
 
         /// <summary>
-        /// Plain upload with no conversion through System.IO. Every exception becomes false, and
-        /// logging is left to the caller.
+        /// Plain upload with no conversion through System.IO. Every exception and failed upload
+        /// becomes false, and logging is left to the caller.
         /// </summary>
         public bool RestoreFileToCloudWithoutConvertNoLongPathSupport(string fileLocalPath, Google.Apis.Drive.v3.Data.File destFolder)
         {
@@ -219,7 +226,10 @@ namespace PelveTra
                 {
                     FilesResource.CreateMediaUpload newFileUploadRequest = m_driveService.Files.Create(fileMetaData, fileStream, fileMetaData.MimeType);
                     newFileUploadRequest.SupportsAllDrives = true;
-                    newFileUploadRequest.Upload();
+                    if (newFileUploadRequest.Upload().Status != UploadStatus.Completed)
+                    {
+                        return false;
+                    }
                 }
             }
             catch (System.Exception)

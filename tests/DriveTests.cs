@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using Google.Apis.Drive.v3.Data;
 using GoogleStandIn;
 using Xunit;
@@ -235,6 +236,77 @@ namespace PelveTra.Tests
             Assert.Equal("bob@example.com", restored.owner);
             Assert.Equal(DriveStore.Document, Child(restored.id, "Sales Plan.docx").mimeType);
             Assert.Equal("application/pdf", Child(Child(restored.id, "Contracts").id, "Standard Terms.pdf").mimeType);
+        }
+
+        [Fact]
+        public void DocumentThatCannotBeConvertedIsUploadedAsItIs()
+        {
+            DriveStore.CreateGoogleFile(Alice, "Memo", DriveStore.Document, "Memo text");
+            BackupMyDrive();
+            string memo = Path.Combine(Docs, "Memo.docx");
+            File.WriteAllBytes(memo, File.ReadAllBytes(memo).Take(100).ToArray()); // damaged
+
+            Restore(new DriveRestoreAPIUser(Alice), new DriveRestoreItem { isFolder = false, localPath = memo });
+
+            DriveFileData restored = DriveStore.Children(DriveStore.RootId(Alice)).Single(f => f.name.StartsWith("PelveTraRestore"));
+            Assert.Equal(DriveExport.Docx, Child(restored.id, "Memo.docx").mimeType);
+        }
+
+        [Fact]
+        public void FileRestoreFailsWhenTheDestinationFolderIsGone()
+        {
+            BackupMyDrive();
+            var api = new DriveRestoreAPIUser(Alice);
+            Google.Apis.Drive.v3.Data.File restoreRoot = api.GetOrCreateRestoreRoot();
+            DriveStore.Delete(restoreRoot.Id);
+
+            Assert.False(api.RestoreFileToCloud(Path.Combine(Docs, "Projects", "Price List.pdf"), restoreRoot, new BackgroundWorker { WorkerReportsProgress = true }));
+        }
+
+        [Fact]
+        public void RestorePageReportsARunThatThrows()
+        {
+            BackupMyDrive();
+            Form form = null;
+            DocsRestorePage page = null;
+            UiThread.Run(() =>
+            {
+                form = new Form();
+                page = new DocsRestorePage { m_selectedUserAccount = Alice };
+                var tabs = new TabControl { Dock = DockStyle.Fill };
+                tabs.TabPages.Add(page);
+                form.Controls.Add(tabs);
+                form.Show();
+                page.LoadDocs(Docs);
+                PageField<ListView>(page, "docsListView").Items.Cast<ListViewItem>().Single(i => i.Text == "Projects").Checked = true;
+                Directory.Delete(Path.Combine(Docs, "Projects"), true); // moved away by a backup run meanwhile
+                PageField<Button>(page, "restoreBtn").PerformClick();
+            });
+            // Done when the message form is gone (success) or shows its log link (errors).
+            bool done = false;
+            Form msgForm = null;
+            for (int i = 0; i < 300 && !done; i++)
+            {
+                Thread.Sleep(100);
+                UiThread.Run(() =>
+                {
+                    msgForm = PageField<Form>(page, "m_msgForm");
+                    done = msgForm == null || msgForm.Controls.OfType<LinkLabel>().Single().Visible;
+                });
+            }
+            UiThread.Run(() =>
+            {
+                if (msgForm != null)
+                    msgForm.Dispose();
+                form.Dispose();
+            });
+            Assert.True(done);
+            Assert.NotNull(msgForm);
+        }
+
+        private static T PageField<T>(DocsRestorePage page, string name)
+        {
+            return (T)typeof(DocsRestorePage).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(page);
         }
 
         /// <summary>Runs the action at each error logged by GlobalVars.ErrorLogger.</summary>
