@@ -17,6 +17,8 @@ namespace PelveTra
         CheckBox ckBox;
         AdminDirectoryAPI directoryApi;
         bool m_isTreeviewInitFinished = false;
+        bool m_isWorkersStarted = false;
+        bool m_isUsersLoadFinished = false;
 
         public AddUsers()
         {
@@ -40,20 +42,21 @@ namespace PelveTra
             if (!m_isTreeviewInitFinished)
             {
                 addRootNodeToTreeView();
-                orgTreeView.Enabled = false;
+                orgTreeView.Enabled = m_isUsersLoadFinished;
                 directoryApi = new AdminDirectoryAPI(NewDomainSetupWizard.NewDomainAdminAccount, NewDomainSetupWizard.NewDomainName);
                 // This must be captured here, on the UI thread, before either worker starts. The
                 // workers use it to marshal grid and tree updates.
                 synContext = SynchronizationContext.Current;
-                // Users are already loaded, so no worker is started again and Finish can be
-                // enabled now.
-                if (allUsersList.Count > 0)
+                // The workers were started by an earlier activation, so none is started again and
+                // Finish waits for the user worker.
+                if (m_isWorkersStarted)
                 {
-                    EnableControls(true);
+                    EnableControls(m_isUsersLoadFinished);
                     return;
                 }
 
                 // Finish stays off until the user worker completes.
+                m_isWorkersStarted = true;
                 EnableControls(false); // disable Finish button when bk worker not finished
                 startContructOrgTreeViewBkWorker();
                 startGetAllUsersBkWorker();
@@ -61,7 +64,7 @@ namespace PelveTra
             }
             else
             {
-               EnableControls(true);
+               EnableControls(m_isUsersLoadFinished);
             }
         }
 
@@ -157,7 +160,7 @@ namespace PelveTra
         {
             string nextToken = null;
             // The first call passes a null token to get the first page. The loop stops when a page
-            // returns no token or the page is missing.
+            // returns no token; a missing page (a failed request) throws.
             do {
                 nextToken = GetDirectoryUsers(nextToken);
             } while (!string.IsNullOrEmpty(nextToken));
@@ -166,6 +169,10 @@ namespace PelveTra
         private string GetDirectoryUsers(string nextPageToken)
         {
             Users users = directoryApi.GetDirectoryUsersInPage(nextPageToken);
+            if (users == null)
+            {
+                throw new Exception("a directory request failed, see the error log.");
+            }
 
             if (users != null && users.UsersValue != null)
             {
@@ -196,6 +203,13 @@ namespace PelveTra
 
         private void getUserBkWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // After a failed page Finish and the tree stay disabled.
+            if (e.Error != null)
+            {
+                Banner.Subtitle = "Loading the users failed: " + e.Error.Message;
+                return;
+            }
+            m_isUsersLoadFinished = true;
             EnableControls(true);
             // The tree stays disabled until every user page is loaded. This stops filtering from
             // reading allUsersList while the worker is still appending to it.

@@ -47,18 +47,19 @@ namespace PelveTra
                 addRootNodeToTreeView();
                 // The tree stays disabled until the user worker completes, so no unit can be
                 // selected while the cache is still filling.
-                this.orgTreeView.Enabled = false;
+                this.orgTreeView.Enabled = m_isUsersLoadFinished;
                 //step 2: initialize the admin directory api wrapper & sync context so we could add data from another thread
                 directoryApi = new AdminDirectoryAPI(GlobalVars.AdminAccount, GlobalVars.AppsDomain);
                 //This context is created in the main thread, so we could access main thread's windows control
                 synContext = SynchronizationContext.Current;
-                // Users are already cached by an earlier activation, so neither worker is started
-                // again.
-                if (allUsersList.Count > 0)
+                // The workers were started by an earlier activation, so neither is started again;
+                // Next waits for the user worker.
+                if (m_isWorkersStarted)
                 {
-                    EnableControls(true);
+                    EnableControls(m_isUsersLoadFinished);
                     return;
                 }
+                m_isWorkersStarted = true;
                 EnableControls(false);
                 //step 3: construct organization tree view on background thread, Orgs should be added to tree view ASAP since tree view will be used to filling the User Gridview
                 startContructOrgTreeViewBkWorker();
@@ -70,7 +71,7 @@ namespace PelveTra
             }
             else
             {
-                EnableControls(true);
+                EnableControls(m_isUsersLoadFinished);
             }
         }
 
@@ -163,8 +164,8 @@ namespace PelveTra
         private void getUserBkWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             string nextPageToken = null;
-            // Pages are fetched until no next-page token comes back. A null page or null user list
-            // also ends the loop.
+            // Pages are fetched until no next-page token comes back. A null user list also ends
+            // the loop; a null page (a failed request) throws.
             do
             {
                 nextPageToken = GetDirectoryUsers(nextPageToken);
@@ -177,6 +178,9 @@ namespace PelveTra
         {
 
             Users userResultPage = directoryApi.GetDirectoryUsersInPage(nextPageToken);
+            // A null page is a failed request (GetDirectoryUsersInPage logs it), not the end.
+            if (userResultPage == null)
+                throw new Exception("a directory request failed, see the error log.");
             if (userResultPage != null &&
               userResultPage.UsersValue != null)
             {
@@ -219,7 +223,13 @@ namespace PelveTra
         private void getUserBkWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // Next and the tree are enabled only after every user page is loaded, whether or not
-            // the tree worker has finished.
+            // the tree worker has finished. After a failed page they stay disabled.
+            if (e.Error != null)
+            {
+                Banner.Subtitle = "Loading the users failed: " + e.Error.Message;
+                return;
+            }
+            m_isUsersLoadFinished = true;
             EnableControls(true);
             orgTreeView.Enabled = true;
         }
@@ -480,6 +490,8 @@ namespace PelveTra
         CheckBox ckBox;
         private AdminDirectoryAPI directoryApi;
         private bool m_isTreeviewInitFinished;
+        private bool m_isWorkersStarted;
+        private bool m_isUsersLoadFinished;
         List<UserProfile> allUsersList = new List<UserProfile>();
         /// <summary>
         /// Static, so it is shared by every instance of this page. It is captured on the UI thread

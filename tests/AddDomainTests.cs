@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Wizard.UI;
 using Xunit;
@@ -51,6 +52,68 @@ namespace PelveTra.Tests
                 Assert.Equal("example.org", domain.domainName);
                 Assert.Equal("example.org", GlobalVars.AdditionalDomains.Single().domainName);
                 Assert.Equal("root@example.org", AdminDirectoryAPI.GetDomainAdministrator("example.org"));
+            });
+        }
+
+        private static NewDomainSetupWizard ShowAdminPage(string adminAccount)
+        {
+            NewDomainSetupWizard wizard = new NewDomainSetupWizard();
+            wizard.Show();
+            Application.DoEvents();
+            WizardDriver.Field<TextBox>(wizard.ActivePage, "accountTextBox").Text = adminAccount;
+            return wizard;
+        }
+
+        [Fact]
+        public void AddUsersReenteredWhileLoadingLoadsOnceAndKeepsFinishOffUntilTheLastUser()
+        {
+            UiThread.Run(() =>
+            {
+                using (NewDomainSetupWizard wizard = ShowAdminPage("root@example.org"))
+                using (HoldingContext usersHeld = new HoldingContext(typeof(Google.Apis.Admin.Directory.directory_v1.Data.User)))
+                {
+                    Monitor.Enter(WizardDriver.StandInLock());
+                    try
+                    {
+                        wizard.NextButton.PerformClick();
+                        WizardDriver.Reenter(wizard);
+                    }
+                    finally
+                    {
+                        Monitor.Exit(WizardDriver.StandInLock());
+                    }
+                    AddUsers page = (AddUsers)wizard.ActivePage;
+
+                    // The first user is cached and his row waits.
+                    var cached = WizardDriver.Field<List<UserProfile>>(page, "allUsersList");
+                    Assert.True(SpinWait.SpinUntil(() => cached.Count > 0, 30000));
+                    WizardDriver.Reenter(wizard);
+                    Assert.False(wizard.FinishButton.Enabled);
+
+                    WizardDriver.PumpUntil(() => WizardDriver.Field<bool>(page, "m_isTreeviewInitFinished"));
+                    WizardDriver.Reenter(wizard);
+                    Assert.False(wizard.FinishButton.Enabled);
+
+                    usersHeld.Dispose();
+                    WizardDriver.PumpUntil(() => wizard.FinishButton.Enabled);
+                    Assert.Single(WizardDriver.Field<TreeView>(page, "orgTreeView").Nodes[0].Nodes);
+                    Assert.Equal(3, WizardDriver.Field<DataGridView>(page, "orgUserGridView").Rows.Count);
+                }
+            });
+        }
+
+        [Fact]
+        public void AddUsersKeepsFinishOffWhenTheDirectoryRefusesTheUserList()
+        {
+            UiThread.Run(() =>
+            {
+                using (NewDomainSetupWizard wizard = ShowAdminPage("erin@example.org"))
+                {
+                    wizard.NextButton.PerformClick();
+                    WizardBanner banner = WizardDriver.Field<WizardBanner>(wizard.ActivePage, "Banner");
+                    WizardDriver.PumpUntil(() => wizard.FinishButton.Enabled || banner.Subtitle.StartsWith("Loading the users failed"));
+                    Assert.False(wizard.FinishButton.Enabled);
+                }
             });
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -40,6 +41,57 @@ namespace PelveTra.Tests
                 Application.DoEvents();
                 Thread.Sleep(10);
             }
+        }
+
+        /// <summary>Goes back and forth, so the page's SetActive runs again.</summary>
+        public static void Reenter(WizardSheet sheet)
+        {
+            sheet.BackButton.PerformClick();
+            sheet.NextButton.PerformClick();
+        }
+
+        /// <summary>The stand-in's data lock: while the UI thread holds it, no directory request is answered.</summary>
+        public static object StandInLock()
+        {
+            return typeof(StandInData).GetField("s_lock", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        }
+    }
+
+    /// <summary>
+    /// The UI thread's context while it lives (pages capture it on activation; AutoInstall off keeps
+    /// Mono's WinForms from putting its own back): a worker's Send of a state of the held type
+    /// waits until Dispose, everything else passes on.
+    /// </summary>
+    internal sealed class HoldingContext : SynchronizationContext, IDisposable
+    {
+        private readonly SynchronizationContext m_inner = Current;
+        private readonly Type m_held;
+        private readonly ManualResetEvent m_released = new ManualResetEvent(false);
+
+        public HoldingContext(Type held)
+        {
+            m_held = held;
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            SetSynchronizationContext(this);
+        }
+
+        public override void Send(SendOrPostCallback d, object state)
+        {
+            if (m_held.IsInstanceOfType(state))
+                m_released.WaitOne();
+            m_inner.Send(d, state);
+        }
+
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            m_inner.Post(d, state);
+        }
+
+        public void Dispose()
+        {
+            m_released.Set();
+            WindowsFormsSynchronizationContext.AutoInstall = true;
+            SetSynchronizationContext(m_inner);
         }
     }
 
@@ -123,6 +175,63 @@ namespace PelveTra.Tests
                 Assert.Equal(UserBackupStatus.Active, users["carol"]);
                 Assert.Equal(UserBackupStatus.Inactive, users["bob"]);
                 Assert.Equal(UserBackupStatus.Invalid, users["dave"]);
+            });
+        }
+
+        [Fact]
+        public void UsersPageReenteredWhileLoadingLoadsOnceAndEnablesNextAndTreeWhenUsersAreIn()
+        {
+            UiThread.Run(() =>
+            {
+                SelectUsersPage page = new SelectUsersPage();
+                using (WizardSheet sheet = WizardDriver.Show(new WizardPage(), page))
+                using (HoldingContext orgUnitsHeld = new HoldingContext(typeof(Google.Apis.Admin.Directory.directory_v1.Data.OrgUnit)))
+                {
+                    Monitor.Enter(WizardDriver.StandInLock());
+                    try
+                    {
+                        sheet.NextButton.PerformClick();
+                        WizardDriver.Reenter(sheet);
+                    }
+                    finally
+                    {
+                        Monitor.Exit(WizardDriver.StandInLock());
+                    }
+
+                    // The first user is cached; the worker waits for the UI thread to show him.
+                    var cached = WizardDriver.Field<List<UserProfile>>(page, "allUsersList");
+                    Assert.True(SpinWait.SpinUntil(() => cached.Count > 0, 30000));
+                    WizardDriver.Reenter(sheet);
+                    Assert.False(sheet.NextButton.Enabled);
+
+                    // Every user is in while the tree still waits for its first unit.
+                    WizardDriver.PumpUntil(() => sheet.NextButton.Enabled);
+                    WizardDriver.Reenter(sheet);
+                    TreeView tree = WizardDriver.Field<TreeView>(page, "orgTreeView");
+                    Assert.True(tree.Enabled);
+                    Assert.True(sheet.NextButton.Enabled);
+
+                    orgUnitsHeld.Dispose();
+                    WizardDriver.PumpUntil(() => WizardDriver.Field<bool>(page, "m_isTreeviewInitFinished"));
+                    Assert.Equal(2, tree.Nodes[0].Nodes.Count);
+                    Assert.Equal(5, WizardDriver.Field<DataGridView>(page, "orgUserGridView").Rows.Count);
+                }
+            });
+        }
+
+        [Fact]
+        public void UsersPageKeepsNextOffWhenTheDirectoryRefusesTheUserList()
+        {
+            UiThread.Run(() =>
+            {
+                GlobalVars.AdminAccount = "alice@example.com";
+                SelectUsersPage page = new SelectUsersPage();
+                using (WizardSheet sheet = WizardDriver.Show(page))
+                {
+                    WizardBanner banner = WizardDriver.Field<WizardBanner>(page, "Banner");
+                    WizardDriver.PumpUntil(() => sheet.NextButton.Enabled || banner.Subtitle.StartsWith("Loading the users failed"));
+                    Assert.False(sheet.NextButton.Enabled);
+                }
             });
         }
 
