@@ -283,9 +283,9 @@ namespace PelveTra
         {
             string selectOrgUnitPath = e.Node.Name;
             orgUserGridView.Rows.Clear();
-            // Prefix match on the unit path, so the root "/" lists every user.
+            // Match on the unit path or its prefix up to a "/", so the root "/" lists every user.
             var filteredUser = from u in allUsersList
-                                     where u.OrgUnitPath.StartsWith(selectOrgUnitPath)
+                                     where u.OrgUnitPath == selectOrgUnitPath || u.OrgUnitPath.StartsWith(selectOrgUnitPath.TrimEnd('/') + "/")
                                      select u;
             foreach (var user in filteredUser)
             {

@@ -319,9 +319,9 @@ namespace PelveTra
 
             this.orgUserGridView.Rows.Clear();
 
-            // A prefix match on the path shows a unit's sub-units too. The root "/" matches every
-            // user.
-            foreach (UserProfile user in allUsersList.Where(u => u.OrgUnitPath.StartsWith(selectOrgUnitPath)))
+            // A match on the path or its prefix up to a "/" shows a unit's sub-units too. The root
+            // "/" matches every user.
+            foreach (UserProfile user in allUsersList.Where(u => u.OrgUnitPath == selectOrgUnitPath || u.OrgUnitPath.StartsWith(selectOrgUnitPath.TrimEnd('/') + "/")))
             {
                 // Only users with Normal cloud status and Active backup status start checked.
                 // Users with any other cloud status are greyed out and read-only.
