@@ -85,12 +85,13 @@ namespace PelveTra
 
         public static void SaveParallelBackupNum(uint parallelBackupNum)
         {
-            // Read-modify-write, so the settings not passed in are kept. An unreadable file is
-            // first replaced by the defaults.
+            // Read-modify-write, so the settings not passed in are kept. An unreadable or empty
+            // file is first replaced by the defaults.
             ThrottleJsonStruct throttleConfig;
             try
             {
-                throttleConfig = JsonConvert.DeserializeObject<ThrottleJsonStruct>(File.ReadAllText(throttleConfigFilePath));
+                // An empty file or a null document deserializes to null without throwing.
+                throttleConfig = JsonConvert.DeserializeObject<ThrottleJsonStruct>(File.ReadAllText(throttleConfigFilePath)) ?? ResetThrottleConfig();
             }
             catch (Exception)
             {
@@ -106,7 +107,7 @@ namespace PelveTra
             ThrottleJsonStruct throttleConfig;
             try
             {
-                throttleConfig = JsonConvert.DeserializeObject<ThrottleJsonStruct>(File.ReadAllText(throttleConfigFilePath));
+                throttleConfig = JsonConvert.DeserializeObject<ThrottleJsonStruct>(File.ReadAllText(throttleConfigFilePath)) ?? ResetThrottleConfig();
             }
             catch (Exception)
             {
@@ -139,7 +140,7 @@ namespace PelveTra
             ThrottleJsonStruct throttleConfig;
             try
             {
-                throttleConfig = JsonConvert.DeserializeObject<ThrottleJsonStruct>(File.ReadAllText(throttleConfigFilePath));
+                throttleConfig = JsonConvert.DeserializeObject<ThrottleJsonStruct>(File.ReadAllText(throttleConfigFilePath)) ?? ResetThrottleConfig();
             }
             catch (Exception)
             {

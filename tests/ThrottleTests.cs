@@ -41,5 +41,16 @@ namespace PelveTra.Tests
             Assert.Equal(4u, ThrottlingConfig.GetParallelBackupNum());
             Assert.Equal(20u, ThrottlingConfig.GetWorkHourSpeedLimit());
         }
+
+        [Fact]
+        public void EmptyFileIsReplacedByTheDefaultsOnSave()
+        {
+            File.WriteAllText(Path.Combine(AppConfigManagement.AppDataFolder, "throttle.json"), "");
+
+            ThrottlingConfig.SaveParallelBackupNum(4);
+
+            Assert.Equal(4u, ThrottlingConfig.GetParallelBackupNum());
+            Assert.Equal(20u, ThrottlingConfig.GetWorkHourSpeedLimit());
+        }
     }
 }
