@@ -111,6 +111,9 @@ namespace PelveTra
         /// </summary>
         public async System.Threading.Tasks.Task<Users> GetDirectoryUsersInPageAsync(string nextPageToken)
         {
+            // The constructor leaves no service when the admin account or key settings are missing.
+            if (m_directoryService == null)
+                return null;
             UsersResource.ListRequest request = m_directoryService.Users.List();
             request.MaxResults = 200;
             request.Customer = "my_customer";
@@ -225,23 +228,30 @@ namespace PelveTra
 
         /// <summary>
         /// For each domain, the stored users are deleted before the fresh list is saved, so users
-        /// gone from the directory also leave the DB. The primary domain is refreshed first.
+        /// gone from the directory also leave the DB. A domain whose listing fails keeps its
+        /// stored users. The primary domain is refreshed first.
         /// </summary>
         public static async System.Threading.Tasks.Task RefreshAllUsersForAllDomains()
         {
             UserDBManagement usrDbMgt = new UserDBManagement();
 
             UsersInOneDomain usrsInOneDM = await AdminDirectoryAPI.RetrieveAllUsersForOneDomain(GlobalVars.AppsDomain, GlobalVars.AdminAccount);
-            usrDbMgt.DeleteUsersForOneDomain(usrsInOneDM.DomainName);
-            usrDbMgt.SaveUsers(usrsInOneDM.UserList);
+            if (usrsInOneDM != null)
+            {
+                usrDbMgt.DeleteUsersForOneDomain(usrsInOneDM.DomainName);
+                usrDbMgt.SaveUsers(usrsInOneDM.UserList);
+            }
 
             if (GlobalVars.AdditionalDomains != null)
             {
                 foreach (DomainInfo domain in GlobalVars.AdditionalDomains)
                 {
                     UsersInOneDomain usersInOneDM = await AdminDirectoryAPI.RetrieveAllUsersForOneDomain(domain.domainName, domain.adminAccount);
-                    usrDbMgt.DeleteUsersForOneDomain(usersInOneDM.DomainName);
-                    usrDbMgt.SaveUsers(usersInOneDM.UserList);
+                    if (usersInOneDM != null)
+                    {
+                        usrDbMgt.DeleteUsersForOneDomain(usersInOneDM.DomainName);
+                        usrDbMgt.SaveUsers(usersInOneDM.UserList);
+                    }
                 }
             }
         }
@@ -249,7 +259,7 @@ namespace PelveTra
         /// <summary>
         /// Lists every user of the domain across all pages. A user already in the DB keeps its
         /// stored BackupStatus, matched by UId. A new user becomes Active when shouldBackupNewUsers
-        /// is above zero and Inactive otherwise.
+        /// is above zero and Inactive otherwise. Returns null when a page request fails.
         /// </summary>
         public static async System.Threading.Tasks.Task<UsersInOneDomain> RetrieveAllUsersForOneDomain(string domainName, string domainAdmin)
         {
@@ -269,9 +279,11 @@ namespace PelveTra
             do
             {
                 Users users = await directoryApi.GetDirectoryUsersInPageAsync(nextPageToken);
-                // A failed or empty page ends the loop, and the users from earlier pages are still
-                // returned.
-                if (users == null || users.UsersValue == null)
+                // A failed page gives null, so no partial list is returned; an empty page ends the
+                // loop.
+                if (users == null)
+                    return null;
+                if (users.UsersValue == null)
                     break;
 
                 foreach (User user in users.UsersValue)

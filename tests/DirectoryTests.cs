@@ -41,5 +41,19 @@ namespace PelveTra.Tests
             Assert.Equal(3, db.GetAllUsersForOneDomain("example.org").Count);
             Assert.Single(db.GetAllUsersForOneDomain("other.net"));
         }
+
+        [Fact]
+        public void RefreshKeepsTheStoredUsersOfADomainWhoseListingFails()
+        {
+            File.WriteAllText(AppConfigManagement.ConfigFilePath, JsonConvert.SerializeObject(new ConfigJsonStruct { backupNewUsers = 0 }));
+            GlobalVars.AdminAccount = "alice@example.com";
+            var db = new UserDBManagement();
+            db.CreateSQLiteDBIfNotExist();
+            db.SaveUsers(new List<UserProfile> { new UserProfile { UId = "101", Account = "alice@example.com", Domain = "example.com", BackupStatus = UserBackupStatus.Active } });
+
+            AdminDirectoryAPI.RefreshAllUsersForAllDomains().GetAwaiter().GetResult();
+
+            Assert.Single(db.GetAllUsersForOneDomain("example.com"));
+        }
     }
 }
