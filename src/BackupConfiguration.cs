@@ -34,6 +34,7 @@ namespace PelveTra
             {
                 this.backupPathTextBox.Text = pathSelectingDialog.SelectedPath;
             }
+            pathSelectingDialog.Dispose();
         }
 
         private void SelectServicesPage_SetActive(object sender, CancelEventArgs e)

@@ -204,6 +204,7 @@ namespace PelveTra
             // 
             // scheduleHourComboBox
             // 
+            this.scheduleHourComboBox.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.scheduleHourComboBox.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
             this.scheduleHourComboBox.FormattingEnabled = true;
             this.scheduleHourComboBox.Items.AddRange(new object[] {
@@ -283,6 +284,7 @@ namespace PelveTra
             {
                 backupPathTextBox.Text = fbDlg.SelectedPath;
             }
+            fbDlg.Dispose();
         }//End browseButton_Click
 
         void SelectServicesPage_SetActive(object sender, CancelEventArgs e)
