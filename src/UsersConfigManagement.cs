@@ -50,25 +50,25 @@ namespace PelveTra
             foreach (UserProfile user in usersList)
             {
                 // check if user uid exists node
-                XmlNode userNode = FindUserNode(xmlDoc, user.uid);
+                XmlNode userNode = FindUserNode(xmlDoc, user.UId);
                 if (userNode == null)
                 {
                     // create node
                     XmlElement usernode = xmlDoc.CreateElement("user");
-                    usernode.SetAttribute("uid", user.uid);
+                    usernode.SetAttribute("uid", user.UId);
                     XmlElement account = xmlDoc.CreateElement("account");
-                    account.InnerText = user.account;
+                    account.InnerText = user.Account;
                     usernode.AppendChild(account);
                     XmlElement name = xmlDoc.CreateElement("name");
-                    name.InnerText = user.name;
+                    name.InnerText = user.Name;
                     usernode.AppendChild(name);
                     XmlElement orgUnitPath = xmlDoc.CreateElement("orgUnitPath");
-                    orgUnitPath.InnerText = user.orgUnitPath;
+                    orgUnitPath.InnerText = user.OrgUnitPath;
                     usernode.AppendChild(orgUnitPath);
                     XmlElement status = xmlDoc.CreateElement("status");
                     // Stored as the enum member name, which GetAllUsersFromConfigFile parses back.
                     // Renaming a member makes existing entries unreadable.
-                    status.InnerText = user.backupStatus.ToString();
+                    status.InnerText = user.BackupStatus.ToString();
                     usernode.AppendChild(status);
 
                     usersNode.AppendChild(usernode);
@@ -80,22 +80,22 @@ namespace PelveTra
                     // A missing child element is not recreated, so that value is not saved.
                     if (account != null)
                     {
-                        account.InnerText = user.account;
+                        account.InnerText = user.Account;
                     }
                     XmlNode name = userNode.SelectSingleNode("name");
                     if (name != null)
                     {
-                        name.InnerText = user.name;
+                        name.InnerText = user.Name;
                     }
                     XmlNode orgUnitPath = userNode.SelectSingleNode("orgUnitPath");
                     if (orgUnitPath != null)
                     {
-                        orgUnitPath.InnerText = user.orgUnitPath;
+                        orgUnitPath.InnerText = user.OrgUnitPath;
                     }
                     XmlNode status = userNode.SelectSingleNode("status");
                     if (status != null)
                     {
-                        status.InnerText = user.backupStatus.ToString(); 
+                        status.InnerText = user.BackupStatus.ToString(); 
                     }
                 }
             }
@@ -129,11 +129,11 @@ namespace PelveTra
             foreach (XmlNode userNode in userNodes)
             {
                 UserProfile usr = new UserProfile();
-                usr.uid = userNode.Attributes["uid"].Value;
-                usr.account = userNode.SelectSingleNode("account").InnerText;
-                usr.name = userNode.SelectSingleNode("name").InnerText;
-                usr.orgUnitPath = userNode.SelectSingleNode("orgUnitPath").InnerText;
-                usr.backupStatus = (UserBackupStatus)Enum.Parse(typeof(UserBackupStatus),userNode.SelectSingleNode("status").InnerText);
+                usr.UId = userNode.Attributes["uid"].Value;
+                usr.Account = userNode.SelectSingleNode("account").InnerText;
+                usr.Name = userNode.SelectSingleNode("name").InnerText;
+                usr.OrgUnitPath = userNode.SelectSingleNode("orgUnitPath").InnerText;
+                usr.BackupStatus = (UserBackupStatus)Enum.Parse(typeof(UserBackupStatus),userNode.SelectSingleNode("status").InnerText);
                 users.Add(usr);
             }
             return users;
