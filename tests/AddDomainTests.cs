@@ -72,16 +72,7 @@ namespace PelveTra.Tests
                 using (NewDomainSetupWizard wizard = ShowAdminPage("root@example.org"))
                 using (HoldingContext usersHeld = new HoldingContext(typeof(Google.Apis.Admin.Directory.directory_v1.Data.User)))
                 {
-                    Monitor.Enter(WizardDriver.StandInLock());
-                    try
-                    {
-                        wizard.NextButton.PerformClick();
-                        WizardDriver.Reenter(wizard);
-                    }
-                    finally
-                    {
-                        Monitor.Exit(WizardDriver.StandInLock());
-                    }
+                    WizardDriver.NextAndReenterBeforeAnyAnswer(wizard);
                     AddUsers page = (AddUsers)wizard.ActivePage;
 
                     // The first user is cached and his row waits.

@@ -85,7 +85,7 @@ namespace PelveTra.Tests
                 using (var page = new CalendarRestorePage())
                 {
                     page.InitializeCalendarPage(Alice);
-                    Assert.Equal(DateTime.Today, Field<MonthCalendar>(page, "backupMonthCalendar").SelectionStart);
+                    Assert.Equal(DateTime.Today, WizardDriver.Field<MonthCalendar>(page, "backupMonthCalendar").SelectionStart);
                 }
             });
         }
@@ -110,16 +110,11 @@ namespace PelveTra.Tests
             });
             // Done when the message form is gone and Restore is enabled again, or the form shows
             // the closing message (the UI thread answers from within the form's modal loop).
-            bool done = false;
-            for (int i = 0; i < 300 && !done; i++)
+            bool done = UiThread.WaitUntil(() =>
             {
-                Thread.Sleep(100);
-                UiThread.Run(() =>
-                {
-                    msgForm = Field<Form>(page, "m_msgForm");
-                    done = msgForm == null ? Field<Button>(page, "restoreBtn").Enabled : msgForm.Controls[0].Text.StartsWith("Restore finished");
-                });
-            }
+                msgForm = WizardDriver.Field<Form>(page, "m_msgForm");
+                return msgForm == null ? WizardDriver.Field<Button>(page, "restoreBtn").Enabled : msgForm.Controls[0].Text.StartsWith("Restore finished");
+            });
             UiThread.Run(() =>
             {
                 if (msgForm != null)
@@ -133,22 +128,17 @@ namespace PelveTra.Tests
         private static void TickTwoEventsAndRestore(CalendarRestorePage page)
         {
             page.InitializeCalendarPage(Alice);
-            Assert.Equal(new[] { DateTime.Today }, Field<MonthCalendar>(page, "backupMonthCalendar").BoldedDates);
+            Assert.Equal(new[] { DateTime.Today }, WizardDriver.Field<MonthCalendar>(page, "backupMonthCalendar").BoldedDates);
             // The user picks the bold backup date.
             typeof(CalendarRestorePage).GetMethod("backupMonthCalendar_DateSelected", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(page, new object[] { null, new DateRangeEventArgs(DateTime.Today, DateTime.Today) });
-            Assert.Equal(new[] { Alice, "Sales Team" }, Field<ListView>(page, "calendarListView").Items.Cast<ListViewItem>().Select(i => i.Text));
-            Field<ListView>(page, "calendarListView").Items[0].Selected = true;
-            var events = Field<ListView>(page, "eventListView").Items.Cast<ListViewItem>().ToList();
+            Assert.Equal(new[] { Alice, "Sales Team" }, WizardDriver.Field<ListView>(page, "calendarListView").Items.Cast<ListViewItem>().Select(i => i.Text));
+            WizardDriver.Field<ListView>(page, "calendarListView").Items[0].Selected = true;
+            var events = WizardDriver.Field<ListView>(page, "eventListView").Items.Cast<ListViewItem>().ToList();
             Assert.Equal(3, events.Count);
             events.Single(i => i.Text == "Lunch with Bob").Checked = true;
             events.Single(i => i.Text == "Company holiday").Checked = true;
-            Field<Button>(page, "restoreBtn").PerformClick();
-        }
-
-        private static T Field<T>(CalendarRestorePage page, string name)
-        {
-            return (T)typeof(CalendarRestorePage).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(page);
+            WizardDriver.Field<Button>(page, "restoreBtn").PerformClick();
         }
     }
 }

@@ -278,22 +278,17 @@ namespace PelveTra.Tests
                 form.Controls.Add(tabs);
                 form.Show();
                 page.LoadDocs(Docs);
-                PageField<ListView>(page, "docsListView").Items.Cast<ListViewItem>().Single(i => i.Text == "Projects").Checked = true;
+                WizardDriver.Field<ListView>(page, "docsListView").Items.Cast<ListViewItem>().Single(i => i.Text == "Projects").Checked = true;
                 Directory.Delete(Path.Combine(Docs, "Projects"), true); // moved away by a backup run meanwhile
-                PageField<Button>(page, "restoreBtn").PerformClick();
+                WizardDriver.Field<Button>(page, "restoreBtn").PerformClick();
             });
             // Done when the message form is gone (success) or shows its log link (errors).
-            bool done = false;
             Form msgForm = null;
-            for (int i = 0; i < 300 && !done; i++)
+            bool done = UiThread.WaitUntil(() =>
             {
-                Thread.Sleep(100);
-                UiThread.Run(() =>
-                {
-                    msgForm = PageField<Form>(page, "m_msgForm");
-                    done = msgForm == null || msgForm.Controls.OfType<LinkLabel>().Single().Visible;
-                });
-            }
+                msgForm = WizardDriver.Field<Form>(page, "m_msgForm");
+                return msgForm == null || msgForm.Controls.OfType<LinkLabel>().Single().Visible;
+            });
             UiThread.Run(() =>
             {
                 if (msgForm != null)
@@ -302,11 +297,6 @@ namespace PelveTra.Tests
             });
             Assert.True(done);
             Assert.NotNull(msgForm);
-        }
-
-        private static T PageField<T>(DocsRestorePage page, string name)
-        {
-            return (T)typeof(DocsRestorePage).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(page);
         }
 
         /// <summary>Runs the action at each error logged by GlobalVars.ErrorLogger.</summary>

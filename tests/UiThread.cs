@@ -34,6 +34,21 @@ namespace PelveTra.Tests
                 ExceptionDispatchInfo.Capture(failure).Throw();
         }
 
+        /// <summary>
+        /// Asks the UI thread every 100 ms, for up to 30 s, until done is true (the thread answers
+        /// from within a modal loop too); returns whether it became true.
+        /// </summary>
+        public static bool WaitUntil(Func<bool> done)
+        {
+            bool result = false;
+            for (int i = 0; i < 300 && !result; i++)
+            {
+                Thread.Sleep(100);
+                Run(() => result = done());
+            }
+            return result;
+        }
+
         private static void Start()
         {
             if (s_invoker != null)

@@ -50,10 +50,23 @@ namespace PelveTra.Tests
             sheet.NextButton.PerformClick();
         }
 
-        /// <summary>The stand-in's data lock: while the UI thread holds it, no directory request is answered.</summary>
-        public static object StandInLock()
+        /// <summary>
+        /// Next, then back and forth once more, while the UI thread holds the stand-in's data lock,
+        /// so no directory request is answered before the page is entered twice.
+        /// </summary>
+        public static void NextAndReenterBeforeAnyAnswer(WizardSheet sheet)
         {
-            return typeof(StandInData).GetField("s_lock", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            object standInLock = typeof(StandInData).GetField("s_lock", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            Monitor.Enter(standInLock);
+            try
+            {
+                sheet.NextButton.PerformClick();
+                Reenter(sheet);
+            }
+            finally
+            {
+                Monitor.Exit(standInLock);
+            }
         }
     }
 
@@ -187,16 +200,7 @@ namespace PelveTra.Tests
                 using (WizardSheet sheet = WizardDriver.Show(new WizardPage(), page))
                 using (HoldingContext orgUnitsHeld = new HoldingContext(typeof(Google.Apis.Admin.Directory.directory_v1.Data.OrgUnit)))
                 {
-                    Monitor.Enter(WizardDriver.StandInLock());
-                    try
-                    {
-                        sheet.NextButton.PerformClick();
-                        WizardDriver.Reenter(sheet);
-                    }
-                    finally
-                    {
-                        Monitor.Exit(WizardDriver.StandInLock());
-                    }
+                    WizardDriver.NextAndReenterBeforeAnyAnswer(sheet);
 
                     // The first user is cached; the worker waits for the UI thread to show him.
                     var cached = WizardDriver.Field<List<UserProfile>>(page, "allUsersList");
