@@ -56,9 +56,9 @@ namespace PelveTra
             // A single list request is made, so at most 200 calendars are covered.
             request.MaxResults = 200;          
 
-            CalendarList req = request.Execute();
+            CalendarList calendarList = request.Execute();
 
-            foreach (CalendarListEntry calListEntry in req.Items)
+            foreach (CalendarListEntry calListEntry in calendarList.Items)
             {
                 if (ct.IsCancellationRequested)
                     return;
