@@ -86,12 +86,12 @@ namespace PelveTra
         private void InitBackupCalendar()
         {
             var restoreRootPath = Path.Combine(GlobalVars.BackupPath, HelperUtilities.GetNormalizedFileName(m_selectedUserAccount));
-            var tempPath = Path.Combine(restoreRootPath, "calendar");
+            var calendarPath = Path.Combine(restoreRootPath, "calendar");
             m_backupDateList.Clear();
 
-            if (Directory.Exists(tempPath))
+            if (Directory.Exists(calendarPath))
             {
-                var dirInfo = new DirectoryInfo(tempPath);
+                var dirInfo = new DirectoryInfo(calendarPath);
                 var lastDate = DateTime.MinValue;
                 foreach (var subDir in dirInfo.GetDirectories())
                 {
