@@ -310,20 +310,20 @@ namespace PelveTra
                 var newCalendarId = restoreAPIWrapper.CreateRestoreCalendarIfNotExist();
 
                 /// Restore events
-                foreach (var e1 in eventsToRestore)
+                foreach (var eventEntry in eventsToRestore)
                 {
-                    var statusStr = "Restoring  " + e1.Summary + " ...";
+                    var statusStr = "Restoring  " + eventEntry.Summary + " ...";
                     // Percentage 0 is used throughout; the status text travels in UserState.
                     worker.ReportProgress(0, statusStr);
-                    var restored = restoreAPIWrapper.RestoreEvent(e1, newCalendarId);
+                    var restored = restoreAPIWrapper.RestoreEvent(eventEntry, newCalendarId);
                     if (!restored)
                         Interlocked.Increment(ref m_errorCount);
 
                     var logMsg = string.Empty;
                     if (restored)
-                        logMsg = "Calendar event:  " + e1.Summary + "  was successfully restored. " + Environment.NewLine;
+                        logMsg = "Calendar event:  " + eventEntry.Summary + "  was successfully restored. " + Environment.NewLine;
                     else
-                        logMsg = "Calendar event:  " + e1.Summary + "  restore failed. " + Environment.NewLine;
+                        logMsg = "Calendar event:  " + eventEntry.Summary + "  restore failed. " + Environment.NewLine;
                     // One log line per event, whether it succeeded or failed.
                     ExtensionMethods.LogInfo(GlobalVars.RestoreLogger, m_selectedUserAccount, logMsg);
                 }
