@@ -128,8 +128,7 @@ namespace PelveTra
                 // The feed's Updated time, stored as ticks, becomes the next run's start date.
                 // Only a group whose title contains "My Contacts" stores it; without one, every
                 // run stays a full backup.
-                ContactsStartDateManagement sdMgt1 = new ContactsStartDateManagement(m_userProfile.Account);
-                sdMgt1.SaveLastBackupDate(contactsFeed.AtomFeed.Updated.Ticks);
+                new ContactsStartDateManagement(m_userProfile.Account).SaveLastBackupDate(contactsFeed.AtomFeed.Updated.Ticks);
             }
 
             // The vCard file is rewritten with the whole group: an incremental run that fetched
