@@ -27,8 +27,8 @@ namespace PelveTra
             List<UserProfile> allUsersOnDomain = db.GetAllUsersForOneDomain(domain).Where(u => u.CloudStatus == UserCloudStatus.Normal).ToList();
 
             TeamDriveInOneDomain sharedDriveDB = new TeamDriveInOneDomain(domain);
-            UserProfile downloader = sharedDriveDB.GetRestorerForTeamDrive(m_teamDrive.Id, allUsersOnDomain);
-            if (downloader == null)
+            UserProfile restorer = sharedDriveDB.GetRestorerForTeamDrive(m_teamDrive.Id, allUsersOnDomain);
+            if (restorer == null)
             {
                 // The constructor throws, so no instance exists without a restoring user.
                 throw new System.Exception("Cannot find a valid user for Shared Drive:" + teamDrive.Name + " when restoring. There must be a active user who has write permission on this team drive.");
@@ -42,7 +42,7 @@ namespace PelveTra
                 new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail, PelveTra.Properties.Settings.Default.TokenServer)
                 {
                     Scopes = new[] { Google.Apis.Drive.v3.DriveService.Scope.Drive },
-                    User = downloader.Account
+                    User = restorer.Account
                 }.FromCertificate(certificate));
 
             m_driveService = new Google.Apis.Drive.v3.DriveService(new Google.Apis.Services.BaseClientService.Initializer()
