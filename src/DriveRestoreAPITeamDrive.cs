@@ -26,8 +26,8 @@ namespace PelveTra
             // Only users whose CloudStatus is Normal are candidates for the restorer.
             List<UserProfile> allUsersOnDomain = db.GetAllUsersForOneDomain(domain).Where(u => u.CloudStatus == UserCloudStatus.Normal).ToList();
 
-            TeamDriveInOneDomain sharedDriveDB = new TeamDriveInOneDomain(domain);
-            UserProfile restorer = sharedDriveDB.GetRestorerForTeamDrive(m_teamDrive.Id, allUsersOnDomain);
+            TeamDriveInOneDomain teamDrivesInDomain = new TeamDriveInOneDomain(domain);
+            UserProfile restorer = teamDrivesInDomain.GetRestorerForTeamDrive(m_teamDrive.Id, allUsersOnDomain);
             if (restorer == null)
             {
                 // The constructor throws, so no instance exists without a restoring user.
