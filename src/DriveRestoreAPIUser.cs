@@ -36,12 +36,12 @@ namespace PelveTra
             });
 
             // Get root folder
-            Google.Apis.Drive.v3.Data.File driveRootId = GetFileResource("root");
+            Google.Apis.Drive.v3.Data.File driveRoot = GetFileResource("root");
             // "root" is Drive's alias for the My Drive root. If the lookup fails, m_MyDriveRootId
             // stays null and is passed on as null.
-            if (driveRootId != null)
+            if (driveRoot != null)
             {
-                m_MyDriveRootId = driveRootId.Id;
+                m_MyDriveRootId = driveRoot.Id;
             }
             // 6. set datamember 
             string userFilesPath = HelperUtilities.GetNormalizedFileName(userAccount);
