@@ -259,21 +259,17 @@ namespace PelveTra
             IList<DriveRestoreItem> itemList = e.Argument as IList<DriveRestoreItem>;
 
 			DriveRestoreAPIBase restoreAPI = null;
-			DriveRestoreAPIUser restoreAPIUser = null;
-			DriveRestoreAPITeamDrive restoreAPITeamDrive = null;
 			try
 			{
                 // A selected user account takes precedence over a selected team drive.
                 if (this.m_selectedUserAccount != null)
                 {
-                    restoreAPIUser = new DriveRestoreAPIUser(this.m_selectedUserAccount);
-                    restoreAPI = restoreAPIUser;
+                    restoreAPI = new DriveRestoreAPIUser(this.m_selectedUserAccount);
                     driveAccount = this.m_selectedUserAccount;
                 }
                 else if (this.m_selectedTeamDrive != null)
                 {
-                    restoreAPITeamDrive = new DriveRestoreAPITeamDrive(this.m_selectedTeamDrive);
-                    restoreAPI = restoreAPITeamDrive;
+                    restoreAPI = new DriveRestoreAPITeamDrive(this.m_selectedTeamDrive);
                     driveAccount = "Team Drive:" + this.m_selectedTeamDrive.Name;
                 }
 			}
