@@ -280,12 +280,12 @@ namespace PelveTra
                 return;
             }
 
-            Google.Apis.Drive.v3.Data.File systemFolder = null;
+            Google.Apis.Drive.v3.Data.File restoreRoot = null;
             // A failure here is logged but not counted and does not stop the run. The items below
-            // then receive a null systemFolder.
+            // then receive a null restoreRoot.
             try
             {
-                systemFolder = restoreAPI.GetOrCreateRestoreRoot();
+                restoreRoot = restoreAPI.GetOrCreateRestoreRoot();
             }
             catch (Exception ex)
             {
@@ -302,7 +302,7 @@ namespace PelveTra
 			{
 				if(item.isFolder)
 				{
-					bool isSucceed = restoreAPI.RestoreFolderToCloud(item.localPath, systemFolder, docsRestoreWorker);
+					bool isSucceed = restoreAPI.RestoreFolderToCloud(item.localPath, restoreRoot, docsRestoreWorker);
 					if(!isSucceed)
                     {
                         Interlocked.Increment(ref this.m_errorCount);
@@ -327,7 +327,7 @@ namespace PelveTra
 				}
 				else
 				{
-					bool isSucceed = restoreAPI.RestoreFileToCloud(item.localPath, systemFolder, docsRestoreWorker);
+					bool isSucceed = restoreAPI.RestoreFileToCloud(item.localPath, restoreRoot, docsRestoreWorker);
 					if(!isSucceed)
 					{
 						Interlocked.Increment(ref this.m_errorCount);
