@@ -43,8 +43,8 @@ namespace PelveTra
             if (string.IsNullOrEmpty(folderLocalPath)) return true;
 
             string folderClientPath = folderLocalPath.Substring(m_docsRootFolder.Length + 1);
-            string sBuf = "Creating folder:  " + folderClientPath + " ...";
-            bkWorker.ReportProgress(0, sBuf);
+            string progressMessage = "Creating folder:  " + folderClientPath + " ...";
+            bkWorker.ReportProgress(0, progressMessage);
 
             string folderName = HelperUtilities.GetFolderNameFromPath(folderLocalPath);
             DocumentEntry newFolderEntry = null;
@@ -97,8 +97,8 @@ namespace PelveTra
             }
 
             string fileClientPath = fileLocalPath.Substring(m_docsRootFolder.Length + 1);
-            string sBuf = "Restoring  " + fileClientPath + " ...";
-            bkWorker.ReportProgress(0, sBuf);
+            string progressMessage = "Restoring  " + fileClientPath + " ...";
+            bkWorker.ReportProgress(0, progressMessage);
 
             DocumentEntry cloudDocEntry = new DocumentEntry();
             cloudDocEntry.Title.Text = Path.GetFileName(fileLocalPath);
