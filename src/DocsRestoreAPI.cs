@@ -78,10 +78,10 @@ namespace PelveTra
                     this.RestoreFileToCloud(fileName, newFolderEntry, bkWorker);
                 }
 
-                string[] folderNames = Directory.GetDirectories(folderLocalPath);
-                foreach (string folderName1 in folderNames)
+                string[] subfolderPaths = Directory.GetDirectories(folderLocalPath);
+                foreach (string subfolderPath in subfolderPaths)
                 {
-                    RestoreFolderToCloud(folderName1, newFolderEntry, bkWorker);
+                    RestoreFolderToCloud(subfolderPath, newFolderEntry, bkWorker);
                 }                            
             }
 
