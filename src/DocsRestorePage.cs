@@ -259,21 +259,17 @@ namespace PelveTra
             IList<DriveRestoreItem> itemList = e.Argument as IList<DriveRestoreItem>;
 
 			DriveRestoreAPIBase restoreAPI = null;
-			DriveRestoreAPIUser restoreAPIUser = null;
-			DriveRestoreAPITeamDrive restoreAPITeamDrive = null;
 			try
 			{
                 // A selected user account takes precedence over a selected team drive.
                 if (this.m_selectedUserAccount != null)
                 {
-                    restoreAPIUser = new DriveRestoreAPIUser(this.m_selectedUserAccount);
-                    restoreAPI = restoreAPIUser;
+                    restoreAPI = new DriveRestoreAPIUser(this.m_selectedUserAccount);
                     driveAccount = this.m_selectedUserAccount;
                 }
                 else if (this.m_selectedTeamDrive != null)
                 {
-                    restoreAPITeamDrive = new DriveRestoreAPITeamDrive(this.m_selectedTeamDrive);
-                    restoreAPI = restoreAPITeamDrive;
+                    restoreAPI = new DriveRestoreAPITeamDrive(this.m_selectedTeamDrive);
                     driveAccount = "Team Drive:" + this.m_selectedTeamDrive.Name;
                 }
 			}
@@ -284,12 +280,12 @@ namespace PelveTra
                 return;
             }
 
-            Google.Apis.Drive.v3.Data.File systemFolder = null;
+            Google.Apis.Drive.v3.Data.File restoreRoot = null;
             // A failure here is logged but not counted and does not stop the run. The items below
-            // then receive a null systemFolder.
+            // then receive a null restoreRoot.
             try
             {
-                systemFolder = restoreAPI.GetOrCreateRestoreRoot();
+                restoreRoot = restoreAPI.GetOrCreateRestoreRoot();
             }
             catch (Exception ex)
             {
@@ -306,7 +302,7 @@ namespace PelveTra
 			{
 				if(item.isFolder)
 				{
-					bool isSucceed = restoreAPI.RestoreFolderToCloud(item.localPath, systemFolder, docsRestoreWorker);
+					bool isSucceed = restoreAPI.RestoreFolderToCloud(item.localPath, restoreRoot, docsRestoreWorker);
 					if(!isSucceed)
                     {
                         Interlocked.Increment(ref this.m_errorCount);
@@ -331,7 +327,7 @@ namespace PelveTra
 				}
 				else
 				{
-					bool isSucceed = restoreAPI.RestoreFileToCloud(item.localPath, systemFolder, docsRestoreWorker);
+					bool isSucceed = restoreAPI.RestoreFileToCloud(item.localPath, restoreRoot, docsRestoreWorker);
 					if(!isSucceed)
 					{
 						Interlocked.Increment(ref this.m_errorCount);
