@@ -172,7 +172,7 @@ namespace PelveTra
                     }
 
                     // The relation stores the name returned for the last local path.
-                    m_sqliteDB.RenameRelationlLocalName(relation, newName);
+                    m_sqliteDB.RenameRelationLocalName(relation, newName);
                 }
             }
         }

@@ -224,7 +224,7 @@ namespace PelveTra
                         // stored.
                         newLocalFolderName = DriveBackupUtility.RenameFolder(m_driveBackupFolder + Path.DirectorySeparatorChar + localFolderPath, newLocalFolderName);
                     }
-                    m_sqliteDB.RenameRelationlLocalName(one, newLocalFolderName);
+                    m_sqliteDB.RenameRelationLocalName(one, newLocalFolderName);
 
                 }
             }

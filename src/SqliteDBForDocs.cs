@@ -362,7 +362,7 @@ namespace PelveTra
         /// Changes the name under this one parent only. Other parents of the same item keep their
         /// names.
         /// </summary>
-        public void RenameRelationlLocalName(DocsRelationEntity localRelation, string newLocalName)
+        public void RenameRelationLocalName(DocsRelationEntity localRelation, string newLocalName)
         {
             using (SQLiteConnection conn = new SQLiteConnection("Data Source=" + m_docsSqliteDBPath + "; Version=3"))
             {

@@ -338,7 +338,7 @@ namespace PelveTra
         /// Only the row for this exact (item, parent) pair changes. newLocalName is stored as
         /// given, without the trimming applied when names are read.
         /// </summary>
-        public void RenameRelationlLocalName(DocsRelationEntity localRelation, string newLocalName)
+        public void RenameRelationLocalName(DocsRelationEntity localRelation, string newLocalName)
         {
             using (SQLiteConnection conn = new SQLiteConnection(GetDBConnectionString(), true))
             {

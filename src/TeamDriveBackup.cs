@@ -258,7 +258,7 @@ namespace PelveTra
                         finalName = DriveBackupUtility.RenameFolder(m_teamDriveFolder + Path.DirectorySeparatorChar + path, finalName);
                     }
 
-                    m_sqliteDB.RenameRelationlLocalName(entry, finalName);
+                    m_sqliteDB.RenameRelationLocalName(entry, finalName);
                 }
             }
         }
