@@ -517,18 +517,18 @@ namespace PelveTra
                 // Each parent path starts again from the unsuffixed name.
                 localFileName = cloudFileName;
                 string path;
-                string uniqueFileName;
+                string folderPath;
                 // An empty stored parent path stands for the drive folder itself.
                 if (string.IsNullOrEmpty(parentDir))
                 {
-                    uniqueFileName = m_teamDriveFolder;
+                    folderPath = m_teamDriveFolder;
                 }
                 else
                 {
-                    uniqueFileName = m_teamDriveFolder + Path.DirectorySeparatorChar + parentDir;
+                    folderPath = m_teamDriveFolder + Path.DirectorySeparatorChar + parentDir;
                 }
 
-                path = uniqueFileName + Path.DirectorySeparatorChar + localFileName;
+                path = folderPath + Path.DirectorySeparatorChar + localFileName;
 
                 // No same file/folder exists. Just download
                 if (!ZlpIOHelper.FileExists(path) && !ZlpIOHelper.DirectoryExists(path))
@@ -544,12 +544,12 @@ namespace PelveTra
                     string fileNameWithoutExt = HelperUtilities.GetFileNameWithoutExt(localFileName);
                     string ext = Path.GetExtension(localFileName);
 
-                    while (ZlpIOHelper.FileExists(uniqueFileName + Path.DirectorySeparatorChar + fileNameWithoutExt + "_" + index.ToString() + ext) ||
-                        ZlpIOHelper.DirectoryExists(uniqueFileName + Path.DirectorySeparatorChar + fileNameWithoutExt + "_" + index.ToString() + ext))
+                    while (ZlpIOHelper.FileExists(folderPath + Path.DirectorySeparatorChar + fileNameWithoutExt + "_" + index.ToString() + ext) ||
+                        ZlpIOHelper.DirectoryExists(folderPath + Path.DirectorySeparatorChar + fileNameWithoutExt + "_" + index.ToString() + ext))
                     {
                         index++;
                     }
-                    path = uniqueFileName + Path.DirectorySeparatorChar + fileNameWithoutExt + "_" + index.ToString() + ext;
+                    path = folderPath + Path.DirectorySeparatorChar + fileNameWithoutExt + "_" + index.ToString() + ext;
                     localFileName = fileNameWithoutExt + "_" + index.ToString() + ext;
                     m_driveAPI.DownloadFile(fileChangeEntry.File, path);
                 }
