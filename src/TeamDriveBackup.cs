@@ -80,8 +80,8 @@ namespace PelveTra
             {
                 // CreateDirectory also creates the missing drive folder above _config, so this one
                 // call makes sure the whole backup path exists.
-                DirectoryInfo driveDirInTD = Directory.CreateDirectory(configDir);
-                driveDirInTD.Attributes = FileAttributes.Directory | FileAttributes.Hidden;
+                DirectoryInfo configDirInfo = Directory.CreateDirectory(configDir);
+                configDirInfo.Attributes = FileAttributes.Directory | FileAttributes.Hidden;
             }
         }
 
