@@ -204,7 +204,7 @@ namespace PelveTra
         private void UpdateLocalFolderName(Change folderChangeEntry)
         {
             var relations = m_sqliteDB.GetEntryRelations(folderChangeEntry.FileId);
-            foreach (var one in relations)
+            foreach (var relation in relations)
             {
                 // Trailing dots and spaces are trimmed because Windows drops them from folder
                 // names, so the pattern compares against the name as it appears on disk.
@@ -213,9 +213,9 @@ namespace PelveTra
                 // "Report", both "Report" and "Report_2" count as current, so only a real name
                 // change leads to a rename.
                 string pattern = "^" + Regex.Escape(fileName) + @"(_\d+){0,1}$";
-                if (!Regex.IsMatch(one.LocalName, pattern))
+                if (!Regex.IsMatch(relation.LocalName, pattern))
                 {
-                    var localFolderPaths = m_sqliteDB.GetAllLocalPathsForOneRelation(one);
+                    var localFolderPaths = m_sqliteDB.GetAllLocalPathsForOneRelation(relation);
                     string newLocalFolderName = fileName;
                     foreach (var localFolderPath in localFolderPaths)
                     {
@@ -224,7 +224,7 @@ namespace PelveTra
                         // stored.
                         newLocalFolderName = DriveBackupUtility.RenameFolder(m_driveBackupFolder + Path.DirectorySeparatorChar + localFolderPath, newLocalFolderName);
                     }
-                    m_sqliteDB.RenameRelationLocalName(one, newLocalFolderName);
+                    m_sqliteDB.RenameRelationLocalName(relation, newLocalFolderName);
 
                 }
             }
