@@ -608,12 +608,12 @@ namespace PelveTra
                     var filenameWithoutExt = HelperUtilities.GetFileNameWithoutExt(filename);
                     var fileExt = Path.GetExtension(filename);
 
-                    var path1 = folderPath + Path.DirectorySeparatorChar + filenameWithoutExt;
+                    var pathWithoutExt = folderPath + Path.DirectorySeparatorChar + filenameWithoutExt;
                    
-                    while (ZlpIOHelper.FileExists(path1 + "_" + i.ToString() + fileExt) || (ZlpIOHelper.DirectoryExists(path1 + "_" + i.ToString() + fileExt)))
+                    while (ZlpIOHelper.FileExists(pathWithoutExt + "_" + i.ToString() + fileExt) || (ZlpIOHelper.DirectoryExists(pathWithoutExt + "_" + i.ToString() + fileExt)))
                     { i++; }
 
-                    path = path1 + "_" + i.ToString() + fileExt;
+                    path = pathWithoutExt + "_" + i.ToString() + fileExt;
                     filename = filenameWithoutExt + "_" + i.ToString() + fileExt;
                    
                     m_driveAPI.DownloadFile(fileChangeEntry.File, path);
