@@ -207,7 +207,7 @@ namespace PelveTra
         {
             var user = (Google.Apis.Admin.Directory.directory_v1.Data.User)state;
 
-            bool isSuspendedUser = (bool)(user.Suspended == true) ? true : false;
+            bool isSuspendedUser = (user.Suspended == true) ? true : false;
             // Values must follow the column order: Select, Name, Account, Org. Suspended users
             // start unchecked.
             int newRowIndex = this.orgUserGridView.Rows.Add(!isSuspendedUser, user.Name.FullName, user.PrimaryEmail, user.OrgUnitPath);
