@@ -206,10 +206,10 @@ namespace PelveTra
             using (var m_dbConnection = new SQLiteConnection("Data Source=" + m_usersDBFilePath + "; Version=3", true))
             {
                 m_dbConnection.Open();
-                using (var cmdInsert = new SQLiteCommand("DELETE FROM users WHERE domain=@DOMAIN", m_dbConnection))
+                using (var cmdDelete = new SQLiteCommand("DELETE FROM users WHERE domain=@DOMAIN", m_dbConnection))
                 {
-                    cmdInsert.Parameters.AddWithValue("@DOMAIN", domainName);
-                    cmdInsert.ExecuteNonQuery();
+                    cmdDelete.Parameters.AddWithValue("@DOMAIN", domainName);
+                    cmdDelete.ExecuteNonQuery();
                 }
             }
         }
