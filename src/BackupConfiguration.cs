@@ -37,7 +37,7 @@ namespace PelveTra
             pathSelectingDialog.Dispose();
         }
 
-        private void SelectServicesPage_SetActive(object sender, CancelEventArgs e)
+        private void BackupConfiguration_SetActive(object sender, CancelEventArgs e)
         {
             // Runs on each activation so the buttons match the current path, since TextChanged
             // fires only when the text changes.
@@ -91,7 +91,7 @@ namespace PelveTra
         /// User finish the wizard progress
         /// Save the wizard result to configuration file
         /// </summary>
-        private void SelectServicesPage_WizardFinished(object sender, CancelEventArgs e)
+        private void BackupConfiguration_WizardFinished(object sender, CancelEventArgs e)
         {
             List<string> backupItems = new List<string>();
 
@@ -364,8 +364,8 @@ namespace PelveTra
             this.Controls.Add(this.groupBox1);
             this.Name = "BackupConfiguration";
             this.Size = new System.Drawing.Size(677, 474);
-            this.SetActive += new System.ComponentModel.CancelEventHandler(this.SelectServicesPage_SetActive);
-            this.WizardFinish += new System.ComponentModel.CancelEventHandler(this.SelectServicesPage_WizardFinished);
+            this.SetActive += new System.ComponentModel.CancelEventHandler(this.BackupConfiguration_SetActive);
+            this.WizardFinish += new System.ComponentModel.CancelEventHandler(this.BackupConfiguration_WizardFinished);
             this.Controls.SetChildIndex(this.groupBox1, 0);
             this.Controls.SetChildIndex(this.groupBox3, 0);
             this.Controls.SetChildIndex(this.groupBox2, 0);
