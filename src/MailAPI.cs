@@ -152,14 +152,14 @@ namespace PelveTra
             int lastUid = GetLastUIDofMailbox();
             long dbUIDValidity = mailDB.GetUIDValidity(mailboxFolder.Name);
 
-            int brginUID = mailDB.GetLastUID(mailboxFolder.Name) + 1;    // Checks the account's folder's backup status. Using begin_UID to record on how far current backup has progressed. begin_UID is the id of last backed-up message + 1.
+            int beginUID = mailDB.GetLastUID(mailboxFolder.Name) + 1;    // Checks the account's folder's backup status. Using begin_UID to record on how far current backup has progressed. begin_UID is the id of last backed-up message + 1.
 
             // UIDs only keep their meaning under the same UIDVALIDITY. When the server reports a
             // different value, the stored resume point is discarded and the folder is read again
             // from UID 1.
             if (m_imapClient.CurrentFolder.UIDValidity != dbUIDValidity)
             {
-                brginUID = 1;
+                beginUID = 1;
                 mailDB.SaveUIDValidity(mailboxFolder.Name, m_imapClient.CurrentFolder.UIDValidity);
             }
 
@@ -167,7 +167,7 @@ namespace PelveTra
             // Example: a resume point of 1200 gives windows 1201-1700, 1701-2200 and so on until
             // past lastUid. UIDs can be sparse, so a window may return fewer than 500 messages or
             // none.
-            for (long fromUID = brginUID; fromUID <= lastUid; fromUID += step)
+            for (long fromUID = beginUID; fromUID <= lastUid; fromUID += step)
             {
                 List<MailMsgDBRecord> newMsgList = new List<MailMsgDBRecord>();
                 List<long> uids = (List<long>)m_imapClient.Search().Where(Expression.UID(new Range(fromUID, fromUID + step - 1)));
@@ -406,18 +406,18 @@ namespace PelveTra
             int lastUid = GetLastUIDofMailbox();
             long dbUIDValidity = mailDB.GetUIDValidity(mailFolder.Name);
 
-            int brginUID = mailDB.GetLastUID(mailFolder.Name) + 1;    // Checks the account's folder's backup status. Using begin_UID to record on how far current backup has progressed. begin_UID is the id of last backed-up message + 1.
+            int beginUID = mailDB.GetLastUID(mailFolder.Name) + 1;    // Checks the account's folder's backup status. Using begin_UID to record on how far current backup has progressed. begin_UID is the id of last backed-up message + 1.
 
             // Same UIDVALIDITY rule as in ExportMailsForOldUser: a changed value restarts the
             // folder from UID 1.
             if (m_imapClient.CurrentFolder.UIDValidity != dbUIDValidity)
             {
-                brginUID = 1;
+                beginUID = 1;
                 mailDB.SaveUIDValidity(mailFolder.Name, m_imapClient.CurrentFolder.UIDValidity);
             }
             
             int step = 100;
-            for (long fromUID = brginUID; fromUID <= lastUid; fromUID += step)
+            for (long fromUID = beginUID; fromUID <= lastUid; fromUID += step)
             {
                 List<MailMsgDBRecord> newMsgList = new List<MailMsgDBRecord>();
                 List<MailMsgLabels> labelsOnMessagesList = new List<MailMsgLabels>();
