@@ -101,9 +101,9 @@ namespace PelveTra
                     m_imapClient.ConnectSSL("imap.gmail.com");
                     m_imapClient.LoginOAUTH2(m_userProfile.Account, credential.Token.AccessToken);
                 }
-                catch (Exception eeee)
+                catch (Exception ex)
                 {
-                    ExtensionMethods.LogError(GlobalVars.ErrorLogger, m_userProfile.Account, "Gmail Authentication failed. Error message: " + eeee.Message);
+                    ExtensionMethods.LogError(GlobalVars.ErrorLogger, m_userProfile.Account, "Gmail Authentication failed. Error message: " + ex.Message);
                     return false;
                 }
             }
