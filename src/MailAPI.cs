@@ -349,7 +349,7 @@ namespace PelveTra
             // Requires fullPath to start with m_mailBackupFolder plus one separator. The stored
             // path is relative to the user's mail folder, such as "<mailbox>\201403\(Sender)
             // Subject.eml".
-            string relatveFilePath = fullPath.Substring(m_mailBackupFolder.Length + 1);
+            string relativeFilePath = fullPath.Substring(m_mailBackupFolder.Length + 1);
             string fromValue = JoinAddresses(mail.From);
             string toValue = JoinAddresses(mail.To);
 
@@ -374,7 +374,7 @@ namespace PelveTra
                 Subject = mail.Subject,
                 Date = dateStr,
                 Mailbox = mailboxFolder.Name,
-                RelativeFilePath = relatveFilePath
+                RelativeFilePath = relativeFilePath
             };
             return mailmsg;
             
