@@ -52,12 +52,12 @@ namespace PelveTra
             ServiceAccountCredential credential;
             // The service account acts as the user named in User, so the token opens that user's
             // mailbox.
-            var ji = new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail, Properties.Settings.Default.TokenServer)
+            var initializer = new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail, Properties.Settings.Default.TokenServer)
             {
                 Scopes = new[] { "https://mail.google.com" },
                 User = m_userProfile.Account
             };
-            credential = new ServiceAccountCredential(ji.FromCertificate(cert));
+            credential = new ServiceAccountCredential(initializer.FromCertificate(cert));
             // Result blocks until the token request finishes. An exception thrown here is outside
             // the try below and leaves this method.
             if (!credential.RequestAccessTokenAsync(CancellationToken.None).Result)
@@ -87,12 +87,12 @@ namespace PelveTra
                     m_imapClient.Close();
                     m_imapClient.Dispose();
                     m_imapClient = new Imap();
-                    ji = new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail, Properties.Settings.Default.TokenServer)
+                    initializer = new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail, Properties.Settings.Default.TokenServer)
                     {
                         Scopes = new[] { "https://mail.google.com" },
                         User = m_userProfile.Account
                     };
-                    credential = new ServiceAccountCredential(ji.FromCertificate(cert));
+                    credential = new ServiceAccountCredential(initializer.FromCertificate(cert));
                     if (!credential.RequestAccessTokenAsync(CancellationToken.None).Result)
                     {
                         // Failed on authentication
