@@ -140,20 +140,20 @@ namespace PelveTra
             // Step 2.1:  If sdb file has this mail folder, upload mail to that folder    
             CommonFolders cmFolder = new CommonFolders(allValidFolderList);
             // The folder list is fetched again for every mail restored.
-            string m_imDestCloudFolderFullName = SqliteDBForMailBase.GetFullNameFromPathName(imMailBoxPathName, sqlitePath);
+            string imDestCloudFolderFullName = SqliteDBForMailBase.GetFullNameFromPathName(imMailBoxPathName, sqlitePath);
             // Spam and Trash are never used as destinations. Mail from them, or from an unknown
             // folder, goes to the restore folder.
-            if (string.IsNullOrEmpty(m_imDestCloudFolderFullName)) // cannot find full name from hier path name. use the restore folder
+            if (string.IsNullOrEmpty(imDestCloudFolderFullName)) // cannot find full name from hier path name. use the restore folder
             {
                 CreateBackupRestoreFolderIfNotExist(allValidFolderList);
                 m_imapClient.Select("PelveTraRestore");
             }
-            else if (cmFolder.Spam != null && m_imDestCloudFolderFullName == cmFolder.Spam.Name) // Mail has been deleted from spam folder
+            else if (cmFolder.Spam != null && imDestCloudFolderFullName == cmFolder.Spam.Name) // Mail has been deleted from spam folder
             {
                 CreateBackupRestoreFolderIfNotExist(allValidFolderList);
                 m_imapClient.Select("PelveTraRestore");
             }
-            else if (cmFolder.Trash != null && m_imDestCloudFolderFullName == cmFolder.Trash.Name)  // Mail has been deleted from trash folder
+            else if (cmFolder.Trash != null && imDestCloudFolderFullName == cmFolder.Trash.Name)  // Mail has been deleted from trash folder
             {
                 CreateBackupRestoreFolderIfNotExist(allValidFolderList);
                 m_imapClient.Select("PelveTraRestore");
@@ -164,7 +164,7 @@ namespace PelveTra
                 {
                     // Fallback order is original folder, then Inbox, then the restore folder. A
                     // failure of the last Select propagates out of RestoreMail.
-                    m_imapClient.Select(m_imDestCloudFolderFullName);
+                    m_imapClient.Select(imDestCloudFolderFullName);
                 }
                 catch (System.Exception)  // if failed to select, then use Inbox folder
                 {
