@@ -170,7 +170,7 @@ namespace PelveTra
             for (long fromUID = beginUID; fromUID <= lastUid; fromUID += step)
             {
                 List<MailMsgDBRecord> newMsgList = new List<MailMsgDBRecord>();
-                List<long> uids = (List<long>)m_imapClient.Search().Where(Expression.UID(new Range(fromUID, fromUID + step - 1)));
+                List<long> uids = m_imapClient.Search().Where(Expression.UID(new Range(fromUID, fromUID + step - 1)));
 
                 foreach (long uid in uids)
                 {
@@ -425,7 +425,7 @@ namespace PelveTra
                 
                 try
                 {
-                    uids = (List<long>)m_imapClient.Search().Where(Expression.UID(new Range(fromUID, fromUID + step - 1)));
+                    uids = m_imapClient.Search().Where(Expression.UID(new Range(fromUID, fromUID + step - 1)));
                 }
                 catch (Exception ex)
                 {
@@ -442,7 +442,7 @@ namespace PelveTra
                         m_imapClient.Select(mailFolder);  // Re-select the mailFolder -- To solve ex-'out-of-order continuation line' issue.
                         // Retried once only. A second failure here leaves this method as an
                         // exception.
-                        uids = (List<long>)m_imapClient.Search().Where(Expression.UID(new Range(fromUID, fromUID + step - 1)));
+                        uids = m_imapClient.Search().Where(Expression.UID(new Range(fromUID, fromUID + step - 1)));
                     }
                     else
                     {
