@@ -188,8 +188,7 @@ namespace PelveTra
                 IMail mail = builder.CreateFromEmlFile(localMailFilePath);
                 // UploadMessage appends to the selected folder, so the Select steps above must run
                 // first.
-                long uid = m_imapClient.UploadMessage(mail);
-                newMailUid = uid;
+                newMailUid = m_imapClient.UploadMessage(mail);
             }
             catch (System.Exception ex)
             {
