@@ -769,7 +769,7 @@ namespace PelveTra
 
             // Compared against the normalized mailbox name, so it matches only a folder whose
             // normalized name is exactly "sentmail".
-            if (mailboxPathName == "sentmail")
+            if (mailboxPathName == RestoreMailBoxName.SENTMAIL)
             {
                 string toAddr = MailBackupUtility.GetToNameOfMsg(msg);
                 locationStr += "(To_" + toAddr + ") " + fileNameOfMail + ".eml";
