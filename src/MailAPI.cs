@@ -52,12 +52,12 @@ namespace PelveTra
             ServiceAccountCredential credential;
             // The service account acts as the user named in User, so the token opens that user's
             // mailbox.
-            var ji = new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail, Properties.Settings.Default.TokenServer)
+            var initializer = new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail, Properties.Settings.Default.TokenServer)
             {
                 Scopes = new[] { "https://mail.google.com" },
                 User = m_userProfile.Account
             };
-            credential = new ServiceAccountCredential(ji.FromCertificate(cert));
+            credential = new ServiceAccountCredential(initializer.FromCertificate(cert));
             // Result blocks until the token request finishes. An exception thrown here is outside
             // the try below and leaves this method.
             if (!credential.RequestAccessTokenAsync(CancellationToken.None).Result)
@@ -87,12 +87,12 @@ namespace PelveTra
                     m_imapClient.Close();
                     m_imapClient.Dispose();
                     m_imapClient = new Imap();
-                    ji = new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail, Properties.Settings.Default.TokenServer)
+                    initializer = new ServiceAccountCredential.Initializer(GlobalVars.ServiceAccountEmail, Properties.Settings.Default.TokenServer)
                     {
                         Scopes = new[] { "https://mail.google.com" },
                         User = m_userProfile.Account
                     };
-                    credential = new ServiceAccountCredential(ji.FromCertificate(cert));
+                    credential = new ServiceAccountCredential(initializer.FromCertificate(cert));
                     if (!credential.RequestAccessTokenAsync(CancellationToken.None).Result)
                     {
                         // Failed on authentication
@@ -101,9 +101,9 @@ namespace PelveTra
                     m_imapClient.ConnectSSL("imap.gmail.com");
                     m_imapClient.LoginOAUTH2(m_userProfile.Account, credential.Token.AccessToken);
                 }
-                catch (Exception eeee)
+                catch (Exception ex)
                 {
-                    ExtensionMethods.LogError(GlobalVars.ErrorLogger, m_userProfile.Account, "Gmail Authentication failed. Error message: " + eeee.Message);
+                    ExtensionMethods.LogError(GlobalVars.ErrorLogger, m_userProfile.Account, "Gmail Authentication failed. Error message: " + ex.Message);
                     return false;
                 }
             }
@@ -152,14 +152,14 @@ namespace PelveTra
             int lastUid = GetLastUIDofMailbox();
             long dbUIDValidity = mailDB.GetUIDValidity(mailboxFolder.Name);
 
-            int brginUID = mailDB.GetLastUID(mailboxFolder.Name) + 1;    // Checks the account's folder's backup status. Using begin_UID to record on how far current backup has progressed. begin_UID is the id of last backed-up message + 1.
+            int beginUID = mailDB.GetLastUID(mailboxFolder.Name) + 1;    // Checks the account's folder's backup status. Using begin_UID to record on how far current backup has progressed. begin_UID is the id of last backed-up message + 1.
 
             // UIDs only keep their meaning under the same UIDVALIDITY. When the server reports a
             // different value, the stored resume point is discarded and the folder is read again
             // from UID 1.
             if (m_imapClient.CurrentFolder.UIDValidity != dbUIDValidity)
             {
-                brginUID = 1;
+                beginUID = 1;
                 mailDB.SaveUIDValidity(mailboxFolder.Name, m_imapClient.CurrentFolder.UIDValidity);
             }
 
@@ -167,10 +167,10 @@ namespace PelveTra
             // Example: a resume point of 1200 gives windows 1201-1700, 1701-2200 and so on until
             // past lastUid. UIDs can be sparse, so a window may return fewer than 500 messages or
             // none.
-            for (long fromUID = brginUID; fromUID <= lastUid; fromUID += step)
+            for (long fromUID = beginUID; fromUID <= lastUid; fromUID += step)
             {
                 List<MailMsgDBRecord> newMsgList = new List<MailMsgDBRecord>();
-                List<long> uids = (List<long>)m_imapClient.Search().Where(Expression.UID(new Range(fromUID, fromUID + step - 1)));
+                List<long> uids = m_imapClient.Search().Where(Expression.UID(new Range(fromUID, fromUID + step - 1)));
 
                 foreach (long uid in uids)
                 {
@@ -349,7 +349,7 @@ namespace PelveTra
             // Requires fullPath to start with m_mailBackupFolder plus one separator. The stored
             // path is relative to the user's mail folder, such as "<mailbox>\201403\(Sender)
             // Subject.eml".
-            string relatveFilePath = fullPath.Substring(m_mailBackupFolder.Length + 1);
+            string relativeFilePath = fullPath.Substring(m_mailBackupFolder.Length + 1);
             string fromValue = JoinAddresses(mail.From);
             string toValue = JoinAddresses(mail.To);
 
@@ -374,7 +374,7 @@ namespace PelveTra
                 Subject = mail.Subject,
                 Date = dateStr,
                 Mailbox = mailboxFolder.Name,
-                RelativeFilePath = relatveFilePath
+                RelativeFilePath = relativeFilePath
             };
             return mailmsg;
             
@@ -406,18 +406,18 @@ namespace PelveTra
             int lastUid = GetLastUIDofMailbox();
             long dbUIDValidity = mailDB.GetUIDValidity(mailFolder.Name);
 
-            int brginUID = mailDB.GetLastUID(mailFolder.Name) + 1;    // Checks the account's folder's backup status. Using begin_UID to record on how far current backup has progressed. begin_UID is the id of last backed-up message + 1.
+            int beginUID = mailDB.GetLastUID(mailFolder.Name) + 1;    // Checks the account's folder's backup status. Using begin_UID to record on how far current backup has progressed. begin_UID is the id of last backed-up message + 1.
 
             // Same UIDVALIDITY rule as in ExportMailsForOldUser: a changed value restarts the
             // folder from UID 1.
             if (m_imapClient.CurrentFolder.UIDValidity != dbUIDValidity)
             {
-                brginUID = 1;
+                beginUID = 1;
                 mailDB.SaveUIDValidity(mailFolder.Name, m_imapClient.CurrentFolder.UIDValidity);
             }
             
             int step = 100;
-            for (long fromUID = brginUID; fromUID <= lastUid; fromUID += step)
+            for (long fromUID = beginUID; fromUID <= lastUid; fromUID += step)
             {
                 List<MailMsgDBRecord> newMsgList = new List<MailMsgDBRecord>();
                 List<MailMsgLabels> labelsOnMessagesList = new List<MailMsgLabels>();
@@ -425,7 +425,7 @@ namespace PelveTra
                 
                 try
                 {
-                    uids = (List<long>)m_imapClient.Search().Where(Expression.UID(new Range(fromUID, fromUID + step - 1)));
+                    uids = m_imapClient.Search().Where(Expression.UID(new Range(fromUID, fromUID + step - 1)));
                 }
                 catch (Exception ex)
                 {
@@ -442,7 +442,7 @@ namespace PelveTra
                         m_imapClient.Select(mailFolder);  // Re-select the mailFolder -- To solve ex-'out-of-order continuation line' issue.
                         // Retried once only. A second failure here leaves this method as an
                         // exception.
-                        uids = (List<long>)m_imapClient.Search().Where(Expression.UID(new Range(fromUID, fromUID + step - 1)));
+                        uids = m_imapClient.Search().Where(Expression.UID(new Range(fromUID, fromUID + step - 1)));
                     }
                     else
                     {
@@ -769,7 +769,7 @@ namespace PelveTra
 
             // Compared against the normalized mailbox name, so it matches only a folder whose
             // normalized name is exactly "sentmail".
-            if (mailboxPathName == "sentmail")
+            if (mailboxPathName == RestoreMailBoxName.SENTMAIL)
             {
                 string toAddr = MailBackupUtility.GetToNameOfMsg(msg);
                 locationStr += "(To_" + toAddr + ") " + fileNameOfMail + ".eml";
