@@ -36,8 +36,6 @@ namespace PelveTra
 
         public static void Run(ConfigJsonStruct config, CancellationToken ct)
         {
-            LoadThrottling();
-
             AdminDirectoryAPI.RefreshAllUsersForAllDomains().GetAwaiter().GetResult();
 
             List<string> domainNames = new List<string>();

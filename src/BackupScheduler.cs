@@ -88,8 +88,6 @@ namespace PelveTra
         {
             try
             {
-                // Keeps the throttling current while a long run goes on.
-                BackupRunner.LoadThrottling();
                 RunIfDue(DateTime.Now);
             }
             catch (Exception ex)
@@ -100,10 +98,12 @@ namespace PelveTra
 
         /// <summary>
         /// Runs one backup when it is due and no other run is going on; the run is recorded when it
-        /// starts. Returns whether a run took place.
+        /// starts. Returns whether a run took place. The throttling is loaded on every check, so it
+        /// stays current while a long run goes on.
         /// </summary>
         public static bool RunIfDue(DateTime now)
         {
+            BackupRunner.LoadThrottling();
             ConfigJsonStruct config = AppConfigManagement.ReadConfig();
             if (config == null)
             {
