@@ -132,19 +132,9 @@ namespace PelveTra
 
         private static string GetExportMimeType(string mimeType)
         {
-            switch (DriveBackupUtility.GetDocType(mimeType))
-            {
-                case DocType.Document:
-                    return "application/vnd.openxmlformats-officedocument.wordprocessingml.document";
-                case DocType.Spreadsheet:
-                    return "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet";
-                case DocType.Presentation:
-                    return "application/vnd.openxmlformats-officedocument.presentationml.presentation";
-                case DocType.Drawing:
-                    return "image/jpeg";
-                default:
-                    return null;
-            }
+            // The export format is the one whose extension the backup gives the file.
+            string extension = DriveBackupUtility.GetExportExtension(mimeType);
+            return extension == null ? null : HelperUtilities.GetMimeTypeFromFileName("." + extension);
         }
     }
 }
