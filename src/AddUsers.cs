@@ -285,7 +285,7 @@ namespace PelveTra
             orgUserGridView.Rows.Clear();
             // Match on the unit path or its prefix up to a "/", so the root "/" lists every user.
             var filteredUser = from u in allUsersList
-                                     where u.OrgUnitPath == selectOrgUnitPath || u.OrgUnitPath.StartsWith(selectOrgUnitPath.TrimEnd('/') + "/")
+                                     where UserProfileUtilities.IsInOrgUnit(u, selectOrgUnitPath)
                                      select u;
             foreach (var user in filteredUser)
             {

@@ -321,7 +321,7 @@ namespace PelveTra
 
             // A match on the path or its prefix up to a "/" shows a unit's sub-units too. The root
             // "/" matches every user.
-            foreach (UserProfile user in allUsersList.Where(u => u.OrgUnitPath == selectOrgUnitPath || u.OrgUnitPath.StartsWith(selectOrgUnitPath.TrimEnd('/') + "/")))
+            foreach (UserProfile user in allUsersList.Where(u => UserProfileUtilities.IsInOrgUnit(u, selectOrgUnitPath)))
             {
                 // Only users with Normal cloud status and Active backup status start checked.
                 // Users with any other cloud status are greyed out and read-only.

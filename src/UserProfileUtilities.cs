@@ -23,5 +23,14 @@ namespace PelveTra
 
             return up;
         }
+
+        /// <summary>
+        /// Whether the user is in the org unit or one of its sub-units, matched on the path up to a
+        /// "/"; the root "/" holds every user.
+        /// </summary>
+        public static bool IsInOrgUnit(UserProfile user, string orgUnitPath)
+        {
+            return user.OrgUnitPath == orgUnitPath || user.OrgUnitPath.StartsWith(orgUnitPath.TrimEnd('/') + "/");
+        }
     }
 }
