@@ -229,7 +229,7 @@ namespace PelveTra
                                     if (ex.InnerException != null)
                                         exInfo1 += "    " + ex.InnerException.Message;
 
-                                    ExtensionMethods.LogError(GlobalVars.ErrorLogger, m_userProfile.Account, "Failed on exporting mail message:   " + (mailMsg != null ? mailMsg.Subject : "UID " + uid + " in " + mailboxFolder.Name) + exInfo1);
+                                    ExtensionMethods.LogError(GlobalVars.ErrorLogger, m_userProfile.Account, "Failed on exporting mail message:   " + DescribeMessage(mailMsg, uid, mailboxFolder) + exInfo1);
 
                                     continue;
                                 }
@@ -241,7 +241,7 @@ namespace PelveTra
                             if(ex.InnerException != null)
                                 exInfo2 += "    " + ex.InnerException.Message;
 
-                            ExtensionMethods.LogError(GlobalVars.ErrorLogger, m_userProfile.Account, "Failed on exporting mail message:    " + (mailMsg != null ? mailMsg.Subject : "UID " + uid + " in " + mailboxFolder.Name) + exInfo2);
+                            ExtensionMethods.LogError(GlobalVars.ErrorLogger, m_userProfile.Account, "Failed on exporting mail message:    " + DescribeMessage(mailMsg, uid, mailboxFolder) + exInfo2);
 
                             continue;
                         }
@@ -546,7 +546,7 @@ namespace PelveTra
                                     if (ex2.InnerException != null)
                                         exInfo1 += "    " + ex2.InnerException.Message;
 
-                                    ExtensionMethods.LogError(GlobalVars.ErrorLogger, m_userProfile.Account, "Error occurred on exporting mail message:" + (mailMsg != null ? mailMsg.Subject : "UID " + uid + " in " + mailFolder.Name) + exInfo1);
+                                    ExtensionMethods.LogError(GlobalVars.ErrorLogger, m_userProfile.Account, "Error occurred on exporting mail message:" + DescribeMessage(mailMsg, uid, mailFolder) + exInfo1);
                                     continue;
                                 }
                             }
@@ -557,7 +557,7 @@ namespace PelveTra
                             if (ex.InnerException != null)
                                 exInfo2 += "    " + ex.InnerException.Message;
 
-                            ExtensionMethods.LogError(GlobalVars.ErrorLogger, m_userProfile.Account, "Failed on exporting mail message:" + (mailMsg != null ? mailMsg.Subject : "UID " + uid + " in " + mailFolder.Name) + exInfo2);
+                            ExtensionMethods.LogError(GlobalVars.ErrorLogger, m_userProfile.Account, "Failed on exporting mail message:" + DescribeMessage(mailMsg, uid, mailFolder) + exInfo2);
 
                             continue;
                         }
@@ -709,6 +709,14 @@ namespace PelveTra
                     all.AppendFormat("{0} <{1}>, ", box.Name, box.Address);
             }
             return all.ToString();
+        }
+
+        /// <summary>
+        /// Names a message in the error log: its subject once downloaded, else its UID and folder.
+        /// </summary>
+        private static string DescribeMessage(MailMsgDBRecord mailMsg, long uid, FolderInfo folder)
+        {
+            return mailMsg != null ? mailMsg.Subject : "UID " + uid + " in " + folder.Name;
         }
 
         public void CreateMailFolderIfNotExist(string mailboxPathName)
